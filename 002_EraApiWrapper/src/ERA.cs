@@ -777,7 +777,7 @@ namespace EraApiWrapper
                     certificateAttributes.Add(new JProperty("organizationalUnitName", certDetails.organizationalUnitName));
                     certificateAttributes.Add(new JProperty("stateOrProvinceName", certDetails.stateOrProvinceName));
                     JObject validFrom = new JObject { new JProperty("day", certDetails.validFrom.Day), new JProperty("month", certDetails.validFrom.Month), new JProperty("year", certDetails.validFrom.Year),
-                                                     new JProperty("hour", DateTime.UtcNow.Hour), new JProperty("minute", DateTime.UtcNow.AddMinutes(5).Minute) };
+                                                     new JProperty("hour", DateTime.UtcNow.AddMinutes(5).Hour), new JProperty("minute", DateTime.UtcNow.AddMinutes(5).Minute) };
                     certificateAttributes.Add(new JProperty("validFrom", validFrom));
 
                     JObject validTo = new JObject { new JProperty("day", certDetails.validTo.Day), new JProperty("month", certDetails.validTo.Month), new JProperty("year", certDetails.validTo.Year) };

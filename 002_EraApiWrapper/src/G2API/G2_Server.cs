@@ -19,9 +19,10 @@ namespace EraApiWrapper
                 keepAliveTimer = new KeepAliveTimer() { TimerCanceled = false };
                 keepAliveTimer.TimerReference = new Timer(TimerTask,keepAliveTimer, 60 * 1000, 60 * 1000);
             }
-            else if(!active && !keepAliveTimer.TimerCanceled)
+            else if(!active && keepAliveTimer != null && !keepAliveTimer.TimerCanceled)
             {
                 keepAliveTimer.TimerCanceled = true;
+                keepAliveTimer = null;
             }
         }
 

@@ -406,7 +406,7 @@ namespace EraApiWrapper
 
         )
         {
-            return this.createUpdateTask(new uint[] { }, taskname, taskdescription, randomdelaymaxseconds, true);
+            return this.createUpdateTask(new uint[] { }, taskname, taskdescription, randomdelaymaxseconds, allclients);
         }
 
         // Connects to the Era Server, can throw an error if the username or password are incorrect, or if the server is unavailable
@@ -726,7 +726,7 @@ namespace EraApiWrapper
         {
             IntPtr ciphertextPtr = IntPtr.Zero;
             uint errorCode = G1_Native.Password.era_EncryptPassword((G1_Native.Password.PasswordEncryptionType)type, password, ref ciphertextPtr);
-            string ciphertext = Marshal.PtrToStringAuto(Marshal.ReadIntPtr(ciphertextPtr, 0));
+            string ciphertext = errorCode == G1_Native.Errors.ErrorCodes.ERAERROR_SUCCESS ? Marshal.PtrToStringAuto(Marshal.ReadIntPtr(ciphertextPtr, 0)) : null;
 
             if (errorCode == G1_Native.Errors.ErrorCodes.ERAERROR_SUCCESS)
             {
@@ -795,7 +795,7 @@ namespace EraApiWrapper
 
             policyTableReaderRawPointer = G1_Native.Policy.era_PolicyQuery_new();
 
-            G1_Native.Policy.Era_PolicyDisplayType sortOption = treeView ? G1_Native.Policy.Era_PolicyDisplayType.ERA_POLICY_DISPLAY_TYPE__TREE : G1_Native.Policy.Era_PolicyDisplayType.ERA_POLICY_DISPLAY_TYPE__LIST;
+            G1_Native.Policy.Era_PolicyDisplayType sortOption = treeView ? G1_Native.Policy.Era_PolicyDisplayType.ERA_POLICY_DISPLAY_TYPE__TREE : G1_Native.Policy.Era_PolicyDisplayType.ERA_POLICY_DISPLAY_TYPE__TABLE;
 
             G1_Native.Policy.era_PolicyQuery_SetDisplayType(policyTableReaderRawPointer, sortOption);
 

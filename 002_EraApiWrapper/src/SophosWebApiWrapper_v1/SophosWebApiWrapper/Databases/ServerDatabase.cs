@@ -22,8 +22,8 @@ namespace EraApiWrapper
                 case "allPoliciesExt":
                     resultTable = getSupportingData(SupportingData.Policies);
 
-                    resultTable.Columns.Add("product");
-                    resultTable.Columns.Add("data");
+                    resultTable?.Columns.Add("product");
+                    resultTable?.Columns.Add("data");
 
                     if(resultTable != null && resultTable.Rows.Count > 0)
                     {
@@ -231,7 +231,7 @@ namespace EraApiWrapper
                     throw new Exception("Exception: tablename not valid!");
             }
 
-            using (DataTable clientlistTable = getSupportingData(tablename == "client_alt" ? SupportingData.Clients : SupportingData.Domain, filterDate, UUIDFilter, false))
+            using (DataTable clientlistTable = getSupportingData(tablename == "client_alt" ? SupportingData.Domain : SupportingData.Clients, filterDate, UUIDFilter, false))
             {
                 if (clientlistTable == null)
                     return resultTable;
