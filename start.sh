@@ -1,12 +1,12 @@
 #!/bin/bash
 # Starts the plug-in in the Kaseya VSA site stand-in: builds, brings up PostgreSQL (ksubscribers), the ERA v7 and v5
 # stand-ins, lays out the site in .site/www and serves it with fastcgi-mono-server4 behind nginx on loopback.
-# Ports by setting: SITE_PORT (8080), FCGI_PORT (9000), ERA7_PORT (2223), ERA5_PORT (2226).
+# Ports by setting: SITE_PORT (8080), FCGI_PORT (9000), ERA7_PORT (2223), ERA5_PORT (2226); SITE_DIR, DB_NAME.
 set -e
 ROOT=$(cd "$(dirname "$0")" && pwd)
-SITE=$ROOT/.site; RUN=$SITE/run; WWW=$SITE/www
+SITE=${SITE_DIR:-$ROOT/.site}; RUN=$SITE/run; WWW=$SITE/www
 SITE_PORT=${SITE_PORT:-8080}; FCGI_PORT=${FCGI_PORT:-9000}; ERA7_PORT=${ERA7_PORT:-2223}; ERA5_PORT=${ERA5_PORT:-2226}
-"$ROOT/stop.sh" >/dev/null 2>&1 || true
+SITE_DIR=$SITE "$ROOT/stop.sh" >/dev/null 2>&1 || true
 [ "$NO_BUILD" = 1 ] || dotnet build "$ROOT/Security.sln" -nologo -v q
 bash "$ROOT/stubs/Era/native/build.sh"
 bash "$ROOT/stubs/Kaseya/db.sh"
@@ -19,7 +19,7 @@ for s in "7.2.0 $ERA7_PORT seed-v7.json" "5.0.0 $ERA5_PORT seed-v5.json"; do
 done
 # the site: root web.config, bin/ with every assembly and the native libraries, SOLVEREN/ and the host's placeholders
 rm -rf "$WWW"; mkdir -p "$WWW/bin" "$RUN/body" "$RUN/fastcgi" "$RUN/proxy"
-sed "s|@RUN@|$RUN|g" "$ROOT/stubs/Kaseya/site/web.config" > "$WWW/web.config"
+sed -e "s|@RUN@|$RUN|g" -e "s|Database=ksubscribers|Database=${DB_NAME:-ksubscribers}|" "$ROOT/stubs/Kaseya/site/web.config" > "$WWW/web.config"
 cp "$ROOT"/003_Webpages/src/bin/Debug/net48/*.dll "$ROOT"/003_Webpages/src/bin/Debug/net48/*.config "$WWW/bin/"
 cp "$ROOT"/stubs/Era/native/lib/*.so "$WWW/bin/"
 cp -r "$ROOT/003_Webpages/WebPages/SOLVEREN" "$WWW/SOLVEREN"
