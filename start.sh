@@ -7,7 +7,7 @@ ROOT=$(cd "$(dirname "$0")" && pwd)
 SITE=${SITE_DIR:-$ROOT/.site}; RUN=$SITE/run; WWW=$SITE/www
 SITE_PORT=${SITE_PORT:-8080}; FCGI_PORT=${FCGI_PORT:-9000}; ERA7_PORT=${ERA7_PORT:-2223}; ERA5_PORT=${ERA5_PORT:-2226}
 SITE_DIR=$SITE "$ROOT/stop.sh" >/dev/null 2>&1 || true
-[ "$NO_BUILD" = 1 ] || dotnet build "$ROOT/Security.sln" -nologo -v q
+[ "$NO_BUILD" = 1 ] || flock /tmp/solveren-build.lock dotnet build "$ROOT/Security.sln" -nologo -v q
 bash "$ROOT/stubs/Era/native/build.sh"
 bash "$ROOT/stubs/Kaseya/db.sh"
 mkdir -p "$RUN"
