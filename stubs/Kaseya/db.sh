@@ -8,7 +8,7 @@ root="$(cd "$here/../.." && pwd)"
 ver=15 cluster=main db=${DB_NAME:-ksubscribers}
 
 as_postgres() {
-  if [ "$(id -u)" = 0 ]; then runuser -u postgres -- "$@"; elif [ "$(id -un)" = postgres ]; then "$@"; else sudo -u postgres "$@"; fi
+  (cd / && if [ "$(id -u)" = 0 ]; then runuser -u postgres -- "$@"; elif [ "$(id -un)" = postgres ]; then "$@"; else sudo -u postgres "$@"; fi)
 }
 run_root() { if [ "$(id -u)" = 0 ]; then "$@"; else sudo "$@"; fi; }
 
