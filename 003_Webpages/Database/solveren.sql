@@ -191,7 +191,7 @@ CREATE TABLE solveren.policydata (
     product text,
     data text,
     enabled integer NOT NULL DEFAULT 1,
-    priority integer NOT NULL DEFAULT 0
+    priority integer
 );
 
 -- policy assignments (policy_id = policydata.id) to agents and to machine groups (GroupName = machGroupGuid)

@@ -95,7 +95,9 @@ CREATE TABLE dbo.viewdef (
     viewid integer PRIMARY KEY,
     viewname varchar(100) NOT NULL,
     shareall integer NOT NULL DEFAULT 0,
-    adminid numeric(26,0) NOT NULL
+    adminid numeric(26,0) NOT NULL,
+    ostypefil varchar(50) NOT NULL DEFAULT '',           -- the view's criteria: operating system, machine group
+    groupidfil varchar(100) NOT NULL DEFAULT ''
 );
 CREATE TABLE dbo.viewacl (
     viewid integer NOT NULL,
@@ -269,6 +271,7 @@ $$;
 
 -- fills dbo.filteredmachines_<session> with the agents of the session's scope that pass its machine ID filter
 -- (substring, * = any) and machine group filter (the group, its subgroups, or an organisation)
+-- and its active view (viewdef criteria)
 CREATE FUNCTION dbo.sp_getfilteredmachinelist(sessionid integer, INOUT tablename varchar, OUT return_value integer)
 LANGUAGE plpgsql
 AS $$
@@ -290,8 +293,10 @@ BEGIN
     EXECUTE 'INSERT INTO ' || tablename || ' SELECT a.agentguid FROM dbo.fn_scopedagents($1) a
         WHERE ($2 = '''' OR a.machineid ILIKE ''%'' || replace($2, ''*'', ''%'') || ''%'')
           AND ($3 = '''' OR a.groupname = $3 OR a.groupname LIKE ''%.'' || $3
-               OR a.orgfk IN (SELECT o.id FROM dbo.org o WHERE o.ref = $3))'
-        USING sessionid, s.machineidfil, s.groupidfil;
+               OR a.orgfk IN (SELECT o.id FROM dbo.org o WHERE o.ref = $3))
+          AND ($4 = 0 OR EXISTS (SELECT 1 FROM dbo.viewdef v LEFT JOIN dbo.useripinfo i ON i.agentguid = a.agentguid
+               WHERE v.viewid = $4 AND (v.ostypefil = '''' OR i.ostype = v.ostypefil) AND (v.groupidfil = '''' OR a.groupname = v.groupidfil)))'
+        USING sessionid, s.machineidfil, s.groupidfil, s.activeviewid;
     return_value := 0;
 END $$;
 
@@ -348,7 +353,7 @@ INSERT INTO dbo.partneruser VALUES (101, 1), (102, 1);
 INSERT INTO dbo.appsession (appsessionid, adminid, admingroupid, partitionid, adminscopeid)
 VALUES (11111, 101, 2, 1, 2), (22222, 102, 3, 1, 3);
 INSERT INTO dbo.adminmachfil (adminid) VALUES (101), (102);
-INSERT INTO dbo.viewdef VALUES (1, 'Windows machines', 1, 101), (2, 'My servers', 0, 101);
+INSERT INTO dbo.viewdef VALUES (1, 'Windows machines', 1, 101, 'Windows', ''), (2, 'My servers', 0, 101, '', 'servers.root');
 INSERT INTO dbo.viewacl VALUES (2, 3);
 
 -- tab 138 (SOLVEREN): refresh, feedback, endpoints, policies, notifications, ERA servers, debug log, deployment

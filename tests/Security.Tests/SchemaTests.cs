@@ -127,7 +127,7 @@ namespace Security.Tests
 
             Update("spPolicyDataUpdate", columns, "p1|Policy one renamed||||||d1b", "p3|Policy three||||||d3");
             DataTable policies = ADOGateway.InvokeSimpleQuery("SELECT * FROM solveren.PolicyData WHERE ERAServerID = " + server + " ORDER BY policy_id");
-            Assert.Equal(new[] { p1 + " p1 Policy one renamed d1b 0 7", "p3 Policy three d3 1 0" },
+            Assert.Equal(new[] { p1 + " p1 Policy one renamed d1b 0 7", "p3 Policy three d3 1 " },
                 policies.AsEnumerable().Select(r => (r["policy_id"].ToString() == "p1" ? r["ID"] + " " : "") + r["policy_id"] + " " + r["Name"] + " " + r["data"] + " " + r["enabled"] + " " + r["priority"]));
             Assert.Equal(0, ADOGateway.ExecuteScalarInt("SELECT COUNT(*) FROM solveren.PolicyMachine WHERE policy_id = " + p2));
         }

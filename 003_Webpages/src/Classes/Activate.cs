@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 using Kaseya.DataAccess.ADO;
 using EraApiWrapper;
-using SOLVEREN.Plugins.KaseyaVSA.v2.Classes;
+using static SOLVEREN.Plugins.KaseyaVSA.v2.Common.Classes;
 
 namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
 {
@@ -42,7 +42,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                                     server["Address"].ToString(),
                                     UInt16.Parse(server["Port"].ToString()),
                                     server["Username"].ToString(),
-                                    Crypto.decryptString(server["Password"].ToString(), "CRYPTO_KEY_PLACEHOLDER"),
+                                    Crypto.decryptString(server["Password"].ToString(), "XXXXXXXX"),
                                     true
                                 );
                             }
@@ -52,7 +52,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                                     server["Address"].ToString(),
                                     UInt16.Parse(server["Port"].ToString()),
                                     server["Username"].ToString(),
-                                    Crypto.decryptString(server["Password"].ToString(), "CRYPTO_KEY_PLACEHOLDER"),
+                                    Crypto.decryptString(server["Password"].ToString(), "XXXXXXXX"),
                                     false
                                 );
                             }

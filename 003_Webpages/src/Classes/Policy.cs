@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 using Kaseya.DataAccess.ADO;
 using EraApiWrapper;
-using SOLVEREN.Plugins.KaseyaVSA.v2.Classes;
+using static SOLVEREN.Plugins.KaseyaVSA.v2.Common.Classes;
 
 namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
 {
@@ -75,7 +75,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                             case "5":
                                 tmpFile = policyData.Rows[0]["Name"].ToString().Replace(" ", "_") + ".xml";
                                 path = System.IO.Path.GetTempPath() + tmpFile;
-                                server.V5Server.getData(G1_Server.dataType.policy, Convert.ToUInt32(policyData.Rows[0]["policy_id"].ToString()), path);
+                                server.V5Server.getData(G1_Server.dataType.ERA_DATA_POLICY, Convert.ToUInt32(policyData.Rows[0]["policy_id"].ToString()), path);
                                 break;
                             case "6":
                             case "7":

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 using Kaseya.DataAccess.ADO;
 using EraApiWrapper;
-using SOLVEREN.Plugins.KaseyaVSA.v2.Classes;
+using static SOLVEREN.Plugins.KaseyaVSA.v2.Common.Classes;
 
 namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
 {
@@ -39,34 +39,34 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                             {
                                 uint[] kuids = clientList.Where(i => i.eraserverid == server["id"].ToString()).Select(j => uint.Parse(j.clientid)).ToArray();
                                 G1_Server.windowsScanParameters winScanParam = new G1_Server.windowsScanParameters();
-                                winScanParam.addTarget(G1_Server.windowsScanParameters.Era_Target_Windows.operatingMemory);    // memory
-                                winScanParam.addTarget(G1_Server.windowsScanParameters.Era_Target_Windows.bootSectors);        // bootSector
-                                winScanParam.addTarget(G1_Server.windowsScanParameters.Era_Target_Windows.systemDrives);       // disks
-                                winScanParam.addTarget(G1_Server.windowsScanParameters.Era_Target_Windows.removableDrives);    // removable
-                                winScanParam.addTarget(G1_Server.windowsScanParameters.Era_Target_Windows.networkDrives);      // network
-                                winScanParam.setProfile(G1_Server.windowsScanParameters.Era_ScanProfile.smart);
+                                winScanParam.addTarget(G1_Server.windowsScanParameters.Era_Target_Windows.ERA_TARGET_WINDOWS__MEMORY);    // memory
+                                winScanParam.addTarget(G1_Server.windowsScanParameters.Era_Target_Windows.ERA_TARGET_WINDOWS__ALL_DRIVES_BOOT);        // bootSector
+                                winScanParam.addTarget(G1_Server.windowsScanParameters.Era_Target_Windows.ERA_TARGET_WINDOWS__LOCAL_DRIVES);       // disks
+                                winScanParam.addTarget(G1_Server.windowsScanParameters.Era_Target_Windows.ERA_TARGET_WINDOWS__REMOVABLE_DRIVES);    // removable
+                                winScanParam.addTarget(G1_Server.windowsScanParameters.Era_Target_Windows.ERA_TARGET_WINDOWS__REMOTE_DRIVES);      // network
+                                winScanParam.setProfile(G1_Server.windowsScanParameters.Era_ScanProfile.ERA_SCAN_PROFILE__SMART_SCAN);
                                 //for linux
                                 G1_Server.linuxScanParameters linScanParam = new G1_Server.linuxScanParameters();
                                 linScanParam.addTarget("/");
-                                linScanParam.setProfile(G1_Server.linuxScanParameters.Era_ScanProfile.smart);
+                                linScanParam.setProfile(G1_Server.linuxScanParameters.Era_ScanProfile.ERA_SCAN_PROFILE__SMART_SCAN);
                                 //for linux v3
                                 G1_Server.linuxV3ScanParameters linV3ScanParam = new G1_Server.linuxV3ScanParameters();
                                 linV3ScanParam.addTarget("/");
                                 //for mobile
                                 G1_Server.mobileScanParameters mobileScanParam = new G1_Server.mobileScanParameters();
-                                mobileScanParam.addTarget(G1_Server.mobileScanParameters.Era_Target_Mobile.removable_drive);
+                                mobileScanParam.addTarget(G1_Server.mobileScanParameters.Era_Target_Mobile.ERA_TARGET_MOBILE__ALL);
                                 
                                 G1_Server era5Server;
 
                                 if (server["Username"].ToString().Contains('\\'))
                                 {
                                     era5Server = new G1_Server(server["Address"].ToString(), UInt16.Parse(server["Port"].ToString()),
-                                                server["Username"].ToString(), Crypto.decryptString(server["Password"].ToString(), "CRYPTO_KEY_PLACEHOLDER"), true);
+                                                server["Username"].ToString(), Crypto.decryptString(server["Password"].ToString(), "XXXXXXXX"), true);
                                 }
                                 else
                                 {
                                     era5Server = new G1_Server(server["Address"].ToString(), UInt16.Parse(server["Port"].ToString()),
-                                                server["Username"].ToString(), Crypto.decryptString(server["Password"].ToString(), "CRYPTO_KEY_PLACEHOLDER"));
+                                                server["Username"].ToString(), Crypto.decryptString(server["Password"].ToString(), "XXXXXXXX"));
                                 }
                                 era5Server.createScanTask(kuids, taskName, taskDescription, winScanParam, linV3ScanParam, linScanParam, mobileScanParam, 0);
                                 era5Server.Disconnect();
@@ -89,7 +89,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                                             server["Address"].ToString(),
                                             UInt16.Parse(server["Port"].ToString()),
                                             server["Username"].ToString(),
-                                            Crypto.decryptString(server["Password"].ToString(), "CRYPTO_KEY_PLACEHOLDER"),
+                                            Crypto.decryptString(server["Password"].ToString(), "XXXXXXXX"),
                                             true
                                         );
                                     }
@@ -99,7 +99,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                                             server["Address"].ToString(),
                                             UInt16.Parse(server["Port"].ToString()),
                                             server["Username"].ToString(),
-                                            Crypto.decryptString(server["Password"].ToString(), "CRYPTO_KEY_PLACEHOLDER"),
+                                            Crypto.decryptString(server["Password"].ToString(), "XXXXXXXX"),
                                             false
                                         );
                                     }

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 using Kaseya.DataAccess.ADO;
 using EraApiWrapper;
-using SOLVEREN.Plugins.KaseyaVSA.v2.Classes;
+using static SOLVEREN.Plugins.KaseyaVSA.v2.Common.Classes;
 
 namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
 {
@@ -43,12 +43,12 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                                 if (server["Username"].ToString().Contains('\\'))
                                 {
                                     era5Server = new G1_Server(server["Address"].ToString(), UInt16.Parse(server["Port"].ToString()),
-                                                server["Username"].ToString(), Crypto.decryptString(server["Password"].ToString(), "CRYPTO_KEY_PLACEHOLDER"), true);
+                                                server["Username"].ToString(), Crypto.decryptString(server["Password"].ToString(), "XXXXXXXX"), true);
                                 }
                                 else
                                 {
                                     era5Server = new G1_Server(server["Address"].ToString(), UInt16.Parse(server["Port"].ToString()),
-                                                server["Username"].ToString(), Crypto.decryptString(server["Password"].ToString(), "CRYPTO_KEY_PLACEHOLDER"));
+                                                server["Username"].ToString(), Crypto.decryptString(server["Password"].ToString(), "XXXXXXXX"));
                                 }
                                 era5Server.createUpdateTask(kuids, "Update Task", "Created by the Kaseya Plug-in");
                                 era5Server.Disconnect();
@@ -72,7 +72,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                                             server["Address"].ToString(),
                                             UInt16.Parse(server["Port"].ToString()),
                                             server["Username"].ToString(),
-                                            Crypto.decryptString(server["Password"].ToString(), "CRYPTO_KEY_PLACEHOLDER"),
+                                            Crypto.decryptString(server["Password"].ToString(), "XXXXXXXX"),
                                             true
                                         );
                                     }
@@ -82,7 +82,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                                             server["Address"].ToString(),
                                             UInt16.Parse(server["Port"].ToString()),
                                             server["Username"].ToString(),
-                                            Crypto.decryptString(server["Password"].ToString(), "CRYPTO_KEY_PLACEHOLDER"),
+                                            Crypto.decryptString(server["Password"].ToString(), "XXXXXXXX"),
                                             false
                                         );
                                     }

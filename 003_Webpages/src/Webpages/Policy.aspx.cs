@@ -933,7 +933,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
                 {
                     switch (target.Value.assignmentType)
                     {
-                        case Classes.AssignmentType.CLIENT_MACHINE:
+                        case Classes.AssignmentType.AGENT:
                             try
                             {
                                 ADOGateway.Execute("INSERT INTO solveren.PolicyMachine(policy_id,AgentGuid,MachineID) VALUES('" + SqlText(selectedNodePolicyId.Value) + "','" + SqlText(target.Value.agentGuid) + "','" + SqlText(target.Value.value) + "')");

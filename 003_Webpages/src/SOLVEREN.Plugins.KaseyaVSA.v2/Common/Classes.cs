@@ -143,7 +143,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                     this.Hostname = server.Rows[0]["Address"].ToString();
                     this.Port = Convert.ToUInt16(server.Rows[0]["Port"].ToString());
                     this.Username = server.Rows[0]["Username"].ToString();
-                    this.Password = Crypto.decryptString(server.Rows[0]["Password"].ToString(), "ERA_PASSWORD_KEY_PLACEHOLDER");
+                    this.Password = Crypto.decryptString(server.Rows[0]["Password"].ToString(), "XXXXXXXX");
                     this.Version = server.Rows[0]["Version"].ToString();
                     if (Username.Contains<Char>('\\'))
                     {

@@ -9,7 +9,7 @@ using Kaseya.Model.Session;
 using System.Data;
 using Kaseya.DataAccess;
 using System.Data.Common;
-using SOLVEREN.Plugins.KaseyaVSA.v2.Common.Classes;
+using static SOLVEREN.Plugins.KaseyaVSA.v2.Common.Classes;
 using SOLVEREN.Plugins.KaseyaVSA.v2.Common;
 using CommonsGateway = Kaseya.Commons.DataAccess.ADO.ADOGateway;
 
@@ -90,7 +90,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
                 DataTable dt = c.getPackages();
                 dataGrid.DataSource = dt;
                 dataGrid.DataBind();
-                dataGrid.HeaderRow.TableSection = TableRowSection.TableHeader;
+                if (dataGrid.HeaderRow != null) dataGrid.HeaderRow.TableSection = TableRowSection.TableHeader;
             }
 
             // add permisions manager object

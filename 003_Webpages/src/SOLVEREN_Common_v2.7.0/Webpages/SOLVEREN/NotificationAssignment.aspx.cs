@@ -5,7 +5,7 @@ using Kaseya.Model;
 using Kaseya.DataAccess.ADO;
 using Kaseya.Model.Session;
 using System.Data;
-using SOLVEREN.Plugins.KaseyaVSA.v2.Common.Classes;
+using static SOLVEREN.Plugins.KaseyaVSA.v2.Common.Classes;
 using System.Collections.Generic;
 
 namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN

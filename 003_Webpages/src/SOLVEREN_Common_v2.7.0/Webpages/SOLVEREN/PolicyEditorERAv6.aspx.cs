@@ -4,7 +4,7 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using Kaseya.DataAccess.ADO;
 using SOLVEREN.Plugins.KaseyaVSA.v2.Common;
-using SOLVEREN.Plugins.KaseyaVSA.v2.Common.Classes;
+using static SOLVEREN.Plugins.KaseyaVSA.v2.Common.Classes;
 using EraApiWrapper;
 using Kaseya.Model.Session;
 
@@ -99,7 +99,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
             }
             if (!String.IsNullOrWhiteSpace(policyEditPolicyName.Text))
             {
-                if (String.IsNullOrEmpty(policyEditPolicyData.Value) || String.IsNullOrEmpty(policyEditPolicyData.Value))
+                if (String.IsNullOrEmpty(policyEditPolicyData.Value) || String.IsNullOrEmpty(policyEditPolicyProduct.Value))
                 {
                     Plugin.writeLog("Unable to read policy data.", false);
                     policyEditMessages.Text = "Unable to read policy data.";
@@ -109,7 +109,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
                 //create a new policy
                 if (Session["pe_action"].ToString() == "new")
                 {
-                    string errorString = Policy.addV6Policy(policyEditPolicyName.Text, policyEditPolicyData.Value, policyEditPolicyProduct.Value, Session["pe_serverID"].ToString());
+                    string errorString = Common.Policy.addV6Policy(policyEditPolicyName.Text, policyEditPolicyData.Value, policyEditPolicyProduct.Value, Session["pe_serverID"].ToString());
                     if (errorString == "")
                     {
                         System.Data.Common.DbParameter[] parameters = {
@@ -133,7 +133,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
                 //edit existing policy
                 else if (Session["pe_action"].ToString() == "edit")
                 {
-                    string errorString = Policy.editV6Policy(Session["pe_policyID"].ToString(), policyEditPolicyName.Text, policyEditPolicyData.Value, policyEditPolicyProduct.Value, Session["pe_serverID"].ToString());
+                    string errorString = Common.Policy.editV6Policy(Session["pe_policyID"].ToString(), policyEditPolicyName.Text, policyEditPolicyData.Value, policyEditPolicyProduct.Value, Session["pe_serverID"].ToString());
                     if (errorString == "")
                     {
                         int priority;

@@ -4,7 +4,7 @@ using System.Web.UI.WebControls;
 using EraApiWrapper;
 using Kaseya.DataAccess.ADO;
 using SOLVEREN.Plugins.KaseyaVSA.v2.Common;
-using SOLVEREN.Plugins.KaseyaVSA.v2.Common.Classes;
+using static SOLVEREN.Plugins.KaseyaVSA.v2.Common.Classes;
 
 namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
 {

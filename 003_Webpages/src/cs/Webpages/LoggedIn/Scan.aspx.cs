@@ -9,7 +9,6 @@ using Kaseya.Model.Session;
 using Kaseya.DataAccess.ADO;
 using System.Data;
 using System.Data.Common;
-using SOLVEREN.Plugins.KaseyaVSA.v2.Controls;
 using SOLVEREN.Plugins.KaseyaVSA.v2.Common;
 using System.Web.Services;
 using SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN;

@@ -4,7 +4,7 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Data;
-using SOLVEREN.Plugins.KaseyaVSA.v2.Common.Classes;
+using static SOLVEREN.Plugins.KaseyaVSA.v2.Common.Classes;
 using SOLVEREN.Plugins.KaseyaVSA.v2.Common;
 using Kaseya.Model.Session;
 using Kaseya.DataAccess.ADO;
@@ -155,7 +155,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
                     // Tasks Data
                     DataTable taskTable = ADOGateway.InvokeSimpleQuery("SELECT TOP 100 * FROM solveren.fn_vTaskDetails(" + appSession.AdminId + ") WHERE agentGuid = '" + safeAgentGuid + "' ORDER BY [client_state_date_local] DESC, [client_state] ASC");
 
-                    foreach (DataRow tr in taskTable.Rows)
+                    if (taskTable != null) foreach (DataRow tr in taskTable.Rows)
                     {
                         tr["type"] = title.ToTitleCase(tr["type"].ToString().Replace("_", " "));
                         switch (tr["client_state"].ToString())

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
-using SOLVEREN.Plugins.KaseyaVSA.v2.Common.Classes;
+using static SOLVEREN.Plugins.KaseyaVSA.v2.Common.Classes;
 using Kaseya.Model.Session;
 using Kaseya.DataAccess.ADO;
 using SOLVEREN.Plugins.KaseyaVSA.v2.Common;

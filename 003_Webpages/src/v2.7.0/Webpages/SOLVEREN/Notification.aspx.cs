@@ -5,7 +5,7 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
-using SOLVEREN.Plugins.KaseyaVSA.v2.Common.Classes;
+using static SOLVEREN.Plugins.KaseyaVSA.v2.Common.Classes;
 using System.Data.Common;
 using Kaseya.Model.Session;
 using Kaseya.DataAccess.ADO;

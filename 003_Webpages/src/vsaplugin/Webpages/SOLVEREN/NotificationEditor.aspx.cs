@@ -12,7 +12,7 @@ using System.Data.Common;
 using Kaseya.DataAccess.ADO;
 using CommonsADOGateway = Kaseya.Commons.DataAccess.ADO.ADOGateway;
 
-using SOLVEREN.Plugins.KaseyaVSA.v2.Common.Classes;
+using static SOLVEREN.Plugins.KaseyaVSA.v2.Common.Classes;
 
 namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
 {

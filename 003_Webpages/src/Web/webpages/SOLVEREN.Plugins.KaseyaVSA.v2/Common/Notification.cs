@@ -8,8 +8,7 @@ using System.Web.Services.Protocols;
 using Kaseya.Commons;
 using Kaseya.Commons.DataAccess;
 using Kaseya.DataAccess.ADO;
-using SOLVEREN.Plugins.KaseyaVSA.v2.Classes;
-using SOLVEREN.Plugins.KaseyaVSA.v2.Api.EraSQLDAL;
+using static SOLVEREN.Plugins.KaseyaVSA.v2.Common.Classes;
 
 namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
 {
@@ -335,7 +334,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
             switch (currentTable)
             {
                 case "solveren.vClients":
-                    Query += "SELECT agentGuid,MachineId,ComputerName,GroupName,online,client_name,primary_server,product_name,product_version,protection_status_text,virus_signature_db,last_files_scanned,last_files_infected,last_files_cleaned,DATEDIFF(DAY,last_scan_date,GETUTCDATE()) as 'last_scan_date',DATEDIFF(DAY,last_connected,GETUTCDATE()) as 'last_connected' FROM solveren.vClients WHERE agentGuid IN";
+                    Query += "SELECT agentGuid,MachineId,ComputerName,GroupName,online,client_name,primary_server,product_name,product_version,id as 'ClientID',ERAServerID,protection_status_text,virus_signature_db,last_files_scanned,last_files_infected,last_files_cleaned,DATEDIFF(DAY,last_scan_date,GETUTCDATE()) as 'last_scan_date',DATEDIFF(DAY,last_connected,GETUTCDATE()) as 'last_connected' FROM solveren.vClients WHERE agentGuid IN";
                     break;
                 case "solveren.vThreats":
                     Query += "SELECT * FROM solveren.vThreats WHERE agentGuid IN";
@@ -400,10 +399,10 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                         Query += ")";
                         break;
                     case "solveren.vThreats":
-                        Query += ") AND ([ID] > " + lastThreatId + ")";
+                        Query += ") AND ([ID] > " + (lastThreatId == "" ? "0" : lastThreatId) + ")";
                         break;
                     case "solveren.vScans":
-                        Query += ") AND ([ID] > " + lastScanId + ")";
+                        Query += ") AND ([ID] > " + (lastScanId == "" ? "0" : lastScanId) + ")";
                         break;
                 }
 

@@ -8,7 +8,7 @@ using System.Web.UI.WebControls;
 using Kaseya.DataAccess.ADO;
 using Kaseya.Commons.DataAccess.ADO;
 
-using SOLVEREN.Plugins.KaseyaVSA.v2.Common.Classes;
+using static SOLVEREN.Plugins.KaseyaVSA.v2.Common.Classes;
 
 namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
 {

@@ -82,7 +82,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN {
 
 		protected void populateActionBarDashboardDdl() {
 			actionBarDashboardDdl.Items.Clear();
-			DataTable data = ADOGateway.InvokeSimpleQuery("SELECT * FROM solveren.Dashboard WHERE AdminID = " + appSession.AdminId + "ORDER BY ID ASC");
+			DataTable data = ADOGateway.InvokeSimpleQuery("SELECT * FROM solveren.Dashboard WHERE AdminID = " + appSession.AdminId + " ORDER BY ID ASC");
 			if (data != null && data.Rows.Count > 0) {
 				actionBarDelete.Visible = true;
 				actionBarDashboardDdl.DataSource = data;

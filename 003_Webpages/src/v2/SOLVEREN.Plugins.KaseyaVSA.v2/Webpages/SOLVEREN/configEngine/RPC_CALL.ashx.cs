@@ -4,7 +4,7 @@ using System.Web.SessionState;
 using System.Text;
 using System.IO;
 
-using SOLVEREN.Plugins.KaseyaVSA.v2.Common.Classes;
+using static SOLVEREN.Plugins.KaseyaVSA.v2.Common.Classes;
 
 using EraApiWrapper;
 

@@ -1,5 +1,7 @@
 using System;
 using System.Data;
+using System.Data.Common;
+using System.Linq;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
@@ -18,7 +20,13 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN.dashparts
             {
                 string[] inputData = Data.Split('|');
 
-                if (inputData.Length >= 4)
+                Kaseya.Model.Session.AppSession appSession = Kaseya.DataAccess.ADO.ADOGateway.getAppSession();
+                DbParameter[] spParameters = {
+                    Kaseya.Commons.DataAccess.ADO.ADOGateway.CreateParameter("@sessionID", DbType.Int32, ParameterDirection.Input, appSession.AppSessionId),
+                    Kaseya.Commons.DataAccess.ADO.ADOGateway.CreateParameter("@tableName", DbType.String, 100, ParameterDirection.InputOutput, "")
+                };
+
+                if (inputData.Length >= 4 && Kaseya.Commons.DataAccess.ADO.ADOGateway.ExecuteScalarIntSProc("dbo.sp_GetFilteredMachineList", spParameters) == 0)
                 {
                     DataTable dashParts = Kaseya.DataAccess.ADO.ADOGateway.InvokeSimpleQuery("SELECT * FROM solveren.DashboardPartItems WHERE ViewValue IN (SELECT ViewValue FROM solveren.DashboardPartItems WHERE ID = " + inputData[0] + ")");
 
@@ -35,11 +43,12 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN.dashparts
 
                         for (int i = 0; i < inputData.Length - 3; i++)
                         {
-                            query += inputData[i] + ",";
+                            query += dashParts.Select("ID = " + inputData[i]).First()["ItemValue"] + ",";
                         }
                         query = query.TrimEnd(',');
 
-                        query += " FROM " + viewValue;
+                        query += " FROM " + viewValue + "(" + appSession.AdminId + ")";
+                        query += " WHERE agentGuid IN (SELECT agentGUID FROM " + spParameters[1].Value.ToString() + ")";
                         query += " ORDER BY " + inputData[inputData.Length - 2];
                         query += " " + inputData[inputData.Length - 1];
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
-using SOLVEREN.Plugins.KaseyaVSA.v2.Classes;
+using static SOLVEREN.Plugins.KaseyaVSA.v2.Common.Classes;
 using System.Data;
 using Kaseya.DataAccess.ADO;
 using EraApiWrapper;
@@ -211,7 +211,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
             string query = "SELECT ID, Version FROM solveren.ERAServer WHERE RefreshInProgress != 1  or RefreshInProgress IS NULL";
             if (!onDemand)
             {
-                query = "SELECT ID, Version FROM solveren.ERAServer WHERE ((DATEADD(minute,RefreshInterval,LastRefresh) < GETUTCDATE()) OR (LastRefresh IS NULL)) AND RefreshInProgress != 1  OR RefreshInProgress IS NULL ";
+                query = "SELECT ID, Version FROM solveren.ERAServer WHERE ((DATEADD(minute,RefreshInterval,LastRefresh) < GETUTCDATE()) OR (LastRefresh IS NULL)) AND (RefreshInProgress != 1  OR RefreshInProgress IS NULL) ";
             }
             DataTable servers = ADOGateway.InvokeSimpleQuery(query);
 
@@ -386,7 +386,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                 case "5":
                     EraApiWrapper.G1_Server.DatabaseQuery_Condition eraQuery = new G1_Server.DatabaseQuery_Condition();
                     eraQuery.columnname = "date_occurred";
-                    eraQuery.sign = G1_Server.Era_Sign.GreaterThan;
+                    eraQuery.sign = G1_Server.Era_Sign.ERA_SIGN__GREATER;
                     eraQuery.value = DateTime.UtcNow.AddDays(-1).ToString("yyyy-MM-dd HH:mm:ss");
 
                     result = eraServer.V5Server.queryDatabaseTable("threat", new string[]{}, new G1_Server.DatabaseQuery_Condition[]{eraQuery}, -1, "", false, -1);
@@ -475,7 +475,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                 case "5":
                     EraApiWrapper.G1_Server.DatabaseQuery_Condition eraQuery = new G1_Server.DatabaseQuery_Condition();
                     eraQuery.columnname = "date_occurred";
-                    eraQuery.sign = G1_Server.Era_Sign.GreaterThan;
+                    eraQuery.sign = G1_Server.Era_Sign.ERA_SIGN__GREATER;
                     eraQuery.value = DateTime.UtcNow.AddDays(-1).ToString("yyyy-MM-dd HH:mm:ss");
 
                     result = eraServer.V5Server.queryDatabaseTable("scan", new string[]{}, new G1_Server.DatabaseQuery_Condition[]{eraQuery}, -1, "", false, -1);
@@ -512,7 +512,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                 case "5":
                     EraApiWrapper.G1_Server.DatabaseQuery_Condition eraQuery = new G1_Server.DatabaseQuery_Condition();
                     eraQuery.columnname = "creation_date";
-                    eraQuery.sign = G1_Server.Era_Sign.GreaterThan;
+                    eraQuery.sign = G1_Server.Era_Sign.ERA_SIGN__GREATER;
                     eraQuery.value = DateTime.UtcNow.AddDays(-1).ToString("yyyy-MM-dd HH:mm:ss");
 
                     result = eraServer.V5Server.queryDatabaseTable("task_details", new string[] { }, new G1_Server.DatabaseQuery_Condition[] { eraQuery }, -1, "", false, -1);

@@ -1,0 +1,1 @@
+<%@ Control Language="C#" Inherits="SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.ConfigurationEditor" %>

@@ -1,0 +1,370 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Kaseya.DataAccess.ADO;
+using Xunit;
+
+namespace Security.Tests
+{
+    // Policy jobs through the running site (Policy.aspx and its editor, assignment iframes, PutFile/GetFile, RPC_CALL),
+    // checked in the page, the database and the ERA stand-ins (read back by the plug-in's own refresh).
+    public class PolicyTests
+    {
+        static readonly string Stamp = (DateTime.UtcNow.Ticks / 10000 % 1000000).ToString();
+
+        static Dictionary<string, string> F(params string[] kv)
+        {
+            var d = new Dictionary<string, string>();
+            for (int i = 0; i < kv.Length; i += 2) d[kv[i]] = kv[i + 1];
+            return d;
+        }
+
+        static string Scalar(string sql) { return ADOGateway.ExecuteScalarString(sql); }
+
+        static int Server(string name) { return int.Parse(Scalar("SELECT ID FROM solveren.ERAServer WHERE Name = '" + name + "'")); }
+
+        static string PolicyId(int server, string name)
+        {
+            return Scalar("SELECT ID FROM solveren.PolicyData WHERE ERAServerID = " + server + " AND Name = '" + name + "'");
+        }
+
+        static DataRow Policy(string id)
+        {
+            return ADOGateway.InvokeSimpleQuery("SELECT * FROM solveren.PolicyData WHERE ID = " + id).Rows.Cast<DataRow>().SingleOrDefault();
+        }
+
+        // a click on a node of the policy tree (the page's script fills the two hidden fields and clicks loadProperties)
+        static void Select(Site site, string policyId, int server)
+        {
+            site.Get("Policy.aspx");
+            site.PostBack("", F("selectedNodePolicyId", policyId, "selectedNodeServerId", server.ToString(), "loadProperties", ""));
+        }
+
+        static readonly string[] Toolbar = { "actionBarNewV5", "actionBarEditV5", "actionBarNewV6", "actionBarEditV6", "actionBarDelete",
+            "actionBarAssignPolicy", "actionBarAssignPolicyGroup", "actionBarDisable", "actionBarEnable", "actionBarDownload" };
+
+        static string Buttons(string page)
+        {
+            return string.Join(" ", Toolbar.Where(b => page.Contains("name=\"" + b + "\"")));
+        }
+
+        // is the tree node `child` somewhere below a node whose text contains `parent`? (node ids are policyTree_<path>_txt)
+        static bool Under(string page, string child, string parent)
+        {
+            var nodes = Regex.Matches(page, "<span id=\"policyTree_([0-9_]+)_txt\"[^>]*>([^<]*)</span>").Cast<Match>()
+                .Select(m => new { path = m.Groups[1].Value, text = System.Net.WebUtility.HtmlDecode(m.Groups[2].Value) }).ToList();
+            return nodes.Where(c => c.text == child).Any(c => nodes.Any(p => p.text.Contains(parent) && c.path.StartsWith(p.path + "_")));
+        }
+
+        // a file through PutFile.aspx (the upload iframe, posted back with its hidden fields): returns its name in the temp folder
+        static string Upload(string content)
+        {
+            const string b = "h10boundary";
+            var site = new Site();
+            string body = string.Concat(Regex.Matches(site.Get("PutFile.aspx"), "<input type=\"hidden\" name=\"([^\"]+)\"[^>]*?value=\"([^\"]*)\"").Cast<Match>()
+                .Select(m => "--" + b + "\r\nContent-Disposition: form-data; name=\"" + m.Groups[1].Value + "\"\r\n\r\n" + System.Net.WebUtility.HtmlDecode(m.Groups[2].Value) + "\r\n"))
+                + "--" + b + "\r\nContent-Disposition: form-data; name=\"uploadControl\"; filename=\"policy.xml\"\r\nContent-Type: text/xml\r\n\r\n"
+                + content + "\r\n--" + b + "\r\nContent-Disposition: form-data; name=\"uploadFacade\"\r\n\r\nUpload\r\n--" + b + "--\r\n";
+            string page = site.Send("PutFile.aspx", body, "multipart/form-data; boundary=" + b);
+            return Regex.Match(page, "<span id=\"uploadLabel\">([^<]+)</span>").Groups[1].Value;
+        }
+
+        static string PolicyXml(string marker)
+        {
+            return "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<ESET><SECTION ID=\"1000103\"><SETTINGS><SELECTION NAME=\"" + marker + "\" VALUE=\"1\"/></SETTINGS></SECTION></ESET>";
+        }
+
+        // the machine's checkbox in an assignment iframe row (hidden guid cell, then the shown name)
+        static string CheckBox(string page, string shown)
+        {
+            return Regex.Match(page, "name=\"([^\"]+)\"[^>]*/></td><td class=\"ui-helper-hidden\">[^<]*</td><td>" + Regex.Escape(shown) + "</td>").Groups[1].Value;
+        }
+
+        static string Requested(int server, string clientName)
+        {
+            return Scalar("SELECT requested_policy_name FROM solveren.ClientData WHERE ERAServerID = " + server + " AND client_name = '" + clientName + "'") ?? "";
+        }
+
+        [Fact]
+        public void TreeShowsEachServersPoliciesAndAPolicysProperties()
+        {
+            var (v7, v5) = Site.EnsureServers();
+            var site = new Site();
+            site.Get("Policy.aspx");
+            Assert.True(Under(site.Page, "Server Policy(ERA5-SERVER)", "Default Upper Server Policy"));
+            Assert.True(Under(site.Page, "Linux Workstations(ERA5-SERVER)", "Server Policy(ERA5-SERVER)"));
+            Assert.True(Under(site.Page, "Antivirus - Balanced", "Builtin Policies"));
+            Assert.True(Under(site.Page, "SOLVEREN Workstations", "Custom Policies"));
+            Assert.False(Under(site.Page, "SOLVEREN Workstations", "Builtin Policies"));
+
+            Select(site, PolicyId(v7, "SOLVEREN Workstations"), v7);
+            string properties = site.Page.Substring(site.Page.IndexOf("id=\"upDataProperties\""));
+            Assert.Contains("SOLVEREN Workstations", properties);
+            Assert.Contains("Machines (", properties);
+        }
+
+        [Theory]
+        [InlineData(11111, "ERA v5", "Server Policy", "actionBarNewV5 actionBarEditV5 actionBarAssignPolicy actionBarAssignPolicyGroup actionBarDisable actionBarDownload")]
+        [InlineData(11111, "ERA v7", "SOLVEREN Workstations", "actionBarNewV6 actionBarEditV6 actionBarDelete actionBarAssignPolicy actionBarAssignPolicyGroup actionBarDisable actionBarDownload")]
+        [InlineData(11111, "ERA v5", "dusp", "actionBarNewV5")]
+        [InlineData(11111, "ERA v7", "eras", "actionBarNewV6")]
+        [InlineData(22222, "ERA v7", "SOLVEREN Workstations", "")]
+        public void ToolbarFollowsTheServersVersionAndTheAdministratorsRights(int session, string server, string node, string buttons)
+        {
+            Site.EnsureServers();
+            int id = Server(server);
+            var site = new Site(session);
+            Select(site, node == "dusp" || node == "eras" ? node : PolicyId(id, node), id);
+            Assert.Equal(buttons, Buttons(site.Page));
+        }
+
+        [Fact]
+        public void V5PolicyIsCreatedEditedDownloadedAndDeletedOnTheServer()
+        {
+            var (v7, v5) = Site.EnsureServers();
+            string name = "Kaseya v5 " + Stamp, parent = PolicyId(v5, "Server Policy"), id = null;
+            var site = new Site();
+            try
+            {
+                Select(site, parent, v5);
+                site.PostBack("", F("actionBarNewV5", "New"));
+                site.PostBack("", F("modalNewNameV5", name, "uploadFileName", Upload(PolicyXml("first")), "actionBarNewSaveV5", "Save"));
+                id = PolicyId(v5, name);
+                Assert.NotNull(id);
+                Assert.Equal("Server Policy(ERA5-SERVER)", Policy(id)["parent_policy"]);
+                Assert.True(Under(site.Page, name + "(ERA5-SERVER)", "Server Policy(ERA5-SERVER)"));
+
+                Select(site, id, v5);
+                site.PostBack("", F("actionBarEditV5", "Edit"));
+                Assert.Contains(">" + name + "</span>", site.Page);
+                site.PostBack("", F("modalEditIsDefaultV5", "on", "uploadFileName", Upload(PolicyXml("second")), "actionBarEditSaveV5", "Save"));
+                Assert.Equal("Default Clients Policy", Policy(id)["flags"].ToString());
+                Assert.Equal("", Policy(parent)["flags"].ToString());
+
+                Select(site, id, v5);
+                site.PostBack("", F("actionBarDownload", "Download"));
+                Assert.Contains("NAME=\"second\"", site.Page);
+
+                Select(site, id, v5);
+                site.PostBack("", F("actionBarDeleteSubmit", "Delete"));
+                Assert.Null(Policy(id));
+                id = null;
+            }
+            finally
+            {
+                if (id != null) { Select(site, id, v5); site.PostBack("", F("actionBarDeleteSubmit", "Delete")); }
+                // the seeded default clients policy again
+                Select(site, parent, v5);
+                site.PostBack("", F("actionBarEditV5", "Edit"));
+                site.PostBack("", F("modalEditIsDefaultV5", "on", "actionBarEditSaveV5", "Save"));
+            }
+            Assert.Equal("Default Clients Policy", Policy(parent)["flags"].ToString());
+        }
+
+        [Fact]
+        public void V7PolicyIsCreatedEditedDownloadedAndDeletedThroughTheEditor()
+        {
+            var (v7, v5) = Site.EnsureServers();
+            string name = "Kaseya v7 " + Stamp, id = null;
+            var site = new Site();
+            try
+            {
+                Select(site, "eras", v7);
+                site.PostBack("", F("actionBarNewV6", "New"));
+                site.Get("PolicyEditorERAv6.aspx");
+                Assert.Contains("<h2>New Policy</h2>", site.Page);
+                // the configuration editor's JSON-RPC goes to the stand-in and back
+                string products = site.Send("configEngine/RPC_CALL.ashx", "{\"jsonrpc\":\"2.0\",\"id\":3,\"method\":\"getProducts\"}", "application/json");
+                Assert.StartsWith("{\"jsonrpc\":\"2.0\",\"id\":3,\"result\":[", products);
+                Assert.Contains("\"ESET Endpoint for Windows\"", products);
+
+                site.PostBack("", F("policyEditPolicyName", name, "policyEditPolicyPriority", "42", "policyEditPolicyProduct", "solveren.local.products.endpoint",
+                    "policyEditPolicyData", "UEsFBgAAAAAAAAAAAAAAAAAAAAAAAA==", "policyEditFinishSave", "Save"));
+                id = PolicyId(v7, name);
+                DataRow row = Policy(id);
+                Assert.Equal(new object[] { "solveren.local.products.endpoint", "UEsFBgAAAAAAAAAAAAAAAAAAAAAAAA==", 42 }, new[] { row["product"], row["data"], row["priority"] });
+                Assert.Matches("^[0-9a-f-]{36}$", row["policy_id"].ToString());
+                Assert.True(Under(site.Page, name, "ESET Security Product for Windows"));
+                Assert.True(Under(site.Page, name, "Custom Policies"));
+
+                Select(site, id, v7);
+                site.PostBack("", F("actionBarEditV6", "Edit"));
+                site.Get("PolicyEditorERAv6.aspx");
+                Assert.Contains("var productParameter = 'solveren.local.products.endpoint';", site.Page);
+                Assert.Contains("<option selected=\"selected\" value=\"42\">", site.Page);
+                site.PostBack("", F("policyEditPolicyName", name + " b", "policyEditPolicyPriority", "7", "policyEditPolicyProduct", "solveren.local.products.endpoint",
+                    "policyEditPolicyData", "bmV3", "policyEditFinishSave", "Save"));
+                row = Policy(id);
+                Assert.Equal(new object[] { name + " b", "bmV3", 7 }, new[] { row["Name"], row["data"], row["priority"] });
+
+                Select(site, id, v7);
+                site.PostBack("", F("actionBarDownload", "Download"));
+                Assert.Contains("\"name\":\"" + name + " b\"", site.Page);
+                Assert.Contains("\"data\":\"bmV3\"", site.Page);
+
+                Select(site, id, v7);
+                site.PostBack("", F("actionBarDeleteSubmit", "Delete"));
+                Assert.Null(Policy(id));
+                id = null;
+            }
+            finally
+            {
+                if (id != null) { Select(site, id, v7); site.PostBack("", F("actionBarDeleteSubmit", "Delete")); }
+            }
+        }
+
+        [Theory]
+        [InlineData("", "solveren.local.products.endpoint", "bmV3", "You must specify a name for this policy.")]
+        [InlineData("Renamed", "", "bmV3", "Unable to read policy data.")]
+        [InlineData("Renamed", "solveren.local.products.endpoint", "", "Unable to read policy data.")]
+        public void EditorRefusesAPolicyWithoutNameProductOrData(string name, string product, string data, string message)
+        {
+            var (v7, v5) = Site.EnsureServers();
+            string id = PolicyId(v7, "SOLVEREN Workstations");
+            var site = new Site();
+            Select(site, id, v7);
+            site.PostBack("", F("actionBarEditV6", "Edit"));
+            site.Get("PolicyEditorERAv6.aspx");   // a policy from the server has no priority yet
+            Assert.Contains("<h2>Edit Policy</h2>", site.Page);
+            site.PostBack("", F("policyEditPolicyName", name, "policyEditPolicyProduct", product, "policyEditPolicyData", data, "policyEditFinishSave", "Save"));
+            Assert.Contains("<span id=\"policyEditMessages\">" + message + "</span>", site.Page);
+            Assert.Equal("SOLVEREN Workstations", Policy(id)["Name"]);
+        }
+
+        [Fact]
+        public void DisabledPolicyStaysDisabledAcrossRefreshes()
+        {
+            var (v7, v5) = Site.EnsureServers();
+            string id = PolicyId(v7, "Linux - Balanced");
+            var site = new Site();
+            try
+            {
+                Select(site, id, v7);
+                site.PostBack("", F("actionBarDisable", "Disable"));
+                Assert.Equal("0", Policy(id)["enabled"].ToString());
+                Site.Refresh();
+                Assert.Equal("0", Policy(id)["enabled"].ToString());
+                Select(site, id, v7);
+                Assert.Contains("actionBarEnable", Buttons(site.Page));
+                Assert.DoesNotContain("actionBarDisable", Buttons(site.Page));
+            }
+            finally
+            {
+                Select(site, id, v7);
+                site.PostBack("", F("actionBarEnable", "Enable"));
+            }
+            Assert.Equal("1", Policy(id)["enabled"].ToString());
+        }
+
+        [Theory]
+        [InlineData("ERA v7", "Antivirus - Balanced", "100000000000000002", "ws-beta.workstations.root", "WS-BETA")]
+        [InlineData("ERA v5", "Linux Workstations", "100000000000000003", "srv-gamma.servers.root", "SRV-GAMMA")]
+        public void PolicyAssignedToAnAgentReachesTheServerOnTheNextRefresh(string server, string policy, string agent, string machine, string client)
+        {
+            Site.EnsureServers();
+            int era = Server(server);
+            string id = PolicyId(era, policy);
+            var site = new Site();
+            try
+            {
+                Select(site, id, era);
+                site.PostBack("", F("actionBarAssignPolicy", "Assign Machines"));
+                site.Get("PolicyAssignment.aspx");
+                string box = CheckBox(site.Page, machine);
+                site.PostBack(box, F(box, "on"));
+                Select(site, id, era);
+                site.PostBack("", F("actionBarAssignPolicySave", "Save"));
+                Assert.Contains(machine, site.Page.Substring(site.Page.IndexOf("id=\"upDataProperties\"")));
+                Assert.Equal(machine, Scalar("SELECT MachineID FROM solveren.PolicyMachine WHERE policy_id = '" + id + "'"));
+                Assert.Equal("True", Scalar("SELECT pending_policy FROM solveren.ClientMetaData WHERE agentGuid = " + agent));
+                Assert.DoesNotContain(policy, Requested(era, client));
+
+                Site.Refresh();
+                Assert.Contains(policy, Requested(era, client));
+                Assert.Equal("False", Scalar("SELECT pending_policy FROM solveren.ClientMetaData WHERE agentGuid = " + agent));
+            }
+            finally
+            {
+                ADOGateway.Execute("DELETE FROM solveren.PolicyMachine WHERE policy_id = '" + id + "'");
+                ADOGateway.Execute("UPDATE solveren.ClientMetaData SET pending_policy = 1 WHERE agentGuid = " + agent);
+                Site.Refresh();
+            }
+            Assert.DoesNotContain(policy, Requested(era, client));
+        }
+
+        [Fact]
+        public void SelectAllAndShowAssignedOnlyPickTheAgentsToSave()
+        {
+            var (v7, v5) = Site.EnsureServers();
+            string id = PolicyId(v7, "Linux - Balanced");
+            var site = new Site();
+            try
+            {
+                Select(site, id, v7);
+                site.PostBack("", F("actionBarAssignPolicy", "Assign Machines"));
+                site.Get("PolicyAssignment.aspx");
+                const string all = "assignmentSelectorGV$ctl01$selectAllAgents";
+                site.PostBack(all, F(all, "on"));
+                string alpha = CheckBox(site.Page, "ws-alpha.workstations.root"), beta = CheckBox(site.Page, "ws-beta.workstations.root");
+                site.PostBack("filterbyAssigned", F("filterbyAssigned", "on", all, "on", alpha, "on", beta, "on"));
+                Assert.Contains("ws-alpha.workstations.root", site.Page);
+                // unticked while only the assigned are shown: the row goes
+                site.PostBack(alpha, F("filterbyAssigned", "on", all, "on", beta, "on"));
+                Assert.DoesNotContain("ws-alpha.workstations.root", site.Page);
+                Assert.Contains("ws-beta.workstations.root", site.Page);
+
+                Select(site, id, v7);
+                site.PostBack("", F("actionBarAssignPolicySave", "Save"));
+                Assert.Equal("ws-beta.workstations.root", Scalar("SELECT string_agg(MachineID, ',') FROM solveren.PolicyMachine WHERE policy_id = '" + id + "'"));
+            }
+            finally
+            {
+                // nothing was refreshed: the servers still hold what they held
+                ADOGateway.Execute("DELETE FROM solveren.PolicyMachine WHERE policy_id = '" + id + "'");
+                ADOGateway.Execute("UPDATE solveren.ClientMetaData SET pending_policy = 0 WHERE agentGuid IN (100000000000000001, 100000000000000002)");
+            }
+        }
+
+        [Fact]
+        public void PolicyAssignedToAMachineGroupReachesItsAgentsOnTheNextRefresh()
+        {
+            var (v7, v5) = Site.EnsureServers();
+            string id = PolicyId(v7, "Antivirus - Balanced");
+            var site = new Site();
+            try
+            {
+                Select(site, id, v7);
+                site.PostBack("", F("actionBarAssignPolicyGroup", "Assign Groups"));
+                site.Get("PolicyAssignmentGroup.aspx");
+                string box = Regex.Match(site.Page, "name=\"([^\"]+)\"[^>]*/></td><td class=\"ui-helper-hidden\">[^<]*</td><td>workstations.root</td>").Groups[1].Value;
+                site.PostBack(box, F(box, "on"));
+                Select(site, id, v7);
+                site.PostBack("", F("actionBarAssignPolicyGroupSave", "Save"));
+                Assert.Equal("200000000000000002", Scalar("SELECT string_agg(GroupName::text, ',') FROM solveren.PolicyMachineGroup WHERE policy_id = '" + id + "'"));
+                Assert.Contains("Groups (1)", site.Page);
+
+                Site.Refresh();
+                Assert.Contains("Antivirus - Balanced", Requested(v7, "WS-ALPHA"));
+                Assert.Contains("Antivirus - Balanced", Requested(v7, "WS-BETA"));
+            }
+            finally
+            {
+                ADOGateway.Execute("DELETE FROM solveren.PolicyMachineGroup WHERE policy_id = '" + id + "'");
+                ADOGateway.Execute("UPDATE solveren.ClientMetaData SET pending_policy = 1 WHERE agentGuid IN (100000000000000001, 100000000000000002)");
+                Site.Refresh();
+            }
+        }
+
+        [Fact]
+        public void HandlersRefuseWhatIsNotTheirs()
+        {
+            // GetFile serves the temp folder only
+            string outside = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("../../../../../../etc/passwd"));
+            Assert.DoesNotContain("root:", new Site().Get("GetFile.aspx?fileName=" + outside));
+            // the configuration editor's calls need an editor opened in this session
+            Assert.Equal("Unable to determine ERA Server ID.", new Site().Send("configEngine/RPC_CALL.ashx", "{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"getProducts\"}", "application/json"));
+        }
+    }
+}
