@@ -637,7 +637,7 @@ SELECT x.policy_id, x.policyassignment, x.id FROM (
     JOIN dbo.machgroup g ON g.machgroupguid = a.groupname
     WHERE n.agentguid = $1 AND p.eraserverid = $2
       AND NOT EXISTS (SELECT 1 FROM solveren.policymachine d WHERE d.policy_id = p.id AND d.agentguid = $1)) x
-ORDER BY x.priority, x.name, x.policyassignment
+ORDER BY x.priority NULLS FIRST, x.name, x.policyassignment
 $$;
 
 -- Procedures: pages -------------------------------------------------------------------------------------------------

@@ -15,6 +15,7 @@ namespace Security.Tests
     {
         const string Alpha = "100000000000000001", Beta = "100000000000000002", Gamma = "100000000000000003";
         const string Extra = "100000000000000901";     // agents this class adds: 100000000000000901..919
+        const string A = "ws-alpha.workstations.root", B = "ws-beta.workstations.root", G = "srv-gamma.servers.root";
         readonly int v7, v5;
 
         public EndpointTests()
@@ -31,7 +32,11 @@ namespace Security.Tests
                 ADOGateway.Execute("DELETE FROM " + t + " WHERE agentGuid BETWEEN 100000000000000900 AND 100000000000000999");
         }
 
+        const string Json = "application/json; charset=utf-8", Csm = "columnSetManager$columnManager";
+
         static string Sql(string sql) => ADOGateway.ExecuteScalarString(sql);
+
+        static string Meta(string columns, string agent) => Sql("SELECT " + columns + " FROM solveren.ClientMetaData WHERE agentGuid = " + agent);
 
         // the machine IDs of the grid rows, in order
         static List<string> Machines(string page) =>
@@ -39,17 +44,18 @@ namespace Security.Tests
 
         // a selected grid row as the page's script writes it into selectedRows: ClientID|ERAServerID|agentGuid
         static string Row(params string[] agents) => string.Concat(agents.Select(a =>
-            Sql("SELECT coalesce(ClientID, '') || '|' || coalesce(ERAServerID::text, '') FROM solveren.ClientMetaData WHERE agentGuid = " + a) + "|" + a + ","));
+            Meta("coalesce(ClientID, '') || '|' || coalesce(ERAServerID::text, '')", a) + "|" + a + ","));
 
-        static string Select(Site site, string rows) =>
-            site.PostBack("", new Dictionary<string, string> { { "loadProperties", "" }, { "selectedRows", rows } });
-
-        static string Act(Site site, string rows, params string[] fields)
+        static string Post(Site site, string target, params string[] fields)
         {
-            var form = new Dictionary<string, string> { { "selectedRows", rows } };
+            var form = new Dictionary<string, string>();
             for (int i = 0; i + 1 < fields.Length; i += 2) form[fields[i]] = fields[i + 1];
-            return site.PostBack("", form);
+            return site.PostBack(target, form);
         }
+
+        static string Select(Site site, string rows) => Post(site, "", "loadProperties", "", "selectedRows", rows);
+
+        static string Act(Site site, string rows, params string[] fields) => Post(site, "", new[] { "selectedRows", rows }.Concat(fields).ToArray());
 
         static int Tasks(string agent, string name) =>
             int.Parse(Sql("SELECT count(*) FROM solveren.fn_vTaskDetails(101) WHERE agentGuid = " + agent + " AND name = '" + name + "'"));
@@ -68,6 +74,12 @@ namespace Security.Tests
             }
         }
 
+        // the v7 policy the tests assign ("Antivirus - Balanced"), assigned directly to ws-alpha as the page does
+        string Policy => Sql("SELECT ID FROM solveren.PolicyData WHERE ERAServerID = " + v7 + " AND Name = 'Antivirus - Balanced'");
+
+        static void AssignToAlpha(string policy) =>
+            ADOGateway.Execute("INSERT INTO solveren.PolicyMachine (policy_id, AgentGuid, MachineID) VALUES ('" + policy + "', '" + Alpha + "', '" + A + "')");
+
         static string PageSize(int adminId) => Sql("SELECT Value FROM solveren.PluginOptionsDisplay WHERE Option = 'PageSize' AND AdminID = " + adminId);
 
         [Fact]
@@ -75,10 +87,10 @@ namespace Security.Tests
         {
             string page = new Site().Get("Endpoint.aspx");
 
-            Assert.Subset(new HashSet<string>(Machines(page)), new HashSet<string> { "srv-gamma.servers.root", "ws-alpha.workstations.root", "ws-beta.workstations.root" });
+            Assert.Subset(new HashSet<string>(Machines(page)), new HashSet<string> { G, A, B });
             // ERA data of the matched v7 and v5 clients, the Kaseya status icon (alpha online with a user, gamma offline)
-            Assert.Contains("<td>" + Sql("SELECT product_name FROM solveren.vClients WHERE agentGuid = " + Alpha) + "</td>", page);
-            Assert.Contains("<td>" + Sql("SELECT product_name FROM solveren.vClients WHERE agentGuid = " + Gamma) + "</td>", page);
+            foreach (var agent in new[] { Alpha, Gamma })
+                Assert.Contains("<td>" + Sql("SELECT product_name FROM solveren.vClients WHERE agentGuid = " + agent) + "</td>", page);
             Assert.Matches("enterIcon\\(\"" + Alpha + "\", this\\)[^>]*src='[^']*/go_login.gif'", page);
             Assert.Matches("enterIcon\\(\"" + Gamma + "\", this\\)[^>]*src='[^']*/stop_offline.gif'", page);
             // the columns of the global default set
@@ -87,10 +99,10 @@ namespace Security.Tests
         }
 
         [Theory]
-        [InlineData("filterBar$filterMachineGroup", "filterBar$filterMachineGroup", "servers.root", "groupIdFil", "srv-gamma.servers.root")]
-        [InlineData("", "filterBar$filterMachineID", "*alpha*", "machineIdFil", "ws-alpha.workstations.root")]
-        [InlineData("filterBar$filterView", "filterBar$filterView", "1", "activeViewId", "srv-gamma.servers.root,ws-alpha.workstations.root")]
-        [InlineData("filterBar$filterView", "filterBar$filterView", "2", "activeViewId", "srv-gamma.servers.root")]
+        [InlineData("filterBar$filterMachineGroup", "filterBar$filterMachineGroup", "servers.root", "groupIdFil", G)]
+        [InlineData("", "filterBar$filterMachineID", "*alpha*", "machineIdFil", A)]
+        [InlineData("filterBar$filterView", "filterBar$filterView", "1", "activeViewId", G + "," + A)]
+        [InlineData("filterBar$filterView", "filterBar$filterView", "2", "activeViewId", G)]
         public void FilterBarNarrowsTheListUntilReset(string target, string field, string value, string column, string expected)
         {
             var site = new Site();
@@ -102,7 +114,7 @@ namespace Security.Tests
             Assert.Equal(value.Trim('*'), Sql("SELECT " + column + " FROM appSession WHERE appSessionId = 11111"));
             Assert.Equal(value.Trim('*'), Sql("SELECT " + column + " FROM adminMachFil WHERE adminId = 101"));
 
-            Assert.Contains("ws-beta.workstations.root", Machines(site.PostBack("", new Dictionary<string, string> { { "filterBar$filterViewReset", "Reset" } })));
+            Assert.Contains(B, Machines(Post(site, "", "filterBar$filterViewReset", "Reset")));
             Assert.Equal("", Sql("SELECT machineIdFil || groupIdFil FROM appSession WHERE appSessionId = 11111"));
         }
 
@@ -119,14 +131,14 @@ namespace Security.Tests
                 Assert.Equal(10, Machines(page).Count);
                 Assert.Contains("pagingCount\">" + total + "<", page);
 
-                var next = Machines(site.PostBack("", new Dictionary<string, string> { { "pagingBar$pagingButtonNext", "Next" } }));
+                var next = Machines(Post(site, "", "pagingBar$pagingButtonNext", "Next"));
                 Assert.Equal(Math.Min(10, total - 10), next.Count);
-                Assert.Contains("ws-beta.workstations.root", next);
-                Assert.Equal(10, Machines(site.PostBack("", new Dictionary<string, string> { { "pagingBar$pagingButtonBack", "Back" } })).Count);
-                Assert.Equal(next, Machines(site.PostBack("pagingBar$pagingGoTo", new Dictionary<string, string> { { "pagingBar$pagingGoTo", "10" } })));
+                Assert.Contains(B, next);
+                Assert.Equal(10, Machines(Post(site, "", "pagingBar$pagingButtonBack", "Back")).Count);
+                Assert.Equal(next, Machines(Post(site, "pagingBar$pagingGoTo", "pagingBar$pagingGoTo", "10")));
 
-                site.PostBack("pagingBar$pagingGoTo", new Dictionary<string, string> { { "pagingBar$pagingGoTo", "0" } });
-                page = site.PostBack("pagingBar$pagingShow", new Dictionary<string, string> { { "pagingBar$pagingShow", "25" } });
+                Post(site, "pagingBar$pagingGoTo", "pagingBar$pagingGoTo", "0");
+                page = Post(site, "pagingBar$pagingShow", "pagingBar$pagingShow", "25");
                 Assert.Equal(Math.Min(25, total), Machines(page).Count);
                 Assert.Contains("<option selected=\"selected\" value=\"25\">", page);
                 Assert.Equal("25", PageSize(101));
@@ -149,8 +161,8 @@ namespace Security.Tests
 
             // each click turns the direction: a column of the set ascending again, agents without ERA data (NULL) first
             var byVersion = Machines(site.PostBack("dataGrid", null, "Sort$product_version"));
-            Assert.True(byVersion.IndexOf("srv-gamma.servers.root") < byVersion.IndexOf("ws-alpha.workstations.root"));
-            Assert.True(byVersion.IndexOf("ws-alpha.workstations.root") < byVersion.IndexOf("ws-beta.workstations.root"));
+            Assert.True(byVersion.IndexOf(G) < byVersion.IndexOf(A));
+            Assert.True(byVersion.IndexOf(A) < byVersion.IndexOf(B));
         }
 
         [Fact]
@@ -161,31 +173,31 @@ namespace Security.Tests
             {
                 var site = new Site();
                 site.Get("Endpoint.aspx");
-                site.PostBack("", new Dictionary<string, string> { { "columnSetManager$columnManagerModalSaveButton", "Create" }, { "columnSetManager$columnManagerModalTextBox", name } });
+                Post(site, "", Csm + "ModalSaveButton", "Create", Csm + "ModalTextBox", name);
                 string id = Sql("SELECT ID FROM solveren.ColumnSet WHERE SetName = '" + name + "' AND AdminID = 101 AND TypeID = 1");
                 Assert.NotNull(id);
 
-                site.PostBack("", new Dictionary<string, string> { { "columnSetManager$columnManagerAddColumn", "Add" }, { "columnSetManager$columnManagerAvailable", "Os Name" } });
-                site.PostBack("", new Dictionary<string, string> { { "columnSetManager$columnManagerAddColumn", "Add" }, { "columnSetManager$columnManagerAvailable", "Client Name" } });
-                site.PostBack("", new Dictionary<string, string> { { "columnSetManager$columnManagerMoveUp", "Up" }, { "columnSetManager$columnManagerSelected", "Client Name" } });
-                Assert.Contains("Column set saved successfully.", site.PostBack("", new Dictionary<string, string> { { "columnSetManager$columnManagerSaveButton", "Save" } }));
+                Post(site, "", Csm + "AddColumn", "Add", Csm + "Available", "Os Name");
+                Post(site, "", Csm + "AddColumn", "Add", Csm + "Available", "Client Name");
+                Post(site, "", Csm + "MoveUp", "Up", Csm + "Selected", "Client Name");
+                Assert.Contains("Column set saved successfully.", Post(site, "", Csm + "SaveButton", "Save"));
                 Assert.Equal("client_name,os_name", Sql("SELECT string_agg(i.ItemName, ',' ORDER BY m.index) FROM solveren.ColumnSetMap m JOIN solveren.ColumnSetItems i ON i.ID = m.ItemID WHERE m.SetID = " + id));
 
                 // the menu's page method selects it: the grid shows its columns
-                site.Send("Endpoint.aspx/columnManagerMenu_Click", "{\"columnsetid\": \"" + id + "\"}", "application/json; charset=utf-8");
+                site.Send("Endpoint.aspx/columnManagerMenu_Click", "{\"columnsetid\": \"" + id + "\"}", Json);
                 Assert.Equal("True", Sql("SELECT LastSelected FROM solveren.ColumnSet WHERE ID = " + id));
                 string page = new Site().Get("Endpoint.aspx");
                 Assert.Equal(new[] { "MachineId", "client_name", "os_name" }, Regex.Matches(page, @"Sort\$(\w+)").Cast<Match>().Select(m => m.Groups[1].Value));
                 Assert.Contains("<li value='" + id + "'><span class='ui-icon ui-icon-stop'></span>" + name + "</li>", page);
                 // the second administrator can neither select nor see it
-                new Site(22222).Send("Endpoint.aspx/columnManagerMenu_Click", "{\"columnsetid\": \"" + id + "\"}", "application/json; charset=utf-8");
+                new Site(22222).Send("Endpoint.aspx/columnManagerMenu_Click", "{\"columnsetid\": \"" + id + "\"}", Json);
                 Assert.DoesNotContain(name, new Site(22222).Get("Endpoint.aspx"));
                 // the global set (id 1) deselects his own
-                site.Send("Endpoint.aspx/columnManagerMenu_Click", "{\"columnsetid\": \"1\"}", "application/json; charset=utf-8");
+                site.Send("Endpoint.aspx/columnManagerMenu_Click", "{\"columnsetid\": \"1\"}", Json);
                 Assert.Equal("False", Sql("SELECT LastSelected FROM solveren.ColumnSet WHERE ID = " + id));
 
                 site.Get("Endpoint.aspx");
-                site.PostBack("", new Dictionary<string, string> { { "columnSetManager$columnManagerDelete", "Delete" }, { "columnSetManager$columnManagerSetSelection", id } });
+                Post(site, "", Csm + "Delete", "Delete", Csm + "SetSelection", id);
                 Assert.Null(Sql("SELECT ID FROM solveren.ColumnSet WHERE ID = " + id));
                 Assert.Equal("0", Sql("SELECT count(*) FROM solveren.ColumnSetMap WHERE SetID = " + id));
                 Assert.Contains("Sort$computer_name", new Site().Get("Endpoint.aspx"));
@@ -200,22 +212,22 @@ namespace Security.Tests
         [Fact]
         public void PropertiesShowTheAgentsEraDataAndItsPolicyCanBeRemoved()
         {
-            string policy = Sql("SELECT ID FROM solveren.PolicyData WHERE ERAServerID = " + v7 + " AND Name = 'Antivirus - Balanced'");
+            string policy = Policy;
             ADOGateway.Execute("DELETE FROM solveren.PolicyMachine WHERE AgentGuid = " + Alpha);
-            ADOGateway.Execute("INSERT INTO solveren.PolicyMachine (policy_id, AgentGuid, MachineID) VALUES ('" + policy + "', '" + Alpha + "', 'ws-alpha.workstations.root')");
+            AssignToAlpha(policy);
             var site = new Site();
             site.Get("Endpoint.aspx");
 
             string page = Select(site, Row(Alpha));
-            Assert.Contains("genClientName\">" + Sql("SELECT client_name FROM solveren.ClientData WHERE ERAServerID = " + v7 + " AND mac_address LIKE '%01'") + "<", page);
+            Assert.Contains("genClientName\">" + Sql("SELECT client_name FROM solveren.vClients WHERE agentGuid = " + Alpha) + "<", page);
             Assert.Contains("genPrimaryServer\">ERA v7<", page);
             Assert.Contains("Threats (" + Sql("SELECT count(*) FROM solveren.fn_vThreats(101) WHERE agentGuid = " + Alpha) + ")", page);
             Assert.Contains("Tasks (" + Sql("SELECT count(*) FROM solveren.fn_vTaskDetails(101) WHERE agentGuid = " + Alpha) + ")", page);
             Assert.Contains("policyRemove(" + policy + ")\"></button></td><td>Antivirus - Balanced (Machine)", page);
 
-            site.Send("Endpoint.aspx/removePolicy_Click", "{\"policyid\": \"" + policy + "\", \"selectedrows\": \"" + Row(Alpha) + "\"}", "application/json; charset=utf-8");
+            site.Send("Endpoint.aspx/removePolicy_Click", "{\"policyid\": \"" + policy + "\", \"selectedrows\": \"" + Row(Alpha) + "\"}", Json);
             Assert.Null(Sql("SELECT AgentGuid FROM solveren.PolicyMachine WHERE AgentGuid = " + Alpha));
-            Assert.Equal("True", Sql("SELECT pending_policy FROM solveren.ClientMetaData WHERE agentGuid = " + Alpha));
+            Assert.Equal("True", Meta("pending_policy", Alpha));
         }
 
         [Theory]
@@ -237,7 +249,7 @@ namespace Security.Tests
         [Fact]
         public void ActivationWithALicenceActivatesTheV7Client()
         {
-            string uuid = Sql("SELECT ClientID FROM solveren.ClientMetaData WHERE agentGuid = " + Beta);
+            string uuid = Meta("ClientID", Beta);
             string deactivate = "{\"Era.Common.NetworkMessage.ConsoleApi.Licenses.RpcDeactivateSeatsForComputersRequest\": {\"computerUuids\": [{\"uuid\": \"" + uuid + "\"}]}}";
             Era(Site.Era7Port, deactivate);
             try
@@ -264,18 +276,18 @@ namespace Security.Tests
         [Fact]
         public void AssignedPolicyIsPendingUntilTheNextRefreshCarriesItOut()
         {
-            string policy = Sql("SELECT ID FROM solveren.PolicyData WHERE ERAServerID = " + v7 + " AND Name = 'Antivirus - Balanced'");
+            string policy = Policy;
             try
             {
                 var site = new Site();
                 site.Get("Endpoint.aspx");
                 Assert.Contains("<li value='" + policy + "'>Antivirus - Balanced</li>", Select(site, Row(Alpha)));
                 Act(site, Row(Alpha), "actionBarPolicySubmit", "", "selectedPolicy", policy);
-                Assert.Equal("ws-alpha.workstations.root", Sql("SELECT MachineID FROM solveren.PolicyMachine WHERE AgentGuid = " + Alpha + " AND policy_id = '" + policy + "'"));
-                Assert.Equal("True", Sql("SELECT pending_policy FROM solveren.ClientMetaData WHERE agentGuid = " + Alpha));
+                Assert.Equal(A, Sql("SELECT MachineID FROM solveren.PolicyMachine WHERE AgentGuid = " + Alpha + " AND policy_id = '" + policy + "'"));
+                Assert.Equal("True", Meta("pending_policy", Alpha));
 
                 Site.Refresh();
-                Assert.Equal("False", Sql("SELECT pending_policy FROM solveren.ClientMetaData WHERE agentGuid = " + Alpha));
+                Assert.Equal("False", Meta("pending_policy", Alpha));
                 Assert.Contains("Antivirus - Balanced", Sql("SELECT requested_policy_name FROM solveren.vClients WHERE agentGuid = " + Alpha));
             }
             finally
@@ -305,12 +317,12 @@ namespace Security.Tests
             Assert.Equal(v7 + "|", rogue.Substring(0, rogue.IndexOf('|') + 1));
 
             page = Act(site, Row(Extra), "clientMatchingSaveButton", "Save", "clientMatchingDdl", rogue);
-            Assert.Equal(rogue.Split('|')[1] + "|" + v7 + "|ROGUE-7|True", Sql("SELECT ClientID || '|' || ERAServerID || '|' || client_name || '|' || pending_policy FROM solveren.ClientMetaData WHERE agentGuid = " + Extra));
+            Assert.Equal(rogue.Split('|')[1] + "|" + v7 + "|ROGUE-7|True", Meta("ClientID || '|' || ERAServerID || '|' || client_name || '|' || pending_policy", Extra));
             Assert.Contains("<td>h9-match.workstations.root</td><td>ROGUE-7</td>", page);
 
             Select(site, Row(Extra));
             Act(site, Row(Extra), "clientMatchingSaveButton", "Save", "clientMatchingDdl", "");
-            Assert.Equal("-1|", Sql("SELECT ClientID || '|' || coalesce(ERAServerID::text, '') FROM solveren.ClientMetaData WHERE agentGuid = " + Extra));
+            Assert.Equal("-1|", Meta("ClientID || '|' || coalesce(ERAServerID::text, '')", Extra));
         }
 
         [Fact]
@@ -326,12 +338,12 @@ namespace Security.Tests
                 Assert.Contains("installDialog();", Act(site, Row(Alpha), "actionBarInstallSubmit", "Install", "modalDeploymentPackage", package));
                 string install = Sql("SELECT scriptAssignmentId FROM dbo.scriptAssignment WHERE scriptId = 1380000002 AND agentGuid = " + Alpha + " AND scriptAssignmentId > " + last);
                 Assert.Equal("packageId=" + package, Sql("SELECT string_agg(varName || '=' || varValue, ',') FROM AgentProcedures.scriptPromptVar WHERE scriptAssignmentId = " + install));
-                Assert.Equal("Install Scheduled|" + package + "|101", Sql("SELECT deployment_status || '|' || deployment_id || '|' || deployment_admin FROM solveren.ClientMetaData WHERE agentGuid = " + Alpha));
+                Assert.Equal("Install Scheduled|" + package + "|101", Meta("deployment_status || '|' || deployment_id || '|' || deployment_admin", Alpha));
 
                 Act(site, Row(Alpha), "actionBarUninstallSubmit", "Uninstall", "modalDeploymentUninstallPassword", "pw-1", "modalDeploymentAgentUninstallPassword", "pw-2");
                 string uninstall = Sql("SELECT scriptAssignmentId FROM dbo.scriptAssignment WHERE scriptId = 1380000003 AND agentGuid = " + Alpha + " AND scriptAssignmentId > " + last);
                 Assert.Equal("AgentPassword=pw-2,Password=pw-1", Sql("SELECT string_agg(varName || '=' || varValue, ',' ORDER BY varName) FROM AgentProcedures.scriptPromptVar WHERE scriptAssignmentId = " + uninstall));
-                Assert.Equal("Uninstall Scheduled|0", Sql("SELECT deployment_status || '|' || deployment_id FROM solveren.ClientMetaData WHERE agentGuid = " + Alpha));
+                Assert.Equal("Uninstall Scheduled|0", Meta("deployment_status || '|' || deployment_id", Alpha));
             }
             finally
             {
@@ -367,7 +379,7 @@ namespace Security.Tests
             ADOGateway.Execute("UPDATE solveren.ERAServer SET LastRefresh = NULL, RefreshInProgress = NULL");
             var site = new Site();
             site.Get("Endpoint.aspx");
-            site.PostBack("", new Dictionary<string, string> { { "actionBarRefresh", "Refresh Data" } });
+            Post(site, "", "actionBarRefresh", "Refresh Data");
 
             Assert.Equal("0", Sql("SELECT count(*) FROM solveren.ERAServer WHERE LastRefresh IS NULL AND ID IN (" + v7 + ", " + v5 + ")"));
             Assert.Equal("101|Refresh Data triggered.", Sql("SELECT Admin || '|' || Action FROM solveren.AuditLog ORDER BY ID DESC LIMIT 1"));
@@ -378,14 +390,14 @@ namespace Security.Tests
         {
             // the second administrator's group loses scan, assign policy, install, uninstall and refresh
             ADOGateway.Execute("INSERT INTO funcAccess (id, adminGroupId) VALUES (1380102, 3), (1380104, 3), (1380106, 3), (1380107, 3), (1380001, 3)");
-            string policy = Sql("SELECT ID FROM solveren.PolicyData WHERE ERAServerID = " + v7 + " AND Name = 'Antivirus - Balanced'");
-            ADOGateway.Execute("INSERT INTO solveren.PolicyMachine (policy_id, AgentGuid, MachineID) VALUES ('" + policy + "', '" + Alpha + "', 'ws-alpha.workstations.root')");
+            string policy = Policy;
+            AssignToAlpha(policy);
             try
             {
                 var site = new Site(22222);
                 string page = site.Get("Endpoint.aspx");
                 // his admin scope holds the workstations only
-                Assert.Equal(new[] { "ws-alpha.workstations.root", "ws-beta.workstations.root" }, Machines(page));
+                Assert.Equal(new[] { A, B }, Machines(page));
                 Assert.DoesNotContain("name=\"actionBarRefresh\"", page);
                 Assert.DoesNotContain("<li value='install'>", page);
 

@@ -49,6 +49,12 @@ namespace Security.Tests
             return Scalar("SELECT ID FROM solveren.ERAServer WHERE Name = '" + name + "'");
         }
 
+        // a server added by a test goes with its data, as spERAServerDelete removes it
+        static void Delete(string name)
+        {
+            ADOGateway.Execute("SELECT * FROM solveren.spERAServerDelete((SELECT ID FROM solveren.ERAServer WHERE Name = '" + name + "'), '1')");
+        }
+
         static string Select(Site site, string id)
         {
             return site.PostBack("", new Dictionary<string, string> { { "selectedRows", id + "|" }, { "loadProperties", "" } });
@@ -99,7 +105,7 @@ namespace Security.Tests
             }
             finally
             {
-                ADOGateway.Execute("DELETE FROM solveren.ERAServer WHERE Name = '" + name + "'");
+                Delete(name);
             }
         }
 
@@ -129,7 +135,7 @@ namespace Security.Tests
             }
             finally
             {
-                ADOGateway.Execute("DELETE FROM solveren.ERAServer WHERE Name = '" + name + "'");
+                Delete(name);
             }
         }
 
@@ -190,8 +196,9 @@ namespace Security.Tests
             }
             Assert.True(int.Parse(Scalar("SELECT count(*) FROM solveren.CertificateData WHERE ERAServerID = " + ids.v7)) > 0);
             Assert.Equal("0", Scalar("SELECT count(*) FROM solveren.PolicyData WHERE ERAServerID = " + ids.v7 + " AND (product IS NULL OR data IS NULL OR data = '')"));
-            Assert.Equal("WS-ALPHA|" + ids.v7 + "|" + Alpha, Scalar("SELECT client_name || '|' || ERAServerID || '|' || ClientID FROM solveren.ClientMetaData WHERE agentGuid = " + AlphaAgent));
-            Assert.Equal("SRV-GAMMA|" + ids.v5, Scalar("SELECT client_name || '|' || ERAServerID FROM solveren.ClientMetaData WHERE agentGuid = " + GammaAgent));
+            string match = "SELECT m.client_name || '|' || m.ClientID || '|' || s.Port FROM solveren.ClientMetaData m JOIN solveren.ERAServer s ON s.ID = m.ERAServerID WHERE m.agentGuid = ";
+            Assert.Equal("WS-ALPHA|" + Alpha + "|" + Site.Era7Port, Scalar(match + AlphaAgent));
+            Assert.Equal("SRV-GAMMA|1|" + Site.Era5Port, Scalar(match + GammaAgent));
         }
 
         [Fact]
@@ -267,8 +274,7 @@ namespace Security.Tests
             }
             finally
             {
-                if (id != null)
-                    ADOGateway.Execute("SELECT * FROM solveren.spERAServerDelete(" + id + ", '1')");
+                Delete(name);
                 if (!era.HasExited)
                     era.Kill();
                 Site.Refresh(); // the agents match the site's servers again
@@ -326,7 +332,7 @@ namespace Security.Tests
             {
                 // as shipped: no debug mode, no feedback
                 AddServer(name, "7", Site.Era7Port);
-                ADOGateway.Execute("DELETE FROM solveren.ERAServer WHERE Name = '" + name + "'");
+                Delete(name);
                 Site.Refresh();
                 Assert.Equal(sent, lines());
                 Assert.Equal(logged, steps());
@@ -341,8 +347,8 @@ namespace Security.Tests
             }
             finally
             {
+                Delete(name);
                 Settings(www, "0");
-                ADOGateway.Execute("DELETE FROM solveren.ERAServer WHERE Name = '" + name + "'");
             }
         }
 

@@ -236,10 +236,11 @@ namespace Security.Tests
             try
             {
                 Site.EnsureServers();
-                Add(name, "solveren.vClients", "computername", "=", "WS-ALPHA", cooldown, new[] { "EMAIL:" + to }, Alpha);
+                string id = Add(name, "solveren.vClients", "computername", "=", "WS-ALPHA", cooldown, new[] { "EMAIL:" + to, "UPDATE:" }, Alpha);
                 Site.Refresh();
                 Site.Refresh();
                 Assert.Equal(mails, Mails(to));
+                Assert.Equal(mails, Count("solveren.NotificationLog l JOIN solveren.NotificationActionSet a ON a.ID = l.NotificationActionSetID WHERE a.NotificationID = " + id + " AND l.Type = 'UPDATE'"));
             }
             finally { Delete(name); }
         }
