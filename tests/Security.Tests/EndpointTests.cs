@@ -22,6 +22,12 @@ namespace Security.Tests
         {
             (v7, v5) = Site.EnsureServers();
             Dispose();
+            // the seeded agents matched to the stand-ins' clients (the refresh matches them again when they are not)
+            if (Sql("SELECT count(*) FROM solveren.ClientMetaData WHERE agentGuid <= " + Gamma + " AND ERAServerID IN (" + v7 + ", " + v5 + ")") != "3")
+            {
+                ADOGateway.Execute("UPDATE solveren.ClientMetaData SET ClientID = NULL, ERAServerID = NULL WHERE agentGuid <= " + Gamma);
+                Site.Refresh();
+            }
         }
 
         public void Dispose()

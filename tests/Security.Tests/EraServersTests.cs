@@ -237,14 +237,16 @@ namespace Security.Tests
             Assert.Matches("<td>master</td><td>Refresh Data triggered.</td>", audit);
         }
 
-        [Fact]
-        public void RefreshCarriesOutPendingDeleteActivationAndPolicyOnTheEraServer()
+        [Theory]
+        [InlineData("7", Alpha, Beta, "SOLVEREN Workstations")]
+        [InlineData("5", "1", "2", "Strict Scanning")]
+        public void RefreshCarriesOutPendingDeleteActivationAndPolicyOnTheEraServer(string version, string kept, string deleted, string policyName)
         {
             Site.EnsureServers();
             int port = FreePort();
             string root = Root();
             string exe = Environment.GetEnvironmentVariable("ERA_SERVER_EXE") ?? Path.Combine(root, "stubs", "Era", "bin", "Debug", "net48", "EraServer.exe");
-            var era = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --port {port} --version 7.2.0 --seed \"{Path.Combine(root, "stubs", "Era", "seed-v7.json")}\"") { UseShellExecute = false });
+            var era = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --port {port} --version {(version == "7" ? "7.2.0" : "5.0.0")} --seed \"{Path.Combine(root, "stubs", "Era", "seed-v" + version + ".json")}\"") { UseShellExecute = false });
             string name = "h8-pending-" + port, id = null;
             try
             {
@@ -254,23 +256,23 @@ namespace Security.Tests
                     catch (SocketException) when (i < 150) { Thread.Sleep(100); }
                 }
                 ADOGateway.Execute("INSERT INTO solveren.ERAServer (Name, Address, Port, Username, Password, Version, RefreshInterval, PartitionID) VALUES ('"
-                    + name + "', '127.0.0.1', " + port + ", 'Administrator', '" + Crypto.encryptString("Secret-1", "XXXXXXXX") + "', 7, 60, '1')");
+                    + name + "', '127.0.0.1', " + port + ", 'Administrator', '" + Crypto.encryptString("Secret-1", "XXXXXXXX") + "', " + version + ", 60, '1')");
                 id = Scalar("SELECT ID FROM solveren.ERAServer WHERE Name = '" + name + "'");
                 Site.Refresh(); // its policies
-                string policy = Scalar("SELECT ID FROM solveren.PolicyData WHERE ERAServerID = " + id + " AND Name = 'SOLVEREN Workstations'");
+                string policy = Scalar("SELECT ID FROM solveren.PolicyData WHERE ERAServerID = " + id + " AND Name = '" + policyName + "'");
                 ADOGateway.Execute("INSERT INTO solveren.PolicyMachine (policy_id, AgentGuid, MachineID) VALUES (" + policy + ", " + AlphaAgent + ", 'ws-alpha.workstations.root')");
                 ADOGateway.Execute("INSERT INTO solveren.DeploymentPackages (Name, ERAServerID, Product, License) VALUES ('" + name + "', " + id + ", 1, '4f7a9b10-3c2d-4e5f-8a9b-0c1d2e3f4a01')");
-                ADOGateway.Execute("UPDATE solveren.ClientMetaData SET ERAServerID = " + id + ", ClientID = '" + Alpha + "', pending_policy = 1, pending_activation = 1, deployment_id = "
+                ADOGateway.Execute("UPDATE solveren.ClientMetaData SET ERAServerID = " + id + ", ClientID = '" + kept + "', pending_policy = 1, pending_activation = 1, deployment_id = "
                     + "(SELECT ID FROM solveren.DeploymentPackages WHERE Name = '" + name + "') WHERE agentGuid = " + AlphaAgent);
-                ADOGateway.Execute("UPDATE solveren.ClientMetaData SET ERAServerID = " + id + ", ClientID = '" + Beta + "', pending_delete = 1 WHERE agentGuid = " + BetaAgent);
+                ADOGateway.Execute("UPDATE solveren.ClientMetaData SET ERAServerID = " + id + ", ClientID = '" + deleted + "', pending_delete = 1 WHERE agentGuid = " + BetaAgent);
 
                 Site.Refresh();
 
-                // what the refresh read back from the ERA server after carrying out the operations
-                Assert.Equal("0", Scalar("SELECT count(*) FROM solveren.ClientData WHERE ERAServerID = " + id + " AND id = '" + Beta + "'"));
-                Assert.Equal("SOLVEREN Workstations", Scalar("SELECT requested_policy_name FROM solveren.ClientData WHERE ERAServerID = " + id + " AND id = '" + Alpha + "'"));
-                Assert.Equal("1", Scalar("SELECT count(*) FROM solveren.TaskDetailsData WHERE ERAServerID = " + id + " AND name = 'Activation Task'"));
-                Assert.Equal("0", Scalar("SELECT count(*) FROM solveren.ClientMetaData WHERE pending_delete > 0 OR pending_activation > 0 OR pending_policy > 0"));
+                // what the refresh read back from the ERA server after carrying out the operations (v5 has no activation)
+                Assert.Equal("0", Scalar("SELECT count(*) FROM solveren.ClientData WHERE ERAServerID = " + id + " AND id = '" + deleted + "'"));
+                Assert.Equal(policyName, Scalar("SELECT requested_policy_name FROM solveren.ClientData WHERE ERAServerID = " + id + " AND id = '" + kept + "'"));
+                Assert.Equal(version == "7" ? "1" : "0", Scalar("SELECT count(*) FROM solveren.TaskDetailsData WHERE ERAServerID = " + id + " AND name = 'Activation Task'"));
+                Assert.Equal("0", Scalar("SELECT count(*) FROM solveren.ClientMetaData WHERE (pending_delete > 0 OR pending_activation > 0 OR pending_policy > 0) AND ERAServerID = " + id));
             }
             finally
             {

@@ -49,6 +49,13 @@ namespace Security.Tests
                 ADOGateway.Execute("SELECT solveren.spNotificationDelete(" + r["id"] + ")");
         }
 
+        // the notification goes, and a refresh reads back the tasks its last run made, so that no other test meets them
+        static void DeleteAndReadBack(string name)
+        {
+            Delete(name);
+            Site.Refresh();
+        }
+
         static int Mails(string to) { return Count("dbo.outboundemail WHERE toaddr = '" + to + "'"); }
 
         // the plug-in's scan/update tasks on WS-BETA that the v7 stand-in reports (read back by a refresh)
@@ -224,7 +231,7 @@ namespace Security.Tests
                 Site.Refresh();
                 Assert.Equal(2 * first, Mails(to));
             }
-            finally { Delete(name); }
+            finally { DeleteAndReadBack(name); }
         }
 
         [Theory]
@@ -242,7 +249,7 @@ namespace Security.Tests
                 Assert.Equal(mails, Mails(to));
                 Assert.Equal(mails, Count("solveren.NotificationLog l JOIN solveren.NotificationActionSet a ON a.ID = l.NotificationActionSetID WHERE a.NotificationID = " + id + " AND l.Type = 'UPDATE'"));
             }
-            finally { Delete(name); }
+            finally { DeleteAndReadBack(name); }
         }
 
         // each kind of condition (text, LIKE, number, days ago, signature age, agent status) on WS-ALPHA as target;

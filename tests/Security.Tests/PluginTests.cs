@@ -1,16 +1,14 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Specialized;
-using System.Configuration;
 using System.Data;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Threading;
 using System.Web.UI.WebControls;
+using System.Xml.Linq;
 using EraApiWrapper;
 using Kaseya.DataAccess.ADO;
 using SOLVEREN.Plugins.KaseyaVSA.v2.Common;
@@ -164,11 +162,13 @@ namespace Security.Tests
         public void IsV5ClientFollowsTheServerOfTheMatchedClient()
         {
             DataTable saved = ADOGateway.InvokeSimpleQuery("SELECT ClientID, ERAServerID FROM solveren.ClientMetaData WHERE agentGuid = " + Gamma);
+            Func<object, string> sql = v => v is DBNull ? "NULL" : "'" + v + "'";
             string v5 = AddServer(" v5", era.V5, 5), v7 = AddServer(" v7", era.V7, 7);
+            if (saved.Rows.Count == 0)
+                ADOGateway.Execute("INSERT INTO solveren.ClientMetaData (agentGuid) VALUES (" + Gamma + ")");
             try
             {
-                ADOGateway.Execute("DELETE FROM solveren.ClientMetaData WHERE agentGuid = " + Gamma);
-                ADOGateway.Execute("INSERT INTO solveren.ClientMetaData (agentGuid, ClientID, ERAServerID) VALUES (" + Gamma + ", '1', " + v5 + ")");
+                ADOGateway.Execute("UPDATE solveren.ClientMetaData SET ClientID = '1', ERAServerID = " + v5 + " WHERE agentGuid = " + Gamma);
                 Assert.True(Plugin.isV5Client(Gamma));
 
                 ADOGateway.Execute("UPDATE solveren.ClientMetaData SET ERAServerID = " + v7 + " WHERE agentGuid = " + Gamma);
@@ -177,11 +177,8 @@ namespace Security.Tests
             }
             finally
             {
-                ADOGateway.Execute("DELETE FROM solveren.ClientMetaData WHERE agentGuid = " + Gamma);
-                if (saved.Rows.Count == 1)
-                    ADOGateway.Execute("INSERT INTO solveren.ClientMetaData (agentGuid, ClientID, ERAServerID) VALUES (" + Gamma + ", "
-                        + (saved.Rows[0]["ClientID"] is DBNull ? "NULL" : "'" + saved.Rows[0]["ClientID"] + "'") + ", "
-                        + (saved.Rows[0]["ERAServerID"] is DBNull ? "NULL" : saved.Rows[0]["ERAServerID"].ToString()) + ")");
+                ADOGateway.Execute(saved.Rows.Count == 0 ? "DELETE FROM solveren.ClientMetaData WHERE agentGuid = " + Gamma
+                    : "UPDATE solveren.ClientMetaData SET ClientID = " + sql(saved.Rows[0]["ClientID"]) + ", ERAServerID = " + sql(saved.Rows[0]["ERAServerID"]) + " WHERE agentGuid = " + Gamma);
             }
         }
 
@@ -194,26 +191,42 @@ namespace Security.Tests
             Assert.Equal(expected, Plugin.checkFuncAccess(funcId, PluginTab.Deployment, sessionId));
         }
 
+        // runs in an application domain whose configuration file holds the given SOLVERENDebugMode (Mono reads app settings once)
+        public class LogProbe : MarshalByRefObject
+        {
+            public void Write(string message, bool force)
+            {
+                Plugin.writeLog(message, force);
+            }
+        }
+
+        static LogProbe InDebugMode(string mode, List<AppDomain> domains)
+        {
+            XDocument config = XDocument.Load(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
+            config.Root.Elements("appSettings").Remove();
+            config.Root.AddFirst(new XElement("appSettings", new XElement("add", new XAttribute("key", "SOLVERENDebugMode"), new XAttribute("value", mode))));
+            string file = Path.Combine(Path.GetTempPath(), "plugintests-" + Guid.NewGuid().ToString("N") + ".config");
+            config.Save(file);
+            AppDomain domain = AppDomain.CreateDomain("debug " + mode, null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = file });
+            domains.Add(domain);
+            return (LogProbe)domain.CreateInstanceAndUnwrap(typeof(LogProbe).Assembly.FullName, typeof(LogProbe).FullName);
+        }
+
         [Fact]
         public void WriteLogOnlyInDebugModeUnlessForcedAndAuditLogAlways()
         {
             Func<string, int> logged = text => ADOGateway.ExecuteScalarInt("SELECT count(*) FROM solveren.PluginLog WHERE [Message] = '" + text + "'");
-            NameValueCollection settings = System.Web.Configuration.WebConfigurationManager.AppSettings;
-            PropertyInfo readOnly = typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.NonPublic | BindingFlags.Instance);
-            string before = settings["SOLVERENDebugMode"];
-            readOnly.SetValue(settings, false);
+            var domains = new List<AppDomain>();
             try
             {
-                settings.Set("SOLVERENDebugMode", "0");
-                Plugin.writeLog(tag + " quiet");
-                Plugin.writeLog(tag + " forced", true);
-                settings.Set("SOLVERENDebugMode", "1");
-                Plugin.writeLog(tag + " debug 'on'");
+                LogProbe off = InDebugMode("0", domains), on = InDebugMode("1", domains);
+                off.Write(tag + " quiet", false);
+                off.Write(tag + " forced", true);
+                on.Write(tag + " debug 'on'", false);
             }
             finally
             {
-                settings.Set("SOLVERENDebugMode", before);
-                readOnly.SetValue(settings, true);
+                domains.ForEach(AppDomain.Unload);
             }
             Assert.Equal(0, logged(tag + " quiet"));
             Assert.Equal(1, logged(tag + " forced"));

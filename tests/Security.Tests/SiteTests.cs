@@ -1,55 +1,13 @@
-using System;
-using System.IO;
 using System.Net;
-using System.Text;
-using System.Text.RegularExpressions;
 using Kaseya.DataAccess.ADO;
 using Xunit;
 
 namespace Security.Tests
 {
-    // the running site (start.sh, SOLVEREN_SITE) as the seeded master administrator (Kaseya session 11111):
-    // every page and handler of the plug-in opens, and a page posts back through its ViewState to its handler.
+    // the plug-in's markup on the running site, as the seeded master administrator: every page and handler opens,
+    // and a page posts back through its ViewState to its handler.
     public class SiteTests
     {
-        static readonly string Site = (Environment.GetEnvironmentVariable("SOLVEREN_SITE") ?? "http://127.0.0.1:8080").TrimEnd('/');
-
-        static SiteTests()
-        {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("KASEYA_DB")))
-                Environment.SetEnvironmentVariable("KASEYA_DB", "Host=127.0.0.1;Port=5432;Database=ksubscribers;Username=ksubscribers;Password=ksubscribers");
-        }
-
-        readonly CookieContainer cookies = new CookieContainer();
-
-        public SiteTests()
-        {
-            cookies.Add(new Cookie("sessionId", "11111", "/", new Uri(Site).Host));
-        }
-
-        HttpStatusCode Send(string path, string form, out string body)
-        {
-            var request = (HttpWebRequest)WebRequest.Create(Site + "/SOLVEREN/" + path);
-            request.CookieContainer = cookies;
-            request.AllowAutoRedirect = false;
-            if (form != null)
-            {
-                byte[] data = Encoding.UTF8.GetBytes(form);
-                request.Method = "POST";
-                request.ContentType = "application/x-www-form-urlencoded";
-                using (var s = request.GetRequestStream()) s.Write(data, 0, data.Length);
-            }
-            HttpWebResponse response;
-            try { response = (HttpWebResponse)request.GetResponse(); }
-            catch (WebException e) when (e.Response != null) { response = (HttpWebResponse)e.Response; }
-            using (response)
-            using (var reader = new StreamReader(response.GetResponseStream()))
-            {
-                body = reader.ReadToEnd();
-                return response.StatusCode;
-            }
-        }
-
         [Theory]
         [InlineData("AuditLog.aspx"), InlineData("ConfigurationUploader.aspx"), InlineData("Dashboard.aspx"), InlineData("DebugLog.aspx")]
         [InlineData("DeploymentPackage.aspx"), InlineData("ERAS.aspx"), InlineData("Endpoint.aspx"), InlineData("GetFile.aspx")]
@@ -60,44 +18,40 @@ namespace Security.Tests
         [InlineData("configEngine/RPC_CALL.ashx"), InlineData("services/SVC_RefreshData.ashx")]
         public void PageOpensWithoutServerError(string path)
         {
-            string body;
-            HttpStatusCode status = Send(path, null, out body);
+            var site = new Site();
+            string body = site.Get(path);
 
-            Assert.True(status == HttpStatusCode.OK, path + " answered " + (int)status + ": " + body.Substring(0, Math.Min(body.Length, 2000)));
+            Assert.True(site.Status == HttpStatusCode.OK, path + " answered " + (int)site.Status + ": " + body.Substring(0, System.Math.Min(body.Length, 2000)));
             if (path.EndsWith(".aspx"))
                 Assert.Contains("<form", body);
             else if (path.StartsWith("configEngine"))
-                Assert.Equal("Unable to determine ERA Server ID.", body); // no policy editor session
+                Assert.Equal("Unable to determine ERA Server ID.", body); // no policy editor in this session
         }
 
         [Fact]
-        public void DashboardPostBackCreatesDashboard()
+        public void DebugLogPagesThroughItsViewState()
         {
-            string name = "site-test-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            string page;
-            Assert.Equal(HttpStatusCode.OK, Send("Dashboard.aspx", null, out page));
-            Assert.DoesNotContain(name, page);
-
-            string form = "__VIEWSTATE=" + Uri.EscapeDataString(Field(page, "__VIEWSTATE"))
-                + "&__EVENTVALIDATION=" + Uri.EscapeDataString(Field(page, "__EVENTVALIDATION"))
-                + "&modalDashboardName=" + name + "&actionBarDashboardNew=Create";
+            // 60 newest entries: page 1 shows the 50 newest, the grid's page 2 (a postback) the 10 older ones
+            ADOGateway.Execute("INSERT INTO solveren.PluginLog (Date, Message) SELECT timezone('utc', now()) + interval '1 day' + g * interval '1 second', "
+                + "'site-test ' || lpad(g::text, 2, '0') FROM generate_series(0, 59) g");
             try
             {
-                Assert.Equal(HttpStatusCode.OK, Send("Dashboard.aspx", form, out page));
-                // the new dashboard is the selected item of the dashboard list, its four positions show
-                Assert.Matches("<option selected=\"selected\" value=\"\\d+\">" + name + "</option>", page);
-                Assert.Contains("dashPartAdd4", page);
+                var site = new Site();
+                string first = site.Get("DebugLog.aspx");
+                Assert.Contains("<td>site-test 59</td>", first);
+                Assert.Contains("<td>site-test 10</td>", first);
+                Assert.DoesNotContain("<td>site-test 09</td>", first);
+
+                string second = site.PostBack("pluginLog", null, "Page$2");
+                Assert.Equal(HttpStatusCode.OK, site.Status);
+                Assert.Contains("<td>site-test 09</td>", second);
+                Assert.Contains("<td>site-test 00</td>", second);
+                Assert.DoesNotContain("<td>site-test 10</td>", second);
             }
             finally
             {
-                ADOGateway.Execute("DELETE FROM solveren.Dashboard WHERE Name = '" + name + "'");
+                ADOGateway.Execute("DELETE FROM solveren.PluginLog WHERE Message LIKE 'site-test %'");
             }
-        }
-
-        static string Field(string page, string name)
-        {
-            Match m = Regex.Match(page, "id=\"" + name + "\" value=\"([^\"]*)\"");
-            return m.Success ? WebUtility.HtmlDecode(m.Groups[1].Value) : "";
         }
     }
 }
