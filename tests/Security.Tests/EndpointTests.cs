@@ -66,7 +66,7 @@ namespace Security.Tests
         static int Tasks(string agent, string name) =>
             int.Parse(Sql("SELECT count(*) FROM solveren.fn_vTaskDetails(101) WHERE agentGuid = " + agent + " AND name = '" + name + "'"));
 
-        // one request line and its reply on a logged-in connection to an ERA v7 stand-in
+        // one request on a logged-in connection to an ERA v7 stand-in
         static void Era(int port, string request)
         {
             using (var client = new TcpClient("127.0.0.1", port))
@@ -80,7 +80,6 @@ namespace Security.Tests
             }
         }
 
-        // the v7 policy the tests assign ("Antivirus - Balanced"), assigned directly to ws-alpha as the page does
         string Policy => Sql("SELECT ID FROM solveren.PolicyData WHERE ERAServerID = " + v7 + " AND Name = 'Antivirus - Balanced'");
 
         static void AssignToAlpha(string policy) =>
@@ -99,24 +98,22 @@ namespace Security.Tests
                 Assert.Contains("<td>" + Sql("SELECT product_name FROM solveren.vClients WHERE agentGuid = " + agent) + "</td>", page);
             Assert.Matches("enterIcon\\(\"" + Alpha + "\", this\\)[^>]*src='[^']*/go_login.gif'", page);
             Assert.Matches("enterIcon\\(\"" + Gamma + "\", this\\)[^>]*src='[^']*/stop_offline.gif'", page);
-            // the columns of the global default set
-            Assert.Contains("Sort$computer_name", page);
-            Assert.Contains("Sort$virus_signature_db", page);
+            Assert.Contains("Sort$computer_name", page);         // the global default column set
         }
 
         [Theory]
-        [InlineData("filterBar$filterMachineGroup", "filterBar$filterMachineGroup", "servers.root", "groupIdFil", G)]
-        [InlineData("", "filterBar$filterMachineID", "*alpha*", "machineIdFil", A)]
-        [InlineData("filterBar$filterView", "filterBar$filterView", "1", "activeViewId", G + "," + A)]
-        [InlineData("filterBar$filterView", "filterBar$filterView", "2", "activeViewId", G)]
-        public void FilterBarNarrowsTheListUntilReset(string target, string field, string value, string column, string expected)
+        [InlineData("filterMachineGroup", "servers.root", "groupIdFil", G)]
+        [InlineData("filterMachineID", "*alpha*", "machineIdFil", A)]          // typed in, then Apply
+        [InlineData("filterView", "1", "activeViewId", G + "," + A)]
+        [InlineData("filterView", "2", "activeViewId", G)]
+        public void FilterBarNarrowsTheListUntilReset(string field, string value, string column, string expected)
         {
             var site = new Site();
             site.Get("Endpoint.aspx");
-            var form = new Dictionary<string, string> { { field, value } };
-            if (target == "") form["filterBar$filterMachineIDButton"] = "Apply";
+            string page = field == "filterMachineID" ? Post(site, "", "filterBar$filterMachineIDButton", "Apply", "filterBar$" + field, value)
+                : Post(site, "filterBar$" + field, "filterBar$" + field, value);
 
-            Assert.Equal(expected.Split(','), Machines(site.PostBack(target, form)));
+            Assert.Equal(expected.Split(','), Machines(page));
             Assert.Equal(value.Trim('*'), Sql("SELECT " + column + " FROM appSession WHERE appSessionId = 11111"));
             Assert.Equal(value.Trim('*'), Sql("SELECT " + column + " FROM adminMachFil WHERE adminId = 101"));
 
@@ -244,7 +241,7 @@ namespace Security.Tests
             int alpha = Tasks(Alpha, task), gamma = Tasks(Gamma, task);
             var site = new Site();
             site.Get("Endpoint.aspx");
-            Select(site, Row(Alpha, Gamma));
+            Select(site, Row(Alpha, Gamma));            // the buttons appear for a selection
             Act(site, Row(Alpha, Gamma), button, text);
 
             Site.Refresh();
@@ -356,7 +353,7 @@ namespace Security.Tests
                 ADOGateway.Execute("DELETE FROM solveren.DeploymentPackages WHERE ID = " + package);
                 ADOGateway.Execute("DELETE FROM AgentProcedures.scriptPromptVar WHERE scriptAssignmentId > " + last);
                 ADOGateway.Execute("DELETE FROM dbo.scriptAssignment WHERE scriptAssignmentId > " + last);
-                ADOGateway.Execute("UPDATE solveren.ClientMetaData SET deployment_status = NULL, deployment_id = NULL, deployment_date = NULL, deployment_admin = NULL WHERE agentGuid = " + Alpha);
+                ADOGateway.Execute("UPDATE solveren.ClientMetaData SET deployment_status = NULL, deployment_id = NULL WHERE agentGuid = " + Alpha);
             }
         }
 

@@ -105,6 +105,8 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
                 config.AppSettings.Settings.Remove("SOLVERENCleanupData");
                 config.AppSettings.Settings.Add("SOLVERENCleanupData", optionCleanup.SelectedValue);
                 config.Save();
+                // IIS restarts the application for a changed web.config; Mono's host stops watching it after a Save: restart once this answer is out
+                System.Threading.Tasks.Task.Delay(2000).ContinueWith(t => System.Web.HttpRuntime.UnloadAppDomain());
 
                 // log plug-in options change
                 Plugin.writeAuditLog(appSession.AdminId.ToString(), "Plug-in options modified.");
