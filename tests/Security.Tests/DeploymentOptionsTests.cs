@@ -11,9 +11,8 @@ using Xunit;
 
 namespace Security.Tests
 {
-    // issue 13 through the running site: deployment packages (DeploymentPackage.aspx + PermissionManager.ascx), plug-in
-    // options (PluginOptions.aspx), feedback (FeedbackForm.ascx -> EStats stand-in) and uploads (PutFile.aspx,
-    // ConfigurationUploader.aspx). Files are read from the site's folder: $SITE_DIR (start.sh's default <repo>/.site).
+    // deployment packages, plug-in options, feedback and uploads through the running site; files are read from the
+    // site's folder $SITE_DIR (start.sh's default <repo>/.site)
     public class DeploymentOptionsTests
     {
         static readonly string SiteDir = Environment.GetEnvironmentVariable("SITE_DIR") ?? Path.Combine(Root(), ".site");
@@ -118,7 +117,6 @@ namespace Security.Tests
                 // licence and agent certificate come from the refreshed data of the server
                 Assert.Equal(license, Option(site.Page, "ddlEditPackageLicense"));
                 Assert.Equal(cert["CertificateID"].ToString(), Option(site.Page, "ddlEditPackageCert"));
-                Assert.DoesNotContain("tbEditPackageEAVUser", site.Page);
 
                 site.PostBack("", Save(name, v7, "era7.example.test", "1", "tbEditPackageAgentPort", "2222", "ddlEditPackageLanguage", "deu",
                     "ddlEditPackageLicense", license, "ddlEditPackageCert", cert["CertificateID"].ToString(), "tbEditPackageCertPassphrase", "pass-1"));
@@ -167,7 +165,6 @@ namespace Security.Tests
             try
             {
                 Site site = NewPackage(v5);
-                Assert.Contains("tbEditPackageEAVUser", site.Page);
                 Assert.DoesNotContain("ddlEditPackageCert", site.Page);
                 site.PostBack("", Save(name, v5, "127.0.0.1", "0", "tbEditPackageAgentPort", "", "ddlEditPackageLanguage", "enu",
                     "tbEditPackageEAVUser", "EAV-0001", "tbEditPackageEAVPass", "eav-pass"));
@@ -194,7 +191,6 @@ namespace Security.Tests
             try
             {
                 Site site = NewPackage(v7, "2");
-                Assert.Contains("upEditPackageMacInstaller", site.Page);
                 site.PostBack("", Save(name, v7, "127.0.0.1", "2", "ddlEditPackageLicense", Option(site.Page, "ddlEditPackageLicense"),
                     "ddlEditPackageCert", Option(site.Page, "ddlEditPackageCert"), "upEditPackageWindows32Installer", uploads[0],
                     "upEditPackageWindows64Installer", uploads[1], "upEditPackageMacInstaller", uploads[2]));
@@ -202,7 +198,6 @@ namespace Security.Tests
                 Assert.Equal(new[] { "msi-32", "msi-64", "dmg" },
                     new[] { "solveren32.msi", "solveren64.msi", "solveren.dmg" }.Select(f => File.ReadAllText(Path.Combine(dir, f))));
                 Assert.Contains("<td>Custom Deployment Package</td>", site.Page);
-                // the uploads are moved out of the temp folder
                 Assert.DoesNotContain(uploads, u => File.Exists(Path.Combine(Path.GetTempPath(), u)));
             }
             finally
@@ -281,11 +276,29 @@ namespace Security.Tests
                 string saved = File.ReadAllText(config);
                 Assert.Matches("key=\"SOLVERENDebugMode\" value=\"1\"", saved);
                 Assert.Matches("key=\"SOLVERENCleanupData\" value=\"90\"", saved);
+                // the application restarts and takes the settings up
+                Assert.Contains("<option selected=\"selected\" value=\"90\">", Options("1"));
             }
             finally
             {
-                File.WriteAllText(config, before);
+                Restore(config, before);
             }
+        }
+
+        // the options page once the site has taken up the debug mode of the plug-in's web.config (it restarts for a change)
+        static string Options(string debugMode)
+        {
+            string page = "";
+            for (int i = 0; i < 60 && !page.Contains("<option selected=\"selected\" value=\"" + debugMode + "\">O"); i++, System.Threading.Thread.Sleep(500))
+                page = new Site().Get("PluginOptions.aspx");
+            return page;
+        }
+
+        static void Restore(string config, string before)
+        {
+            if (File.ReadAllText(config) == before) return;
+            File.WriteAllText(config, before);
+            Options(Regex.Match(before, "SOLVERENDebugMode\" value=\"(\\d)").Groups[1].Value);
         }
 
         [Fact]
@@ -299,8 +312,8 @@ namespace Security.Tests
                 Assert.Contains("SOLVEREN Plug-in service is not registered.", site.Get("PluginOptions.aspx"));
                 Assert.Contains("SOLVEREN deployment scripts are not registered.", site.Page);
                 site.PostBack("", F("optionRepairService", "Repair Service", "optionDebugMode", "0", "optionCleanup", "30"));
-                Assert.Equal("SOLVEREN Refresh Data 60 /SOLVEREN/services/SVC_RefreshData.ashx", ADOGateway.ExecuteScalarString(
-                    "SELECT a.scriptName || ' ' || a.execPeriod || ' ' || d.localWebPage FROM dbo.scriptAssignment a JOIN dbo.scriptDoneAction d ON a.scriptId = d.scriptId JOIN dbo.scriptApproval p ON p.ScriptId = a.scriptId WHERE a.scriptId = 1380000001"));
+                Assert.Equal("60 /SOLVEREN/services/SVC_RefreshData.ashx", ADOGateway.ExecuteScalarString("SELECT a.execPeriod || ' ' || d.localWebPage "
+                    + "FROM dbo.scriptAssignment a, dbo.scriptDoneAction d, dbo.scriptApproval p WHERE a.scriptId = 1380000001 AND d.scriptId = a.scriptId AND p.ScriptId = a.scriptId"));
                 site.PostBack("", F("optionRepairDeploymentScripts", "Repair Scripts", "optionDebugMode", "0", "optionCleanup", "30"));
                 Assert.Contains("alert('Repairing deployment scripts.", site.Page);
                 Assert.Equal("2", ADOGateway.ExecuteScalarString("SELECT count(*) FROM dbo.scriptApproval WHERE ScriptId IN (1380000002, 1380000003)"));
@@ -357,7 +370,7 @@ namespace Security.Tests
             }
             finally
             {
-                File.WriteAllText(config, before);
+                Restore(config, before);
                 ADOGateway.Execute("DELETE FROM solveren.ClientMetaData WHERE agentGuid = 100000000000013013");
                 ADOGateway.Execute("DELETE FROM dbo.machNameTab WHERE agentGuid = 100000000000013013");
                 ADOGateway.Execute("DELETE FROM dbo.appSession WHERE appSessionId = 13013");

@@ -63,8 +63,11 @@ namespace Security.Tests
 
         static string Act(Site site, string rows, params string[] fields) => Post(site, "", new[] { "selectedRows", rows }.Concat(fields).ToArray());
 
-        static int Tasks(string agent, string name) =>
-            int.Parse(Sql("SELECT count(*) FROM solveren.fn_vTaskDetails(101) WHERE agentGuid = " + agent + " AND name = '" + name + "'"));
+        // the agent's task runs of that name since the test began, as the refresh brought them from its ERA server
+        readonly string since = DateTime.UtcNow.AddSeconds(-1).ToString("yyyy-MM-dd HH:mm:ss");
+
+        int Tasks(string agent, string name) => int.Parse(Sql("SELECT count(*) FROM solveren.fn_vTaskDetails(101) WHERE agentGuid = " + agent
+            + " AND name = '" + name + "' AND client_state_date >= '" + since + "'"));
 
         // one request on a logged-in connection to an ERA v7 stand-in
         static void Era(int port, string request)
@@ -238,15 +241,14 @@ namespace Security.Tests
         [InlineData("actionBarUpdate", "Update", "Update Task")]
         public void ScanAndUpdateCreateTasksOnTheAgentsV7AndV5Servers(string button, string text, string task)
         {
-            int alpha = Tasks(Alpha, task), gamma = Tasks(Gamma, task);
             var site = new Site();
             site.Get("Endpoint.aspx");
             Select(site, Row(Alpha, Gamma));            // the buttons appear for a selection
             Act(site, Row(Alpha, Gamma), button, text);
 
             Site.Refresh();
-            Assert.Equal(alpha + 1, Tasks(Alpha, task));
-            Assert.Equal(gamma + 1, Tasks(Gamma, task));
+            Assert.Equal(1, Tasks(Alpha, task));
+            Assert.Equal(1, Tasks(Gamma, task));
         }
 
         [Fact]
@@ -257,7 +259,6 @@ namespace Security.Tests
             Era(Site.Era7Port, deactivate);
             try
             {
-                int before = Tasks(Beta, "Activation Task");
                 var site = new Site();
                 site.Get("Endpoint.aspx");
                 string page = Select(site, Row(Beta));
@@ -266,7 +267,7 @@ namespace Security.Tests
 
                 Assert.Contains("activationResultDialog();", Act(site, Row(Beta), "actionBarActivateSubmit", "Activate", "modalActivationLicense", licence));
                 Site.Refresh();
-                Assert.Equal(before + 1, Tasks(Beta, "Activation Task"));
+                Assert.Equal(1, Tasks(Beta, "Activation Task"));
                 Assert.Equal("Protected", Sql("SELECT protection_status_text FROM solveren.vClients WHERE agentGuid = " + Beta));
             }
             finally

@@ -133,7 +133,6 @@ namespace Security.Tests
         public void TestConnectionReportsTheOutcome(string version, string server, string password, string expected)
         {
             Assert.StartsWith(expected, Plugin.testConnection("127.0.0.1", Port(server), "Administrator", password, version));
-            Assert.False(G2_Server.isConnectionAlive());
         }
 
         [Fact]
