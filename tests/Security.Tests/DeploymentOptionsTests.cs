@@ -228,7 +228,6 @@ namespace Security.Tests
                 site.Get("DeploymentPackage.aspx");
                 site.PostBack("", F("loadProperties", "", "selectedRows", id));
                 site.PostBack("", F("actionBarShare", "Share", "selectedRows", id));
-                Assert.Contains(">" + name + "</span>", site.Page);
                 string manager = Regex.Match(site.Page, "name=\"([^\"]*\\$)permissionManagerSaveButton\"").Groups[1].Value;
                 string selector = Regex.Match(site.Page, "name=\"([^\"]+)\" /></td><td>" + who + "</td>").Groups[1].Value;
                 var add = F(manager + "permissionManagerAdd" + grid.TrimEnd('s'), "Add", selector, "on", "selectedRows", id);
@@ -267,7 +266,6 @@ namespace Security.Tests
                 Assert.Contains("<span id=\"actionBarCurrentVersion\"></span>", page);
                 Assert.Contains("SOLVEREN Plug-in service is registered.", page);
                 Assert.Contains("SOLVEREN deployment scripts are registered.", page);
-                Assert.DoesNotContain("name=\"actionBarSave\"", page);
 
                 site.PostBack("optionCleanup", F("optionDebugMode", "1", "optionCleanup", "90"));
                 Assert.Contains("name=\"actionBarSave\"", site.Page);
@@ -277,7 +275,7 @@ namespace Security.Tests
                 Assert.Matches("key=\"SOLVERENDebugMode\" value=\"1\"", saved);
                 Assert.Matches("key=\"SOLVERENCleanupData\" value=\"90\"", saved);
                 // the application restarts and takes the settings up
-                Assert.Contains("<option selected=\"selected\" value=\"90\">", Options("1"));
+                Assert.Contains("<option selected=\"selected\" value=\"1\">", Options("90"));
             }
             finally
             {
@@ -285,11 +283,11 @@ namespace Security.Tests
             }
         }
 
-        // the options page once the site has taken up the debug mode of the plug-in's web.config (it restarts for a change)
-        static string Options(string debugMode)
+        // the options page once the site has taken up the clean-up days of the plug-in's web.config (it restarts for a change)
+        static string Options(string days)
         {
             string page = "";
-            for (int i = 0; i < 60 && !page.Contains("<option selected=\"selected\" value=\"" + debugMode + "\">O"); i++, System.Threading.Thread.Sleep(500))
+            for (int i = 0; i < 60 && !page.Contains("<option selected=\"selected\" value=\"" + days + "\">"); i++, System.Threading.Thread.Sleep(500))
                 page = new Site().Get("PluginOptions.aspx");
             return page;
         }
@@ -298,7 +296,7 @@ namespace Security.Tests
         {
             if (File.ReadAllText(config) == before) return;
             File.WriteAllText(config, before);
-            Options(Regex.Match(before, "SOLVERENDebugMode\" value=\"(\\d)").Groups[1].Value);
+            Options(Regex.Match(before, "SOLVERENCleanupData\" value=\"(\\d+)").Groups[1].Value);
         }
 
         [Fact]

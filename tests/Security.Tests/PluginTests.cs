@@ -225,7 +225,12 @@ namespace Security.Tests
             }
             finally
             {
-                domains.ForEach(AppDomain.Unload);
+                foreach (AppDomain domain in domains)
+                {
+                    string file = domain.SetupInformation.ConfigurationFile;
+                    AppDomain.Unload(domain);
+                    File.Delete(file);
+                }
             }
             Assert.Equal(0, logged(tag + " quiet"));
             Assert.Equal(1, logged(tag + " forced"));
