@@ -9,6 +9,7 @@
  */
 #include <errno.h>
 #include <netdb.h>
+#include <poll.h>
 #include <pthread.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -118,7 +119,9 @@ static int alive(void)
 {
     char c;
     ssize_t n;
+    struct pollfd p = { sock, POLLIN, 0 };
     if (sock < 0) return 0;
+    if (poll(&p, 1, 20) == 0) return 1; /* a server that refused the login closes the connection right after its reply */
     n = recv(sock, &c, 1, MSG_PEEK | MSG_DONTWAIT);
     if (n == 0) return 0;
     if (n < 0 && errno != EAGAIN && errno != EWOULDBLOCK) return 0;
