@@ -354,21 +354,22 @@ namespace Security.Tests
             }
         }
 
-        // SOLVERENDebugMode and SOLVERENEnableFeedback in the site's plug-in web.config; ASP.NET restarts the application for it,
-        // so wait until a refresh with nothing due logs "Nothing to refresh" (debug mode) or no longer does
+        // SOLVERENDebugMode and SOLVERENEnableFeedback in the site's plug-in web.config. ASP.NET restarts the application for
+        // a changed web.config, Mono not after a Configuration.Save (PluginOptions.aspx) in the same run: a touched bin/ does.
+        // Taken up once a refresh with nothing due logs "Nothing to refresh" (debug mode) or no longer does.
         static void Settings(string www, string value)
         {
             string file = Path.Combine(www, "SOLVEREN", "web.config");
             File.WriteAllText(file, Regex.Replace(File.ReadAllText(file), "(key=\"SOLVEREN(DebugMode|EnableFeedback)\" value=\")[^\"]*", "${1}" + value));
-            Thread.Sleep(1500);
+            File.SetLastWriteTimeUtc(Path.Combine(www, "bin", "SOLVEREN.Plugins.KaseyaVSA.v2.dll"), DateTime.UtcNow);
             for (int i = 0; i < 60; i++)
             {
+                Thread.Sleep(500);
                 int before = int.Parse(Scalar("SELECT count(*) FROM solveren.PluginLog WHERE [Message] = 'Nothing to refresh'"));
                 new Site().Get("services/SVC_RefreshData.ashx");
                 bool logged = int.Parse(Scalar("SELECT count(*) FROM solveren.PluginLog WHERE [Message] = 'Nothing to refresh'")) > before;
                 if (logged == (value == "1"))
                     return;
-                Thread.Sleep(500);
             }
             throw new TimeoutException("the site did not take up " + file);
         }
