@@ -283,9 +283,11 @@ namespace Security.Tests
             }
         }
 
-        // the options page once the site has taken up the clean-up days of the plug-in's web.config (it restarts for a change)
+        // the options page once the site has taken up the clean-up days of the plug-in's web.config: it restarts for a change
+        // (a request that meets the old application being unloaded gets no answer here: none is sent for some seconds)
         static string Options(string days)
         {
+            System.Threading.Thread.Sleep(6000);
             string page = "";
             for (int i = 0; i < 60 && !page.Contains("<option selected=\"selected\" value=\"" + days + "\">"); i++, System.Threading.Thread.Sleep(500))
                 page = new Site().Get("PluginOptions.aspx");
@@ -378,7 +380,7 @@ namespace Security.Tests
         [Fact]
         public void FeedbackGoesToEStatsWithOnePluginKey()
         {
-            string log = Path.Combine(SiteDir, "run", "estats.log");
+            string log = Regex.Match(File.ReadAllText(Path.Combine(Www, "web.config")), "key=\"EStatsLog\" value=\"([^\"]+)\"").Groups[1].Value;
             ADOGateway.Execute("DELETE FROM solveren.PluginOptions WHERE [Option] = 'optionPluginKey'");
             var site = new Site();
             site.Get("Scan.aspx");

@@ -90,7 +90,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
                 DataTable dt = c.getPackages();
                 dataGrid.DataSource = dt;
                 dataGrid.DataBind();
-                if (dataGrid.HeaderRow != null) dataGrid.HeaderRow.TableSection = TableRowSection.TableHeader;
+                dataGrid.HeaderRow.TableSection = TableRowSection.TableHeader;
             }
 
             // add permisions manager object
