@@ -15,16 +15,8 @@ namespace Security.Tests
     // site's folder $SITE_DIR (start.sh's default <repo>/.site)
     public class DeploymentOptionsTests
     {
-        static readonly string SiteDir = Environment.GetEnvironmentVariable("SITE_DIR") ?? Path.Combine(Root(), ".site");
+        static readonly string SiteDir = Environment.GetEnvironmentVariable("SITE_DIR") ?? Path.Combine(Site.Root, ".site");
         static readonly string Www = Path.Combine(SiteDir, "www");
-
-        static string Root()
-        {
-            string root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "Security.sln")) && !Directory.Exists(Path.Combine(root, ".git")))
-                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
-            return root;
-        }
 
         static string PackageDir(long id)
         {

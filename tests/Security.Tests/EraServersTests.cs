@@ -76,7 +76,7 @@ namespace Security.Tests
         [InlineData("7", "closed", "Secret-1", "Failed to connect to server.")]
         public void WizardTestsTheConnection(string version, string server, string password, string expected)
         {
-            string port = server == "v7" ? Site.Era7Port.ToString() : server == "v5" ? Site.Era5Port.ToString() : server == "closed" ? FreePort().ToString() : server;
+            string port = server == "v7" ? Site.Era7Port.ToString() : server == "v5" ? Site.Era5Port.ToString() : server == "closed" ? Site.FreePort().ToString() : server;
             Site site = Wizard(version);
             site.PostBack("", Fields("h8-test", version, port, password, "modalWizardTestConnection"));
 
@@ -243,18 +243,10 @@ namespace Security.Tests
         public void RefreshCarriesOutPendingDeleteActivationAndPolicyOnTheEraServer(string version, string kept, string deleted, string policyName)
         {
             Site.EnsureServers();
-            int port = FreePort();
-            string root = Root();
-            string exe = Environment.GetEnvironmentVariable("ERA_SERVER_EXE") ?? Path.Combine(root, "stubs", "Era", "bin", "Debug", "net48", "EraServer.exe");
-            var era = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --port {port} --version {(version == "7" ? "7.2.0" : "5.0.0")} --seed \"{Path.Combine(root, "stubs", "Era", "seed-v" + version + ".json")}\"") { UseShellExecute = false });
+            var era = Site.StartEra(version == "7" ? "7.2.0" : "5.0.0", out int port);
             string name = "h8-pending-" + port, id = null;
             try
             {
-                for (int i = 0; ; i++)
-                {
-                    try { using (new TcpClient("127.0.0.1", port)) break; }
-                    catch (SocketException) when (i < 150) { Thread.Sleep(100); }
-                }
                 ADOGateway.Execute("INSERT INTO solveren.ERAServer (Name, Address, Port, Username, Password, Version, RefreshInterval, PartitionID) VALUES ('"
                     + name + "', '127.0.0.1', " + port + ", 'Administrator', '" + Crypto.encryptString("Secret-1", "XXXXXXXX") + "', " + version + ", 60, '1')");
                 id = Scalar("SELECT ID FROM solveren.ERAServer WHERE Name = '" + name + "'");
@@ -324,7 +316,7 @@ namespace Security.Tests
         public void DebugModeLogsRefreshStepsAndFeedbackSendsStatistics()
         {
             Site.EnsureServers();
-            string www = Path.Combine(Environment.GetEnvironmentVariable("SITE_DIR") ?? Path.Combine(Root(), ".site"), "www");
+            string www = Path.Combine(Environment.GetEnvironmentVariable("SITE_DIR") ?? Path.Combine(Site.Root, ".site"), "www");
             string estats = Regex.Match(File.ReadAllText(Path.Combine(www, "web.config")), "key=\"EStatsLog\" value=\"([^\"]+)\"").Groups[1].Value;
             Func<int> lines = () => File.Exists(estats) ? File.ReadAllLines(estats).Length : 0;
             Func<int> steps = () => int.Parse(Scalar("SELECT count(*) FROM solveren.PluginLog WHERE [Message] = 'Fetching client data'"));
@@ -372,23 +364,6 @@ namespace Security.Tests
                     return;
             }
             throw new TimeoutException("the site did not take up " + file);
-        }
-
-        static string Root()
-        {
-            string root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "Security.sln")))
-                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
-            return root;
-        }
-
-        static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
         }
     }
 }

@@ -22,25 +22,8 @@ namespace Security.Tests
 
         public EraV5Tests()
         {
-            string root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "Security.sln")) && !Directory.Exists(Path.Combine(root, ".git")))
-                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
-            string exe = Environment.GetEnvironmentVariable("ERA_SERVER_EXE")
-                ?? Directory.GetFiles(Path.Combine(root, "stubs", "Era", "bin"), "EraServer.exe", SearchOption.AllDirectories).First();
-
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = (ushort)((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            server = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --port {port} --version 5.0.0 --seed \"{Path.Combine(root, "stubs", "Era", "seed-v5.json")}\"")
-            {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-            });
-            for (int i = 0; ; i++)
-            {
-                try { using (new TcpClient("127.0.0.1", port)) break; }
-                catch (SocketException) when (i < 300) { Thread.Sleep(100); }
-            }
+            server = Site.StartEra("5.0.0", out int p);
+            port = (ushort)p;
             Directory.CreateDirectory(dir);
             era = new G1_Server("127.0.0.1", port, "Administrator", "Secret-1");
         }
@@ -79,10 +62,7 @@ namespace Security.Tests
             var wrong = Assert.Throws<Exception>(() => new G1_Server("127.0.0.1", port, "Administrator", "wrong"));
             Assert.Equal("Invalid user name or password.", wrong.Message);
 
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            ushort closed = (ushort)((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            ushort closed = (ushort)Site.FreePort();
             var absent = Assert.Throws<Exception>(() => new G1_Server("127.0.0.1", closed, "Administrator", "Secret-1"));
             Assert.Equal("Unable to connect to the ERA Server.", absent.Message);
         }

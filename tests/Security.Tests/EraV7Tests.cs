@@ -27,24 +27,8 @@ namespace Security.Tests
 
         public EraV7Tests()
         {
-            string root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "Security.sln")) && !Directory.Exists(Path.Combine(root, ".git")))
-                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
-            string exe = Environment.GetEnvironmentVariable("ERA_SERVER_EXE") ?? Path.Combine(root, "stubs", "Era", "bin", "Debug", "net48", "EraServer.exe");
-
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = (ushort)((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            server = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --port {port} --version 7.2.0 --seed \"{Path.Combine(root, "stubs", "Era", "seed-v7.json")}\"")
-            {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-            });
-            for (int i = 0; ; i++)
-            {
-                try { using (new TcpClient("127.0.0.1", port)) break; }
-                catch (SocketException) when (i < 150) { Thread.Sleep(100); }
-            }
+            server = Site.StartEra("7.2.0", out int p);
+            port = (ushort)p;
         }
 
         public void Dispose()
@@ -81,10 +65,7 @@ namespace Security.Tests
             Assert.Equal(G2_Server.Connection.AuthFailure, G2_Server.Connect("127.0.0.1", port, "Administrator", "wrong"));
             G2_Server.Disconnect();
 
-            var closed = new TcpListener(IPAddress.Loopback, 0);
-            closed.Start();
-            ushort nobody = (ushort)((IPEndPoint)closed.LocalEndpoint).Port;
-            closed.Stop();
+            ushort nobody = (ushort)Site.FreePort();
             Assert.Equal(G2_Server.Connection.ConnectionFailure, G2_Server.Connect("127.0.0.1", nobody, "Administrator", "Secret-1"));
             G2_Server.Disconnect();
             Assert.False(G2_Server.isConnectionAlive());

@@ -107,7 +107,7 @@ namespace Security.Tests
                 ADOGateway.Execute("INSERT INTO solveren.ThreatData (ERAServerID, threat_id, client_id, date_occurred, threat) SELECT ERAServerID, 'h11-' || n, ClientID, getutcdate() + n * interval '1 minute', 'H11/Paging.' || n "
                     + "FROM solveren.ClientMetaData, generate_series(1, 11) n WHERE agentGuid = " + Alpha);
                 Assert.Equal(before, Count(site.Get("Threat.aspx")));
-                ADOGateway.Execute("UPDATE solveren.ERAServer SET LastRefresh = LastRefresh + interval '1 second'");   // the page compares whole seconds
+                ADOGateway.Execute("UPDATE solveren.ERAServer SET LastRefresh = LastRefresh - interval '1 second'");   // the page compares whole seconds (back: a later refresh stays newer)
 
                 string page = site.Get("Threat.aspx");
                 Assert.Equal(before + 11, Count(page));

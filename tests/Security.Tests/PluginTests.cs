@@ -26,38 +26,14 @@ namespace Security.Tests
         {
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("KASEYA_DB")))
                 Environment.SetEnvironmentVariable("KASEYA_DB", "Host=127.0.0.1;Port=5432;Database=ksubscribers;Username=ksubscribers;Password=ksubscribers");
-            string root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "Security.sln")) && !Directory.Exists(Path.Combine(root, ".git")))
-                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
-            string exe = Environment.GetEnvironmentVariable("ERA_SERVER_EXE") ?? Path.Combine(root, "stubs", "Era", "bin", "Debug", "net48", "EraServer.exe");
-            V7 = Start(exe, "7.2.0", Path.Combine(root, "stubs", "Era", "seed-v7.json"));
-            V6 = Start(exe, "6.5.522.0", Path.Combine(root, "stubs", "Era", "seed-v7.json"));
-            V5 = Start(exe, "5.0.0", Path.Combine(root, "stubs", "Era", "seed-v5.json"));
-            Closed = FreePort();
-        }
-
-        static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
-        int Start(string exe, string version, string seed)
-        {
-            int port = FreePort();
-            servers.Add(Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --port {port} --version {version} --seed \"{seed}\"")
-            {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-            }));
-            for (int i = 0; ; i++)
-            {
-                try { using (new TcpClient("127.0.0.1", port)) break; }
-                catch (SocketException) when (i < 150) { Thread.Sleep(100); }
-            }
-            return port;
+            int port;
+            servers.Add(Site.StartEra("7.2.0", out port));
+            V7 = port;
+            servers.Add(Site.StartEra("6.5.522.0", out port));
+            V6 = port;
+            servers.Add(Site.StartEra("5.0.0", out port));
+            V5 = port;
+            Closed = Site.FreePort();
         }
 
         public void Dispose()

@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Kaseya.DataAccess.ADO;
 using SOLVEREN.Plugins.KaseyaVSA.v2.Common;
 using Xunit;
@@ -28,6 +31,41 @@ namespace Security.Tests
 
         public static readonly int Era7Port = int.Parse(Environment.GetEnvironmentVariable("ERA7_PORT") ?? "2223");
         public static readonly int Era5Port = int.Parse(Environment.GetEnvironmentVariable("ERA5_PORT") ?? "2226");
+
+        // the repository's root, the folder of Security.sln
+        public static readonly string Root = FindRoot();
+
+        static string FindRoot()
+        {
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "Security.sln")))
+                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+            return root;
+        }
+
+        public static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        // an ERA stand-in of the test's own (EraServer.exe --version, seed-v5.json for 5.x, else seed-v7.json) on a free loopback port, once it listens
+        public static Process StartEra(string version, out int port)
+        {
+            port = FreePort();
+            string exe = Environment.GetEnvironmentVariable("ERA_SERVER_EXE") ?? Path.Combine(Root, "stubs", "Era", "bin", "Debug", "net48", "EraServer.exe");
+            string seed = Path.Combine(Root, "stubs", "Era", version.StartsWith("5") ? "seed-v5.json" : "seed-v7.json");
+            var server = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --port {port} --version {version} --seed \"{seed}\"") { UseShellExecute = false });
+            for (int i = 0; ; i++)
+            {
+                try { using (new TcpClient("127.0.0.1", port)) break; }
+                catch (SocketException) when (i < 300) { Thread.Sleep(100); }
+            }
+            return server;
+        }
 
         // the two ERA stand-ins of the site as servers of partition 1 ("ERA v7", "ERA v5"), refreshed once: returns their ids
         public static (int v7, int v5) EnsureServers()
