@@ -89,7 +89,7 @@ namespace Security.Tests
         [InlineData("client", "client_name", "ROGUE-7,WS-ALPHA,WS-BETA")]
         [InlineData("client_alt", "computer_name", "ROGUE-7,WS-ALPHA,WS-BETA")]
         [InlineData("allPolicies", "name", "Antivirus - Balanced,Linux - Balanced,SOLVEREN Workstations")]
-        [InlineData("allPoliciesExt", "product", "ESET Endpoint for Windows,ESET Endpoint for Windows,ESET Server Security for Linux")]
+        [InlineData("allPoliciesExt", "product", "solveren.local.products.endpoint,solveren.local.products.endpoint,solveren.local.products.eslc_linux")]
         [InlineData("allGroups", "group_name", "Lost & found,Workstations")]
         [InlineData("allDynamicGroups", "group_name", "Windows computers")]
         [InlineData("license", "license_clients", "25")]
@@ -193,10 +193,10 @@ namespace Security.Tests
         public void PolicyIsAddedModifiedExportedAndDeleted()
         {
             Connect();
-            string id = G2_Server.Policy.addPolicy("Kaseya servers", "", "ESET Server Security for Linux", "UEsFBgAAAAAAAAAAAAAAAAAAAAAAAA==", G2_Server.Policy.PolicyDataType.Zip);
+            string id = G2_Server.Policy.addPolicy("Kaseya servers", "", "solveren.local.products.eslc_linux", "UEsFBgAAAAAAAAAAAAAAAAAAAAAAAA==", G2_Server.Policy.PolicyDataType.Zip);
             Assert.Contains(Rows(G2_Server.queryDatabaseTable("allPolicies", "")), r => (r["id"] as string) == id && (r["name"] as string) == "Kaseya servers");
 
-            G2_Server.Policy.modifyPolicy(id, "Kaseya servers v2", "", "ESET Server Security for Linux", "bmV3", G2_Server.Policy.PolicyDataType.Zip);
+            G2_Server.Policy.modifyPolicy(id, "Kaseya servers v2", "", "solveren.local.products.eslc_linux", "bmV3", G2_Server.Policy.PolicyDataType.Zip);
             DataRow row = Rows(G2_Server.queryDatabaseTable("allPoliciesExt", "")).Single(r => (r["id"] as string) == id);
             Assert.Equal("Kaseya servers v2", row["name"]);
             Assert.Equal("bmV3", row["data"]);
@@ -237,14 +237,14 @@ namespace Security.Tests
         {
             Connect();
             string products = G2_Server.ConfigEditor.RPCRequest("{\"jsonrpc\":\"2.0\",\"id\":5,\"method\":\"getProducts\"}");
-            Assert.Equal("{\"jsonrpc\":\"2.0\",\"id\":5,\"result\":[\"ESET Endpoint for Windows\",\"ESET Server Security for Linux\"]}", products);
+            Assert.Equal("{\"jsonrpc\":\"2.0\",\"id\":5,\"result\":[\"solveren.local.products.endpoint\",\"solveren.local.products.eslc_linux\"]}", products);
             Assert.Contains("\"code\":-32600", G2_Server.ConfigEditor.RPCRequest(""));
             Assert.Contains("\"code\":-32700", G2_Server.ConfigEditor.RPCRequest("{not json"));
 
             string dir = Path.Combine(Path.GetTempPath(), "erav7-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
             G2_Server.Policy.initConfigEditor(dir);
             string written = Directory.GetFiles(dir, "*products.json", SearchOption.AllDirectories).Single();
-            Assert.Contains("ESET Server Security for Linux", File.ReadAllText(written));
+            Assert.Contains("solveren.local.products.eslc_linux", File.ReadAllText(written));
             Directory.Delete(dir, true);
         }
 

@@ -178,7 +178,7 @@ namespace Security.Tests
                 // the configuration editor's JSON-RPC goes to the stand-in and back
                 string products = site.Send("configEngine/RPC_CALL.ashx", "{\"jsonrpc\":\"2.0\",\"id\":3,\"method\":\"getProducts\"}", "application/json");
                 Assert.StartsWith("{\"jsonrpc\":\"2.0\",\"id\":3,\"result\":[", products);
-                Assert.Contains("\"ESET Endpoint for Windows\"", products);
+                Assert.Contains("\"solveren.local.products.endpoint\"", products);
 
                 site.PostBack("", F("policyEditPolicyName", name, "policyEditPolicyPriority", "42", "policyEditPolicyProduct", "solveren.local.products.endpoint",
                     "policyEditPolicyData", "UEsFBgAAAAAAAAAAAAAAAAAAAAAAAA==", "policyEditFinishSave", "Save"));
