@@ -26,7 +26,6 @@ static class G2Handler
 {
     const string Api = "Era.Common.NetworkMessage.ConsoleApi.";
     const string NotActivated = "Product not activated";
-    const string Protected = "Protected";
 
     public static JObject Handle(JObject seed, G2Session session, string name, JObject p)
     {
@@ -332,15 +331,14 @@ static class G2Handler
         return null;
     }
 
-    // ProtectionStatus (10023) rows of a client: "Product not activated" while no licence seat is held, else "Protected"
+    // ProtectionStatus (10023) rows of a client are its protection issues: "Product not activated" while no licence seat is held
     static void SetProtection(JObject seed, string client, bool activated)
     {
         var rows = Reports.Dataset(seed, "10023");
-        foreach (var r in rows.OfType<JObject>().Where(r => Reports.Value(r, "221") == client && (Reports.Value(r, "1792") == NotActivated || Reports.Value(r, "1792") == Protected)).ToList())
+        foreach (var r in rows.OfType<JObject>().Where(r => Reports.Value(r, "221") == client && Reports.Value(r, "1792") == NotActivated).ToList())
             r.Remove();
-        if (activated && rows.OfType<JObject>().Any(r => Reports.Value(r, "221") == client))
-            return;
-        rows.Add(Reports.Row("221", client, "657", client, "1792", activated ? Protected : NotActivated));
+        if (!activated)
+            rows.Add(Reports.Row("221", client, "657", client, "1792", NotActivated));
     }
 
     static JObject DeactivateSeats(JObject seed, string name, JObject p)

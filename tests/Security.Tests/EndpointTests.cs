@@ -268,7 +268,7 @@ namespace Security.Tests
                 Assert.Contains("activationResultDialog();", Act(site, Row(Beta), "actionBarActivateSubmit", "Activate", "modalActivationLicense", licence));
                 Site.Refresh();
                 Assert.Equal(1, Tasks(Beta, "Activation Task"));
-                Assert.Equal("Protected", Sql("SELECT protection_status_text FROM solveren.vClients WHERE agentGuid = " + Beta));
+                Assert.True(string.IsNullOrEmpty(Sql("SELECT protection_status_text FROM solveren.vClients WHERE agentGuid = " + Beta)));
             }
             finally
             {

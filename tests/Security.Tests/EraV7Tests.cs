@@ -117,7 +117,7 @@ namespace Security.Tests
             Assert.Equal("SOLVEREN Workstations", alpha["requested_policy_name"]);
             Assert.Equal(CustomPolicy, alpha["requested_policy_id"]);
             Assert.Equal("SOLVEREN Workstations", alpha["actual_policy_name"]);
-            Assert.Equal("Protected", alpha["protection_status_text"]);
+            Assert.True(string.IsNullOrEmpty(alpha["protection_status_text"] as string));   // no protection issue
             Assert.Equal("152340", alpha["last_files_scanned"]);
             Assert.Equal("Product not activated|Operating system is not up to date", ClientRow(Rogue)["protection_status_text"]);
 
@@ -153,7 +153,7 @@ namespace Security.Tests
             DataRow run = Rows(G2_Server.queryDatabaseTable("task", Yesterday)).Single(r => (r["task_id"] as string) == task);
             Assert.Equal("40", run["state"]);
             Assert.Equal("WS-BETA", run["client_computer_name"]);
-            Assert.Equal("Protected", ClientRow(Beta)["protection_status_text"]);
+            Assert.True(string.IsNullOrEmpty(ClientRow(Beta)["protection_status_text"] as string));
 
             G2_Server.Activation.deactivateClients(new[] { Beta, Alpha });
             Assert.Equal("Product not activated", ClientRow(Beta)["protection_status_text"]);
