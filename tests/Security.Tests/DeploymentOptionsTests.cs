@@ -8,6 +8,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Kaseya.DataAccess.ADO;
 using Xunit;
+using static Security.Tests.Site;
 
 namespace Security.Tests
 {
@@ -21,13 +22,6 @@ namespace Security.Tests
         static string PackageDir(long id)
         {
             return Path.Combine(Www, "ManagedFiles", "VSASharedFiles", "SOLVEREN", "Deployment", "Packages", id.ToString());
-        }
-
-        static Dictionary<string, string> F(params string[] kv)
-        {
-            var d = new Dictionary<string, string>();
-            for (int i = 0; i < kv.Length; i += 2) d[kv[i]] = kv[i + 1];
-            return d;
         }
 
         static string Option(string page, string select)

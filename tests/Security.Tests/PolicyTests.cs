@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Kaseya.DataAccess.ADO;
 using Xunit;
+using static Security.Tests.Site;
 
 namespace Security.Tests
 {
@@ -13,13 +14,6 @@ namespace Security.Tests
     public class PolicyTests
     {
         static readonly string Stamp = (DateTime.UtcNow.Ticks / 10000 % 1000000).ToString();
-
-        static Dictionary<string, string> F(params string[] kv)
-        {
-            var d = new Dictionary<string, string>();
-            for (int i = 0; i < kv.Length; i += 2) d[kv[i]] = kv[i + 1];
-            return d;
-        }
 
         static string Scalar(string sql) { return ADOGateway.ExecuteScalarString(sql); }
 

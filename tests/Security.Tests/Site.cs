@@ -106,6 +106,14 @@ namespace Security.Tests
 
         public HttpStatusCode Status { get; private set; }
 
+        // form fields from name, value pairs: F("name1", "value1", "name2", "value2")
+        public static Dictionary<string, string> F(params string[] kv)
+        {
+            var d = new Dictionary<string, string>();
+            for (int i = 0; i < kv.Length; i += 2) d[kv[i]] = kv[i + 1];
+            return d;
+        }
+
         // GET /SOLVEREN/<path>
         public string Get(string path)
         {
