@@ -354,6 +354,7 @@ namespace Security.Tests
             string file = Path.Combine(www, "SOLVEREN", "web.config");
             File.WriteAllText(file, Regex.Replace(File.ReadAllText(file), "(key=\"SOLVEREN(DebugMode|EnableFeedback)\" value=\")[^\"]*", "${1}" + value));
             File.SetLastWriteTimeUtc(Path.Combine(www, "bin", "SOLVEREN.Plugins.KaseyaVSA.v2.dll"), DateTime.UtcNow);
+            Thread.Sleep(6000);   // no request while the site unloads: one that comes then is cut off or left unanswered
             for (int i = 0; i < 60; i++)
             {
                 Thread.Sleep(500);

@@ -88,9 +88,12 @@ namespace Security.Tests
             return int.Parse(id);
         }
 
-        // a data refresh of every server, as Kaseya's scheduler runs it
+        // a data refresh of every server, as Kaseya's scheduler runs it, once a refresh still running has ended
+        // (its lock is cleared after 30 s: a refresh cut off by a restart of the site leaves it behind)
         public static void Refresh()
         {
+            for (int i = 0; i < 60 && ADOGateway.ExecuteScalarString("SELECT count(*) FROM solveren.ERAServer WHERE RefreshInProgress = 1") != "0"; i++)
+                Thread.Sleep(500);
             ADOGateway.Execute("UPDATE solveren.ERAServer SET LastRefresh = NULL, RefreshInProgress = NULL");
             new Site().Get("services/SVC_RefreshData.ashx");
         }
@@ -131,7 +134,7 @@ namespace Security.Tests
             form["__EVENTARGUMENT"] = eventArgument;
             if (fields != null)
                 foreach (var f in fields) form[f.Key] = f.Value;
-            string body = string.Join("&", form.Select(f => Uri.EscapeDataString(f.Key) + "=" + Uri.EscapeDataString(f.Value ?? "")));
+            string body = string.Join("&", form.Select(f => WebUtility.UrlEncode(f.Key) + "=" + WebUtility.UrlEncode(f.Value ?? "")));
             return Page = Send(path, body, "application/x-www-form-urlencoded");
         }
 
