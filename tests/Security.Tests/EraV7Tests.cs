@@ -125,6 +125,7 @@ namespace Security.Tests
             Assert.Equal(Beta, Values(one, "id"));
             Assert.Equal("Debian GNU/Linux 12", one.Rows[0]["os_name"]);
             Assert.Throws<Exception>(() => G2_Server.queryDatabaseTable("nosuchtable", ""));
+            Assert.Null(new ReportQuery(99999) { new ReportColumn(115, "client_id") }.GetData());   // an error reply is no table
         }
 
         // the reports that no table name asks for

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -13,9 +12,6 @@ namespace EraApiWrapper
         public class ERARequest : IDisposable
         {
             private static readonly object requestLock = new object();
-
-            // test seam: when set (for the calling flow only), takes the request JSON and answers the reply JSON instead of the ServerApi library
-            internal static readonly AsyncLocal<Func<string, string>> transport = new AsyncLocal<Func<string, string>>();
 
             private string requestName;
             private bool throwOnError;
@@ -45,19 +41,12 @@ namespace EraApiWrapper
 
                 lock (requestLock)
                 {
-                    if (transport.Value != null)
+                    IntPtr responsePtr = IntPtr.Zero;
+                    result = G2_Native.era_process_request(request, out responsePtr);
+                    if (responsePtr != IntPtr.Zero)
                     {
-                        reply = transport.Value(request);
-                    }
-                    else
-                    {
-                        IntPtr responsePtr = IntPtr.Zero;
-                        result = G2_Native.era_process_request(request, out responsePtr);
-                        if (responsePtr != IntPtr.Zero)
-                        {
-                            reply = Marshal.PtrToStringAnsi(responsePtr);
-                            G2_Native.era_free(responsePtr);
-                        }
+                        reply = Marshal.PtrToStringAnsi(responsePtr);
+                        G2_Native.era_free(responsePtr);
                     }
                 }
 
