@@ -103,8 +103,8 @@ static class G1Handler
         if (table == "client")
         {
             var policy = FindPolicy(seed, Text(row["requested_policy_id"]));
-            if (cells.ContainsKey("requested_policy_name")) cells["requested_policy_name"] = policy == null ? "" : Text(policy["name"]);
-            if (cells.ContainsKey("actual_policy_name")) cells["actual_policy_name"] = policy == null ? "" : Text(policy["name"]);
+            if (cells.ContainsKey("requested_policy_name")) cells["requested_policy_name"] = policy == null ? "" : VersionedName(policy);
+            if (cells.ContainsKey("actual_policy_name")) cells["actual_policy_name"] = policy == null ? "" : VersionedName(policy);
         }
         return cells;
     }
@@ -249,6 +249,10 @@ static class G1Handler
 
     static string Flag(JObject policy, string name) => policy[name]?.Type == JTokenType.Boolean && (bool)policy[name] ? "1" : "0";
 
+    // the server names a policy with its version in brackets, e.g. "Server Policy (1.0.0000)" (G1_Server.getPolicyIdByName
+    // strips it); the stand-in keeps no policy versions: every policy is at 1.0.0000
+    static string VersionedName(JObject policy) => Text(policy["name"]) + " (1.0.0000)";
+
     static JObject Policies(JObject seed, JObject props)
     {
         var policies = PolicyList(seed).OfType<JObject>().ToList();
@@ -260,8 +264,8 @@ static class G1Handler
             return new Dictionary<string, string>
             {
                 ["id"] = Text(p["id"]),
-                ["name"] = Text(p["name"]),
-                ["parent_policy"] = parent == "1" ? "Default Upper Server Policy" : parentPolicy != null ? Text(parentPolicy["name"]) + "(" + server + ")" : "N/A",
+                ["name"] = VersionedName(p),
+                ["parent_policy"] = parent == "1" ? "Default Upper Server Policy" : parentPolicy != null ? VersionedName(parentPolicy) + "(" + server + ")" : "N/A",
                 ["primary_server"] = server,
                 ["from_server"] = p["from_server"] != null ? Text(p["from_server"]) : server,
                 ["description"] = Text(p["description"]),

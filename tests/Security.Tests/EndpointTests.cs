@@ -231,7 +231,8 @@ namespace Security.Tests
             Assert.Contains("Tasks (" + Sql("SELECT count(*) FROM solveren.fn_vTaskDetails(101) WHERE agentGuid = " + Alpha) + ")", page);
             Assert.Contains("policyRemove(" + policy + ")\"></button></td><td>Antivirus - Balanced (Machine)", page);
 
-            site.Send("Endpoint.aspx/removePolicy_Click", "{\"policyid\": \"" + policy + "\", \"selectedrows\": \"" + Row(Alpha) + "\"}", Json);
+            // two rows selected: the properties show the first row, the removal is for its agent
+            site.Send("Endpoint.aspx/removePolicy_Click", "{\"policyid\": \"" + policy + "\", \"selectedrows\": \"" + Row(Alpha, Gamma) + "\"}", Json);
             Assert.Null(Sql("SELECT AgentGuid FROM solveren.PolicyMachine WHERE AgentGuid = " + Alpha));
             Assert.Equal("True", Meta("pending_policy", Alpha));
         }

@@ -239,7 +239,7 @@ namespace Security.Tests
 
         [Theory]
         [InlineData("7", Alpha, Beta, "SOLVEREN Workstations")]
-        [InlineData("5", "1", "2", "Strict Scanning")]
+        [InlineData("5", "1", "2", "Strict Scanning (1.0.0000)")]
         public void RefreshCarriesOutPendingDeleteActivationAndPolicyOnTheEraServer(string version, string kept, string deleted, string policyName)
         {
             Site.EnsureServers();

@@ -93,13 +93,13 @@ namespace Security.Tests
         public void PolicyIsAddedUpdatedExportedAssignedAndDeleted()
         {
             var seeded = era.queryPolicies(false);
-            Assert.Equal(new[] { "Server Policy", "Linux Workstations", "Strict Scanning" }, seeded.Rows.Cast<DataRow>().Select(r => (string)r["name"]));
+            Assert.Equal(new[] { "Server Policy (1.0.0000)", "Linux Workstations (1.0.0000)", "Strict Scanning (1.0.0000)" }, seeded.Rows.Cast<DataRow>().Select(r => (string)r["name"]));
             Assert.Equal("Default Clients Policy", seeded.Rows[0]["flags"]);
 
             string v1 = "<?xml version=\"1.0\" encoding=\"utf-8\"?><ESET><SECTION ID=\"1000600\"><SETTINGS><ITEM NAME=\"Cleaning\" VALUE=\"1\" /></SETTINGS></SECTION></ESET>";
             uint id = era.addPolicy("Kaseya Servers", Write("v1.xml", v1), "from the test");
             var added = era.queryPolicies(true).Rows.Cast<DataRow>().Single(r => (string)r["id"] == id.ToString());
-            Assert.Equal("Kaseya Servers", added["name"]);
+            Assert.Equal(id, era.getPolicyIdByName("Kaseya Servers"));
             Assert.Equal("Default Upper Server Policy", added["parent_policy"]);
 
             string v2 = v1.Replace("VALUE=\"1\"", "VALUE=\"3\"");
@@ -108,11 +108,11 @@ namespace Security.Tests
             era.getData(G1_Server.dataType.ERA_DATA_POLICY, id, export);
             Assert.Equal(v2, System.IO.File.ReadAllText(export));
             var flags = era.queryPolicies(false).Rows.Cast<DataRow>().ToDictionary(r => (string)r["name"], r => (string)r["flags"]);
-            Assert.Equal("Default Clients Policy", flags["Kaseya Servers"]);
-            Assert.Equal("", flags["Server Policy"]);
+            Assert.Equal("Default Clients Policy", flags["Kaseya Servers (1.0.0000)"]);
+            Assert.Equal("", flags["Server Policy (1.0.0000)"]);
 
             era.assignClientsToPolicy(id, new uint[] { 2 });
-            Assert.Equal("Kaseya Servers", Client("2")["requested_policy_name"]);
+            Assert.Equal("Kaseya Servers (1.0.0000)", Client("2")["requested_policy_name"]);
             era.assignClientsToPolicy(4, new uint[] { 1 });
             era.assignClientsToPolicy(0, new uint[] { 1 });
             Assert.Equal(id.ToString(), Client("1")["requested_policy_id"]);

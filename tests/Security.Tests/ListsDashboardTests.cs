@@ -94,7 +94,7 @@ namespace Security.Tests
             Assert.Contains("Update Task ( ws-beta.workstations.root )", page);
         }
 
-        // the list is cached in the session until LastRefresh changes; 10 rows a page, Next shows the rest; a column
+        // the list is cached in the session until LastRefresh changes (each list on its own); 10 rows a page, Next shows the rest; a column
         // header sorts, a second click reverses
         [Fact]
         public void ThreatList_ReloadsOnNewLastRefresh_PagesAndSorts()
@@ -109,6 +109,7 @@ namespace Security.Tests
                 Assert.Equal(before, Count(site.Get("Threat.aspx")));
                 ADOGateway.Execute("UPDATE solveren.ERAServer SET LastRefresh = LastRefresh - interval '1 second'");   // the page compares whole seconds (back: a later refresh stays newer)
 
+                site.Get("Scan.aspx");   // another list opened first does not take the change from this one
                 string page = site.Get("Threat.aspx");
                 Assert.Equal(before + 11, Count(page));
                 Assert.Equal(10, Regex.Matches(page, "H11/Paging\\.").Count);

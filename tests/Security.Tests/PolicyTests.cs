@@ -87,8 +87,8 @@ namespace Security.Tests
             var (v7, v5) = Site.EnsureServers();
             var site = new Site();
             site.Get("Policy.aspx");
-            Assert.True(Under(site.Page, "Server Policy(ERA5-SERVER)", "Default Upper Server Policy"));
-            Assert.True(Under(site.Page, "Linux Workstations(ERA5-SERVER)", "Server Policy(ERA5-SERVER)"));
+            Assert.True(Under(site.Page, "Server Policy (1.0.0000)(ERA5-SERVER)", "Default Upper Server Policy"));
+            Assert.True(Under(site.Page, "Linux Workstations (1.0.0000)(ERA5-SERVER)", "Server Policy (1.0.0000)(ERA5-SERVER)"));
             Assert.True(Under(site.Page, "Antivirus - Balanced", "Builtin Policies"));
             Assert.True(Under(site.Page, "SOLVEREN Workstations", "Custom Policies"));
             Assert.False(Under(site.Page, "SOLVEREN Workstations", "Builtin Policies"));
@@ -100,7 +100,7 @@ namespace Security.Tests
         }
 
         [Theory]
-        [InlineData(11111, "ERA v5", "Server Policy", "actionBarNewV5 actionBarEditV5 actionBarAssignPolicy actionBarAssignPolicyGroup actionBarDisable actionBarDownload")]
+        [InlineData(11111, "ERA v5", "Server Policy (1.0.0000)", "actionBarNewV5 actionBarEditV5 actionBarAssignPolicy actionBarAssignPolicyGroup actionBarDisable actionBarDownload")]
         [InlineData(11111, "ERA v7", "SOLVEREN Workstations", "actionBarNewV6 actionBarEditV6 actionBarDelete actionBarAssignPolicy actionBarAssignPolicyGroup actionBarDisable actionBarDownload")]
         [InlineData(11111, "ERA v5", "dusp", "actionBarNewV5")]
         [InlineData(11111, "ERA v7", "eras", "actionBarNewV6")]
@@ -118,21 +118,21 @@ namespace Security.Tests
         public void V5PolicyIsCreatedEditedDownloadedAndDeletedOnTheServer()
         {
             var (v7, v5) = Site.EnsureServers();
-            string name = "Kaseya v5 " + Stamp, parent = PolicyId(v5, "Server Policy"), id = null;
+            string name = "Kaseya v5 " + Stamp, parent = PolicyId(v5, "Server Policy (1.0.0000)"), id = null;
             var site = new Site();
             try
             {
                 Select(site, parent, v5);
                 site.PostBack("", F("actionBarNewV5", "New"));
                 site.PostBack("", F("modalNewNameV5", name, "uploadFileName", Upload(PolicyXml("first")), "actionBarNewSaveV5", "Save"));
-                id = PolicyId(v5, name);
+                id = PolicyId(v5, name + " (1.0.0000)");
                 Assert.NotNull(id);
-                Assert.Equal("Server Policy(ERA5-SERVER)", Policy(id)["parent_policy"]);
-                Assert.True(Under(site.Page, name + "(ERA5-SERVER)", "Server Policy(ERA5-SERVER)"));
+                Assert.Equal("Server Policy (1.0.0000)(ERA5-SERVER)", Policy(id)["parent_policy"]);
+                Assert.True(Under(site.Page, name + " (1.0.0000)(ERA5-SERVER)", "Server Policy (1.0.0000)(ERA5-SERVER)"));
 
                 Select(site, id, v5);
                 site.PostBack("", F("actionBarEditV5", "Edit"));
-                Assert.Contains(">" + name + "</span>", site.Page);
+                Assert.Contains(">" + name + " (1.0.0000)</span>", site.Page);
                 site.PostBack("", F("modalEditIsDefaultV5", "on", "uploadFileName", Upload(PolicyXml("second")), "actionBarEditSaveV5", "Save"));
                 Assert.Equal("Default Clients Policy", Policy(id)["flags"].ToString());
                 Assert.Equal("", Policy(parent)["flags"].ToString());
@@ -140,6 +140,7 @@ namespace Security.Tests
                 Select(site, id, v5);
                 site.PostBack("", F("actionBarDownload", "Download"));
                 Assert.Contains("NAME=\"second\"", site.Page);
+                Assert.EndsWith("</ESET>", site.Page);          // the file alone, without the page after it
 
                 Select(site, id, v5);
                 site.PostBack("", F("actionBarDeleteSubmit", "Delete"));
@@ -254,7 +255,7 @@ namespace Security.Tests
 
         [Theory]
         [InlineData("ERA v7", "Antivirus - Balanced", "100000000000000002", "ws-beta.workstations.root", "WS-BETA")]
-        [InlineData("ERA v5", "Linux Workstations", "100000000000000003", "srv-gamma.servers.root", "SRV-GAMMA")]
+        [InlineData("ERA v5", "Linux Workstations (1.0.0000)", "100000000000000003", "srv-gamma.servers.root", "SRV-GAMMA")]
         public void PolicyAssignedToAnAgentReachesTheServerOnTheNextRefresh(string server, string policy, string agent, string machine, string client)
         {
             Site.EnsureServers();
@@ -269,8 +270,10 @@ namespace Security.Tests
                 string box = CheckBox(site.Page, machine);
                 site.PostBack(box, F(box, "on"));
                 Select(site, id, era);
-                site.PostBack("", F("actionBarAssignPolicySave", "Save"));
-                Assert.Contains(machine, site.Page.Substring(site.Page.IndexOf("id=\"upDataProperties\"")));
+                // Save posts back asynchronously (the tree outside the panel keeps its nodes), and only the properties panel comes back
+                Assert.Matches(@"_updateControls\(\[[^\]]*\], \['actionBarAssignPolicySave','actionBarAssignPolicyGroupSave'\]", site.Page);
+                site.PostBack("", F("ScriptManager1", "upDataProperties|actionBarAssignPolicySave", "__ASYNCPOST", "true", "actionBarAssignPolicySave", "Save"));
+                Assert.Contains(machine, site.Page.Substring(site.Page.IndexOf("|updatePanel|upDataProperties|")));
                 Assert.Equal(machine, Scalar("SELECT MachineID FROM solveren.PolicyMachine WHERE policy_id = '" + id + "'"));
                 Assert.Equal("True", Scalar("SELECT pending_policy FROM solveren.ClientMetaData WHERE agentGuid = " + agent));
                 Assert.DoesNotContain(policy, Requested(era, client));

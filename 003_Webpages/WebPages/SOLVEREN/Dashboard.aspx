@@ -81,7 +81,6 @@
                         <asp:ListItem Value="pie" Text="Pie Chart" />
                         <asp:ListItem Value="line" Text="Line Chart" />
                         <asp:ListItem Value="bar" Text="Bar Chart" />
-                        <asp:ListItem Value="table" Text="Table" />
                     </asp:DropDownList>
                     X: <asp:DropDownList ID="modalDashboardPartX" runat="server" AutoPostBack="true" OnSelectedIndexChanged="modalDashboardPartX_SelectedIndexChanged" />
                     Y: <asp:DropDownList ID="modalDashboardPartY" runat="server" AutoPostBack="true" OnSelectedIndexChanged="modalDashboardPartY_SelectedIndexChanged" />

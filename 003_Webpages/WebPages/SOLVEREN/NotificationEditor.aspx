@@ -139,7 +139,6 @@
                         <asp:ListItem Value="client" Text="Client" />
                         <asp:ListItem Value="threat" Text="Threat" />
                         <asp:ListItem Value="scan" Text="Scan" />
-                        <asp:ListItem Value="task" Text="Task" />
                     </asp:DropDownList>
                     Field: <asp:DropDownList ID="notificationTriggerField" runat="server" AutoPostBack="true" OnSelectedIndexChanged="notificationTriggerField_SelectedIndexChanged" />
                     Operator: <asp:DropDownList ID="notificationTriggerOperator" runat="server" AutoPostBack="true" OnSelectedIndexChanged="notificationTriggerOperator_SelectedIndexChanged" />

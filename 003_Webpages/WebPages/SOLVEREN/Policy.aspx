@@ -78,6 +78,10 @@
                 <asp:PlaceHolder ID="plDataProperties" runat="server" />
                 <asp:Label ID="genMachineId" runat="server" />
             </ContentTemplate>
+            <Triggers>
+                <asp:AsyncPostBackTrigger ControlID="actionBarAssignPolicySave" EventName="Click" />
+                <asp:AsyncPostBackTrigger ControlID="actionBarAssignPolicyGroupSave" EventName="Click" />
+            </Triggers>
         </asp:UpdatePanel>
     </form>
 </body>

@@ -133,9 +133,9 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
             {
                 string LastRefresh = serverData.Rows[0]["LastRefresh"].ToString();
 
-                if (Session["LastRefresh"] == null || Session["LastRefresh"].ToString() != LastRefresh)
+                if (Session["endpointLastRefresh"] == null || Session["endpointLastRefresh"].ToString() != LastRefresh)
                 {
-                    Session.Add("LastRefresh", LastRefresh);
+                    Session.Add("endpointLastRefresh", LastRefresh);
                     isPartial = true;
                 }
             }
@@ -214,7 +214,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
         {
             if(!String.IsNullOrEmpty(policyid) && !String.IsNullOrEmpty(selectedrows) && selectedrows.Contains('|'))
             {
-                string agentGuid = selectedrows.Split('|')[2].TrimEnd(',');
+                string agentGuid = selectedrows.Split(',')[0].Split('|')[2];
 
                 ADO.ADOGateway.Execute("DELETE FROM solveren.PolicyMachine WHERE policy_id = '" + sqlEscape(policyid) + "' AND AgentGuid = '" + sqlEscape(agentGuid) + "'");
                 ADO.ADOGateway.Execute("UPDATE solveren.ClientMetaData SET pending_policy = 1 WHERE agentGuid = '" + sqlEscape(agentGuid) + "'");

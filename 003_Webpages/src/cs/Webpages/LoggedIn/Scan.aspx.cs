@@ -75,9 +75,9 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
                 if (refreshData.Rows.Count > 0)
                 {
                     string lastRefresh = refreshData.Rows[0]["LastRefresh"].ToString();
-                    if (Session["LastRefresh"] == null || (Session["LastRefresh"] != null && Session["LastRefresh"].ToString() != lastRefresh))
+                    if (Session["scanLastRefresh"] == null || (Session["scanLastRefresh"] != null && Session["scanLastRefresh"].ToString() != lastRefresh))
                     {
-                        Session.Add("LastRefresh", lastRefresh);
+                        Session.Add("scanLastRefresh", lastRefresh);
                         refreshDataTables = true;
                     }
                 }

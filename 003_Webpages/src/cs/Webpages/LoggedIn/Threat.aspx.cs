@@ -77,9 +77,9 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
                 if (refreshData.Rows.Count > 0)
                 {
                     string lastRefresh = refreshData.Rows[0]["LastRefresh"].ToString();
-                    if (Session["LastRefresh"] == null || (Session["LastRefresh"] != null && Session["LastRefresh"].ToString() != lastRefresh))
+                    if (Session["threatLastRefresh"] == null || (Session["threatLastRefresh"] != null && Session["threatLastRefresh"].ToString() != lastRefresh))
                     {
-                        Session.Add("LastRefresh", lastRefresh);
+                        Session.Add("threatLastRefresh", lastRefresh);
                         refreshDataTables = true;
                     }
                 }

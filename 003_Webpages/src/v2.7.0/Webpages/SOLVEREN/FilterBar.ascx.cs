@@ -50,7 +50,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
             ADOGateway.Execute("UPDATE adminMachFil SET machineIdFil='" + filterTerm + "' WHERE adminId=" + appSession.AdminId);
             ADOGateway.Execute("UPDATE appSession SET machineIdFil='" + filterTerm + "' WHERE appSessionId=" + appSession.AppSessionId);
 
-            Session.Remove("LastRefresh");
+            foreach (string list in new[] { "endpoint", "threat", "scan", "task" }) Session.Remove(list + "LastRefresh");
             Response.Redirect(Request.RawUrl);
         }
 
@@ -61,7 +61,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
             ADOGateway.Execute("UPDATE adminMachFil SET groupIdFil='" + groupTerm + "' WHERE adminId=" + appSession.AdminId);
             ADOGateway.Execute("UPDATE appSession SET groupIdFil='" + groupTerm + "' WHERE appSessionId=" + appSession.AppSessionId);
 
-            Session.Remove("LastRefresh");
+            foreach (string list in new[] { "endpoint", "threat", "scan", "task" }) Session.Remove(list + "LastRefresh");
             Response.Redirect(Request.RawUrl);
         }
 
@@ -72,7 +72,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
             ADOGateway.Execute("UPDATE adminMachFil SET activeViewId='" + viewTerm + "' WHERE adminId=" + appSession.AdminId);
             ADOGateway.Execute("UPDATE appSession SET activeViewId='" + viewTerm + "' WHERE appSessionId=" + appSession.AppSessionId);
 
-            Session.Remove("LastRefresh");
+            foreach (string list in new[] { "endpoint", "threat", "scan", "task" }) Session.Remove(list + "LastRefresh");
             Response.Redirect(Request.RawUrl);
         }
 
@@ -81,7 +81,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
             ADOGateway.Execute("UPDATE adminMachFil SET groupIdFil='', machineIdFil='',activeViewId=0 WHERE adminId=" + appSession.AdminId);
             ADOGateway.Execute("UPDATE appSession SET groupIdFil='', machineIdFil='',activeViewId=0 WHERE appSessionId=" + appSession.AppSessionId);
 
-            Session.Remove("LastRefresh");
+            foreach (string list in new[] { "endpoint", "threat", "scan", "task" }) Session.Remove(list + "LastRefresh");
             Response.Redirect(Request.RawUrl);
         }
     }

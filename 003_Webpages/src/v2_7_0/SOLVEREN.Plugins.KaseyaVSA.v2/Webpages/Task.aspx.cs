@@ -75,9 +75,9 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
             if (refreshDate != null && refreshDate.Rows.Count > 0)
             {
                 string temp = refreshDate.Rows[0]["LastRefresh"].ToString();
-                if (Session["LastRefresh"] == null || Session["LastRefresh"].ToString() != temp)
+                if (Session["taskLastRefresh"] == null || Session["taskLastRefresh"].ToString() != temp)
                 {
-                    Session.Add("LastRefresh", temp);
+                    Session.Add("taskLastRefresh", temp);
                     refreshRequired = true;
                 }
             }
