@@ -23,6 +23,7 @@ sed -e "s|@RUN@|$RUN|g" -e "s|Database=ksubscribers|Database=${DB_NAME:-ksubscri
 cp "$ROOT"/003_Webpages/src/bin/Debug/net48/*.dll "$ROOT"/003_Webpages/src/bin/Debug/net48/*.config "$WWW/bin/"
 cp "$ROOT"/stubs/Era/native/lib/*.so "$WWW/bin/"
 cp -r "$ROOT/003_Webpages/WebPages/SOLVEREN" "$WWW/SOLVEREN"
+cp "$ROOT/stubs/Era/configEditor.js" "$WWW/SOLVEREN/configEngine/"
 mkdir -p "$WWW/vsaPres/App_Themes/0/images/SIZE16/General" "$WWW/ManagedFiles/VSAHiddenFiles/SOLVEREN" "$WWW/ManagedFiles/VSASharedFiles/SOLVEREN"
 for f in stop_offline.gif go_login.gif go.gif go_login_idle.gif SymbolStop2.png stop_checkin.gif; do
   touch "$WWW/vsaPres/App_Themes/0/images/SIZE16/General/$f"; done

@@ -3,7 +3,8 @@
 // peer certificates). State lives in the seed JObject (see seed-v7.json):
 //   users[]                       {name, password}
 //   datasets{id: rows[]}          report rows keyed by symbol id (Reports.cs)
-//   policies{uuid}                {product, dataType, data, builtIn}
+//   policies{uuid}                {product, dataType, data, builtIn}   data: base64 of a zip holding policy.json
+//                                 {"product": ..., "settings": {...}}, read and written by the config editor
 //   dynamicGroupTemplates{uuid}   {name, description, filter{filters[], logicOperator}}
 //   dynamicGroups{uuid}           {templateUuid, parentUuid, versionGuard}
 //   tasks{uuid}                   {name, description, taskType, configuration}
@@ -11,6 +12,8 @@
 //   certificationAuthorities{uuid} {passPhrase, der}     peerCertificates{uuid} {pfx}
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using Newtonsoft.Json;
@@ -494,16 +497,52 @@ static class G2Handler
             }
             else if (method == "getServerVersion")
                 answer = new JObject(new JProperty("result", Program.Version));
+            else if (method == "policyDataToSettings")      // params {data}: the settings of the policy data (none for no data)
+            {
+                string data = (string)rpc["params"]?["data"];
+                answer = new JObject(new JProperty("result", new JObject(new JProperty("settings", string.IsNullOrEmpty(data) ? new JObject() : PolicySettings(data)))));
+            }
+            else if (method == "settingsToPolicyData")      // params {product, settings}: the policy data holding them
+            {
+                var settings = rpc["params"]?["settings"] as JObject;
+                string product = (string)rpc["params"]?["product"];
+                answer = settings == null || string.IsNullOrEmpty(product) ? RpcError(-32602, "Invalid params: product and settings object expected")
+                    : new JObject(new JProperty("result", new JObject(new JProperty("data", PolicyData(product, settings)))));
+            }
             else
-                answer = new JObject(new JProperty("result", new JObject(new JProperty("method", method), new JProperty("accepted", true))));
+                answer = RpcError(-32601, "Method not found");
         }
         catch (JsonException ex)
         {
             answer = RpcError(-32700, "Parse error: " + ex.Message);
         }
+        catch (Exception ex) when (ex is FormatException || ex is InvalidDataException || ex is ArgumentException)
+        {
+            answer = RpcError(-32602, "Invalid params: no policy data (" + ex.Message + ")");
+        }
         var reply = new JObject(new JProperty("jsonrpc", "2.0"), new JProperty("id", id));
         reply.Merge(answer);
         return Reply(name, new JObject(new JProperty("response", reply.ToString(Formatting.None))));
+    }
+
+    // policy data (base64 of a zip with policy.json) -> its settings object
+    static JObject PolicySettings(string data)
+    {
+        using (var zip = new ZipArchive(new MemoryStream(Convert.FromBase64String(data)), ZipArchiveMode.Read))
+        {
+            var entry = zip.GetEntry("policy.json") ?? throw new InvalidDataException("policy.json missing");
+            using (var reader = new StreamReader(entry.Open(), Encoding.UTF8))
+                return JObject.Parse(reader.ReadToEnd())["settings"] as JObject ?? new JObject();
+        }
+    }
+
+    static string PolicyData(string product, JObject settings)
+    {
+        var buffer = new MemoryStream();
+        using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create, true))
+        using (var writer = new StreamWriter(zip.CreateEntry("policy.json").Open(), new UTF8Encoding(false)))
+            writer.Write(new JObject(new JProperty("product", product), new JProperty("settings", settings)).ToString(Formatting.None));
+        return Convert.ToBase64String(buffer.ToArray());
     }
 
     static JObject RpcError(int code, string message)

@@ -4,6 +4,7 @@ using System.Data;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Kaseya.DataAccess.ADO;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using static Security.Tests.Site;
 
@@ -158,9 +159,24 @@ namespace Security.Tests
             Assert.Equal("Default Clients Policy", Policy(parent)["flags"].ToString());
         }
 
+        // the configuration editor's JSON-RPC as its script sends it through RPC_CALL.ashx: the reply
+        static JObject Rpc(Site site, string method, object parameters)
+        {
+            var request = new JObject(new JProperty("jsonrpc", "2.0"), new JProperty("id", 1), new JProperty("method", method), new JProperty("params", JToken.FromObject(parameters)));
+            return JObject.Parse(site.Send("configEngine/RPC_CALL.ashx", request.ToString(), "application/json"));
+        }
+
+        // the settings of the policy data that the editor page hands its script
+        static JObject EditorSettings(Site site)
+        {
+            string data = Regex.Unescape(Regex.Match(site.Page, "var policyDataParameter = '([^']*)';").Groups[1].Value);
+            return (JObject)Rpc(site, "policyDataToSettings", new { data })["result"]["settings"];
+        }
+
         [Fact]
         public void V7PolicyIsCreatedEditedDownloadedAndDeletedThroughTheEditor()
         {
+            const string Endpoint = "solveren.local.products.endpoint";
             var (v7, v5) = Site.EnsureServers();
             string name = "Kaseya v7 " + Stamp, id = null;
             var site = new Site();
@@ -170,34 +186,44 @@ namespace Security.Tests
                 site.PostBack("", F("actionBarNewV6", "New"));
                 site.Get("PolicyEditorERAv6.aspx");
                 Assert.Contains("<h2>New Policy</h2>", site.Page);
-                // the configuration editor's JSON-RPC goes to the stand-in and back
-                string products = site.Send("configEngine/RPC_CALL.ashx", "{\"jsonrpc\":\"2.0\",\"id\":3,\"method\":\"getProducts\"}", "application/json");
-                Assert.StartsWith("{\"jsonrpc\":\"2.0\",\"id\":3,\"result\":[", products);
-                Assert.Contains("\"solveren.local.products.endpoint\"", products);
-
-                site.PostBack("", F("policyEditPolicyName", name, "policyEditPolicyPriority", "42", "policyEditPolicyProduct", "solveren.local.products.endpoint",
-                    "policyEditPolicyData", "UEsFBgAAAAAAAAAAAAAAAAAAAAAAAA==", "policyEditFinishSave", "Save"));
+                Assert.Contains("var policyDataParameter = null;", site.Page);
+                // the editor's script: the products, no settings for no data, then the policy data of the settings typed in
+                Assert.Contains("\"" + Endpoint + "\"", site.Send("configEngine/products.json", null, null));
+                Assert.Empty(EditorSettings(site));
+                string data = (string)Rpc(site, "settingsToPolicyData", new { product = Endpoint, settings = new { realtime = true, scanProfile = "Smart scan" } })["result"]["data"];
+                site.PostBack("", F("policyEditPolicyName", name, "policyEditPolicyPriority", "42", "policyEditPolicyProduct", Endpoint,
+                    "policyEditPolicyData", data, "policyEditFinishSave", "Save"));
                 id = PolicyId(v7, name);
                 DataRow row = Policy(id);
-                Assert.Equal(new object[] { "solveren.local.products.endpoint", "UEsFBgAAAAAAAAAAAAAAAAAAAAAAAA==", 42 }, new[] { row["product"], row["data"], row["priority"] });
+                Assert.Equal(new object[] { Endpoint, 42 }, new[] { row["product"], row["priority"] });
                 Assert.Matches("^[0-9a-f-]{36}$", row["policy_id"].ToString());
                 Assert.True(Under(site.Page, name, "ESET Security Product for Windows"));
                 Assert.True(Under(site.Page, name, "Custom Policies"));
 
+                // open it, change one setting, Save: the policy the plug-in reads back from the ERA server has the change
                 Select(site, id, v7);
                 site.PostBack("", F("actionBarEditV6", "Edit"));
                 site.Get("PolicyEditorERAv6.aspx");
-                Assert.Contains("var productParameter = 'solveren.local.products.endpoint';", site.Page);
+                Assert.Contains("var productParameter = '" + Endpoint + "';", site.Page);
                 Assert.Contains("<option selected=\"selected\" value=\"42\">", site.Page);
-                site.PostBack("", F("policyEditPolicyName", name + " b", "policyEditPolicyPriority", "7", "policyEditPolicyProduct", "solveren.local.products.endpoint",
-                    "policyEditPolicyData", "bmV3", "policyEditFinishSave", "Save"));
+                JObject settings = EditorSettings(site);
+                Assert.True((bool)settings["realtime"]);
+                settings["realtime"] = false;
+                data = (string)Rpc(site, "settingsToPolicyData", new { product = Endpoint, settings })["result"]["data"];
+                Assert.Equal(-32601, (int)Rpc(site, "noSuchMethod", new { })["error"]["code"]);
+                site.PostBack("", F("policyEditPolicyName", name + " b", "policyEditPolicyPriority", "7", "policyEditPolicyProduct", Endpoint,
+                    "policyEditPolicyData", data, "policyEditFinishSave", "Save"));
                 row = Policy(id);
-                Assert.Equal(new object[] { name + " b", "bmV3", 7 }, new[] { row["Name"], row["data"], row["priority"] });
+                Assert.Equal(new object[] { name + " b", 7 }, new[] { row["Name"], row["priority"] });
+                Select(site, id, v7);
+                site.PostBack("", F("actionBarEditV6", "Edit"));
+                site.Get("PolicyEditorERAv6.aspx");
+                Assert.Equal("{\"realtime\":false,\"scanProfile\":\"Smart scan\"}", EditorSettings(site).ToString(Newtonsoft.Json.Formatting.None));
 
                 Select(site, id, v7);
                 site.PostBack("", F("actionBarDownload", "Download"));
                 Assert.Contains("\"name\":\"" + name + " b\"", site.Page);
-                Assert.Contains("\"data\":\"bmV3\"", site.Page);
+                Assert.Contains("\"data\":\"" + row["data"] + "\"", site.Page);
 
                 Select(site, id, v7);
                 site.PostBack("", F("actionBarDeleteSubmit", "Delete"));

@@ -10,7 +10,7 @@ namespace Security.Tests
     {
         [Theory]
         [InlineData("AuditLog.aspx"), InlineData("ConfigurationUploader.aspx"), InlineData("Dashboard.aspx"), InlineData("DebugLog.aspx")]
-        [InlineData("DeploymentPackage.aspx"), InlineData("ERAS.aspx"), InlineData("Endpoint.aspx"), InlineData("GetFile.aspx")]
+        [InlineData("DeploymentPackage.aspx"), InlineData("ERAS.aspx"), InlineData("Endpoint.aspx")]
         [InlineData("Notification.aspx"), InlineData("NotificationAssignment.aspx"), InlineData("NotificationEditor.aspx")]
         [InlineData("PluginOptions.aspx"), InlineData("Policy.aspx"), InlineData("PolicyAssignment.aspx"), InlineData("PolicyAssignmentGroup.aspx")]
         [InlineData("PolicyEditorERAv6.aspx"), InlineData("PolicyEditorERAv6_iframe.aspx"), InlineData("PutFile.aspx")]

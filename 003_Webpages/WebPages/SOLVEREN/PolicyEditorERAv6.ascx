@@ -1,14 +1,14 @@
 <%@ Control Language="C#" Inherits="SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN.PolicyEditorERAv6" %>
-<%-- ESET's configuration editor is not available here: the policy product and data are edited as text;
-     policyEditorSubmit() (js/solveren.js) copies them into the page's hidden fields before saving. --%>
-Product: <input type="text" id="policyEditorProduct" />
+<%-- ESET's configuration editor: configEngine/configEditor.js, its stand-in (stubs/Era/configEditor.js) --%>
+Product: <select id="configEditorProduct"></select>
 <br />
-Policy data:
+Settings:
 <br />
-<textarea id="policyEditorData" rows="20" cols="100"></textarea>
+<textarea id="configEditorSettings" rows="20" cols="100"></textarea>
+<span id="configEditorMessage"></span>
+<script type="text/javascript" src="configEngine/configEditor.js"></script>
 <script type="text/javascript">
     var productParameter = <asp:Literal ID="productParameter" runat="server" />;
     var policyDataParameter = <asp:Literal ID="policyDataParameter" runat="server" />;
-    document.getElementById('policyEditorProduct').value = productParameter || '';
-    document.getElementById('policyEditorData').value = policyDataParameter || '';
+    configEditorStart(productParameter, policyDataParameter);
 </script>

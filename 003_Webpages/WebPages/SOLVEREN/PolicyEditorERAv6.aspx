@@ -17,7 +17,7 @@
         <div>
             <asp:PlaceHolder ID="ERAv6PolicyEditor" runat="server" />
         </div>
-        <asp:Button ID="policyEditFinishSave" runat="server" Text="Save" OnClick="policyEditFinishSave_Click" OnClientClick="policyEditorSubmit();" />
+        <asp:Button ID="policyEditFinishSave" runat="server" Text="Save" OnClick="policyEditFinishSave_Click" OnClientClick="return policyEditorSubmit(this);" />
         <asp:Button ID="policyEditCancel" runat="server" Text="Cancel" OnClick="policyEditCancel_Click" />
         <asp:Label ID="policyEditMessages" runat="server" />
     </form>

@@ -156,12 +156,6 @@ function dashChart(panelId, points, xName, yName) {
     p.appendChild(list);
 }
 
-// PolicyEditorERAv6.ascx: the policy product and data (config editor stand-in) into the page's hidden fields before saving
-function policyEditorSubmit() {
-    el('policyEditPolicyProduct').value = el('policyEditorProduct').value;
-    el('policyEditPolicyData').value = el('policyEditorData').value;
-}
-
 // grid rows (table[data-select=n]): the first n cells of the clicked row into selectedRows ("c0|c1|c2," per row,
 // ctrl+click adds rows; n = 1: the first cell only), then loadProperties posts back.
 // Policy tree nodes ([data-policyid]): policy and server id into the hidden fields, then loadProperties.
