@@ -43,6 +43,13 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
 
         }
 
+        // each list (Endpoint, Threat, Scan, Task) reloads its cached table when its own LastRefresh key is gone
+        private void reloadLists()
+        {
+            foreach (string list in new[] { "endpoint", "threat", "scan", "task" })
+                Session.Remove(list + "LastRefresh");
+        }
+
         protected void filterMachineIDButton_Click(object sender, EventArgs e)
         {
             String filterTerm = filterMachineID.Text.Trim('*').Trim().Replace("'", "''");
@@ -50,7 +57,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
             ADOGateway.Execute("UPDATE adminMachFil SET machineIdFil='" + filterTerm + "' WHERE adminId=" + appSession.AdminId);
             ADOGateway.Execute("UPDATE appSession SET machineIdFil='" + filterTerm + "' WHERE appSessionId=" + appSession.AppSessionId);
 
-            foreach (string list in new[] { "endpoint", "threat", "scan", "task" }) Session.Remove(list + "LastRefresh");
+            reloadLists();
             Response.Redirect(Request.RawUrl);
         }
 
@@ -61,7 +68,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
             ADOGateway.Execute("UPDATE adminMachFil SET groupIdFil='" + groupTerm + "' WHERE adminId=" + appSession.AdminId);
             ADOGateway.Execute("UPDATE appSession SET groupIdFil='" + groupTerm + "' WHERE appSessionId=" + appSession.AppSessionId);
 
-            foreach (string list in new[] { "endpoint", "threat", "scan", "task" }) Session.Remove(list + "LastRefresh");
+            reloadLists();
             Response.Redirect(Request.RawUrl);
         }
 
@@ -72,7 +79,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
             ADOGateway.Execute("UPDATE adminMachFil SET activeViewId='" + viewTerm + "' WHERE adminId=" + appSession.AdminId);
             ADOGateway.Execute("UPDATE appSession SET activeViewId='" + viewTerm + "' WHERE appSessionId=" + appSession.AppSessionId);
 
-            foreach (string list in new[] { "endpoint", "threat", "scan", "task" }) Session.Remove(list + "LastRefresh");
+            reloadLists();
             Response.Redirect(Request.RawUrl);
         }
 
@@ -81,7 +88,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
             ADOGateway.Execute("UPDATE adminMachFil SET groupIdFil='', machineIdFil='',activeViewId=0 WHERE adminId=" + appSession.AdminId);
             ADOGateway.Execute("UPDATE appSession SET groupIdFil='', machineIdFil='',activeViewId=0 WHERE appSessionId=" + appSession.AppSessionId);
 
-            foreach (string list in new[] { "endpoint", "threat", "scan", "task" }) Session.Remove(list + "LastRefresh");
+            reloadLists();
             Response.Redirect(Request.RawUrl);
         }
     }
