@@ -231,6 +231,13 @@ namespace Security.Tests
             Assert.Contains("Tasks (" + Sql("SELECT count(*) FROM solveren.fn_vTaskDetails(101) WHERE agentGuid = " + Alpha) + ")", page);
             Assert.Contains("policyRemove(" + policy + ")\"></button></td><td>Antivirus - Balanced (Machine)", page);
 
+            // a second agent, selected on the page the first one returned: its own counts, not the first one's policy row
+            page = Select(site, Row(Gamma));
+            Assert.Contains("Threats (" + Sql("SELECT count(*) FROM solveren.fn_vThreats(101) WHERE agentGuid = " + Gamma) + ")", page);
+            Assert.Contains("Scans (" + Sql("SELECT count(*) FROM solveren.fn_vScans(101) WHERE agentGuid = " + Gamma) + ")", page);
+            Assert.Contains("Tasks (" + Sql("SELECT count(*) FROM solveren.fn_vTaskDetails(101) WHERE agentGuid = " + Gamma) + ")", page);
+            Assert.DoesNotContain("policyRemove(" + policy + ")", page);
+
             // two rows selected: the properties show the first row, the removal is for its agent
             site.Send("Endpoint.aspx/removePolicy_Click", "{\"policyid\": \"" + policy + "\", \"selectedrows\": \"" + Row(Alpha, Gamma) + "\"}", Json);
             Assert.Null(Sql("SELECT AgentGuid FROM solveren.PolicyMachine WHERE AgentGuid = " + Alpha));

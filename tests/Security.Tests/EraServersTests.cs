@@ -159,6 +159,18 @@ namespace Security.Tests
             Assert.Matches("<td>srv-gamma.servers.root</td><td>SRV-GAMMA</td>", page);
             Assert.Matches("<td>ROGUE-5</td>", page);
             Assert.DoesNotContain("ROGUE-7", page.Substring(page.IndexOf("id=\"upDataProperties\"")));
+
+            // a server with no data yet, selected on the page the v5 server returned: none of the v5 server's rows
+            string empty = Scalar("INSERT INTO solveren.ERAServer (Name, Address, Port, Username, Password, Version, RefreshInterval, PartitionID) VALUES ('h8-empty', '127.0.0.1', 1, 'Administrator', '', 7, 60, '1') RETURNING ID");
+            try
+            {
+                page = Select(site, empty);
+                string properties = page.Substring(page.IndexOf("id=\"upDataProperties\""));
+                Assert.Contains("h8-empty", properties);
+                Assert.DoesNotContain("ROGUE-5", properties);
+                Assert.DoesNotContain("srv-gamma.servers.root", properties);
+            }
+            finally { Delete("h8-empty"); }
         }
 
         [Fact]

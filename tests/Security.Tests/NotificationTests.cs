@@ -94,6 +94,14 @@ namespace Security.Tests
                 Assert.Contains("<td>ws-beta.workstations.root</td>", page);
                 Assert.Matches("<td>[^<]+</td><td>ws-beta.workstations.root</td><td>EMAIL</td>", page);
 
+                // a second notification without actions or machines, selected on the page the first one returned
+                string other = Add(name + "-2", "solveren.vThreats", "threat", "LIKE", "Emotet", 0, new string[0]);
+                page = site.PostBack("", F("selectedRows", other + "|" + name + "-2|,", "loadProperties", ""));
+                string properties = page.Substring(page.IndexOf("id=\"upDataProperties\""));
+                Assert.Contains("<td>Emotet</td>", properties);
+                Assert.DoesNotContain("soc-" + Stamp, properties);
+                Assert.DoesNotContain("ws-beta.workstations.root", properties);
+
                 site.PostBack("", F("selectedRows", id + "|" + name + "|,", "actionBarDelete", "Delete"));
                 Assert.DoesNotContain("<td>" + name + "</td>", site.Page);
                 Assert.Equal(0, Count("solveren.Notification WHERE ID = " + id));

@@ -94,10 +94,26 @@ namespace Security.Tests
             Assert.True(Under(site.Page, "SOLVEREN Workstations", "Custom Policies"));
             Assert.False(Under(site.Page, "SOLVEREN Workstations", "Builtin Policies"));
 
-            Select(site, PolicyId(v7, "SOLVEREN Workstations"), v7);
-            string properties = site.Page.Substring(site.Page.IndexOf("id=\"upDataProperties\""));
-            Assert.Contains("SOLVEREN Workstations", properties);
-            Assert.Contains("Machines (", properties);
+            string policy = PolicyId(v7, "SOLVEREN Workstations");
+            ADOGateway.Execute("INSERT INTO solveren.PolicyMachine (policy_id, AgentGuid, MachineID) VALUES ('" + policy + "', '100000000000000002', 'ws-beta.workstations.root')");
+            try
+            {
+                Select(site, policy, v7);
+                string properties = site.Page.Substring(site.Page.IndexOf("id=\"upDataProperties\""));
+                Assert.Contains("SOLVEREN Workstations", properties);
+                Assert.Contains("Machines (1)", properties);
+
+                // a second node, clicked on the page the first one returned: its own count, none of the first one's machines
+                string second = PolicyId(v7, "Antivirus - Balanced");
+                site.PostBack("", F("selectedNodePolicyId", second, "selectedNodeServerId", v7.ToString(), "loadProperties", ""));
+                properties = site.Page.Substring(site.Page.IndexOf("id=\"upDataProperties\""));
+                Assert.Contains("Machines (" + Scalar("SELECT count(*) FROM solveren.PolicyMachine WHERE policy_id = '" + second + "'") + ")", properties);
+                Assert.DoesNotContain("ws-beta.workstations.root", properties);
+            }
+            finally
+            {
+                ADOGateway.Execute("DELETE FROM solveren.PolicyMachine WHERE policy_id = '" + policy + "'");
+            }
         }
 
         [Theory]

@@ -1,4 +1,4 @@
-<%@ Control Language="C#" Inherits="SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN.ERASProperties" %>
+<%@ Control Language="C#" EnableViewState="false" Inherits="SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN.ERASProperties" %>
 <h3><asp:Label ID="genMachineId" runat="server" /></h3>
 <table>
     <tr><td>Hostname</td><td><asp:Label ID="genHostname" runat="server" /></td></tr>

@@ -1,4 +1,4 @@
-<%@ Control Language="C#" Inherits="SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN.EndpointProperties" %>
+<%@ Control Language="C#" EnableViewState="false" Inherits="SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN.EndpointProperties" %>
 <h3><asp:Label ID="genMachineId" runat="server" /></h3>
 <ul>
     <li><asp:Literal ID="dataPropertiesNavGeneral" runat="server" Text="General" /></li>

@@ -1,4 +1,4 @@
-<%@ Control Language="C#" Inherits="SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN.NotificationProperties" %>
+<%@ Control Language="C#" EnableViewState="false" Inherits="SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN.NotificationProperties" %>
 <h3><asp:Label ID="genName" runat="server" /></h3>
 <h4>Triggers</h4>
 Cooldown: <asp:Label ID="propertiesTriggerCooldown" runat="server" />

@@ -1,4 +1,4 @@
-<%@ Control Language="C#" Inherits="SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN.PolicyProperties" %>
+<%@ Control Language="C#" EnableViewState="false" Inherits="SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN.PolicyProperties" %>
 <h3><asp:Label ID="genMachineId" runat="server" /></h3>
 <h4><asp:Literal ID="dataPropertiesNavMachines" runat="server" Text="Machines (0)" /></h4>
 <asp:Label ID="propertiesMachineLabel" runat="server" Text="No machines assigned." Visible="false" />
