@@ -29,9 +29,10 @@ for f in stop_offline.gif go_login.gif go.gif go_login_idle.gif SymbolStop2.png 
   touch "$WWW/vsaPres/App_Themes/0/images/SIZE16/General/$f"; done
 touch "$WWW/ManagedFiles/VSAHiddenFiles/SOLVEREN/SOLVERENProductInstaller.exe" "$WWW/ManagedFiles/VSAHiddenFiles/SOLVEREN/solveren_install.sh"
 export MONO_IOMAP=all LD_LIBRARY_PATH="$WWW/bin:$LD_LIBRARY_PATH"
-nohup fastcgi-mono-server4 /applications=/:"$WWW" /socket=tcp:127.0.0.1:$FCGI_PORT /printlog=True > "$RUN/fastcgi.log" 2>&1 &
+# Mono's WebClient follows http_proxy: the plug-in's call to the maker's update server reaches its stand-in in nginx
+http_proxy="http://127.0.0.1:$SITE_PORT" no_proxy="127.0.0.1,localhost" nohup fastcgi-mono-server4 /applications=/:"$WWW" /socket=tcp:127.0.0.1:$FCGI_PORT /printlog=True > "$RUN/fastcgi.log" 2>&1 &
 echo $! > "$RUN/fastcgi.pid"
-sed -e "s|@RUN@|$RUN|g" -e "s|@WWW@|$WWW|g" -e "s|@PORT@|$SITE_PORT|g" -e "s|@FCGI@|$FCGI_PORT|g" \
+sed -e "s|@RUN@|$RUN|g" -e "s|@WWW@|$WWW|g" -e "s|@PORT@|$SITE_PORT|g" -e "s|@FCGI@|$FCGI_PORT|g" -e "s|@UPDATES@|$ROOT/stubs/Updates|g" \
   "$ROOT/stubs/Kaseya/site/nginx.conf" > "$RUN/nginx.conf"
 nginx -c "$RUN/nginx.conf"
 for i in $(seq 1 120); do

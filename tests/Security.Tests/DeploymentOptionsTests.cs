@@ -248,8 +248,9 @@ namespace Security.Tests
                 var site = new Site();
                 string page = site.Get("PluginOptions.aspx");
                 Assert.Contains("<span id=\"actionBarVersion\">" + ADOGateway.ExecuteScalarString("SELECT max(version) FROM dbo.partnerapp WHERE ref = 'SOLVEREN'") + "</span>", page);
-                // the latest-version address (a placeholder host) cannot be reached: nothing said about it
-                Assert.Contains("<span id=\"actionBarCurrentVersion\"></span>", page);
+                // the version that the maker's update server (its stand-in, stubs/Updates) publishes
+                string published = File.ReadAllText(Path.Combine(Site.Root, "stubs", "Updates", "version")).Split(':')[1];
+                Assert.Contains("<span id=\"actionBarCurrentVersion\">Latest public version (" + published + ") is available!</span>", page);
                 Assert.Contains("SOLVEREN Plug-in service is registered.", page);
                 Assert.Contains("SOLVEREN deployment scripts are registered.", page);
 
