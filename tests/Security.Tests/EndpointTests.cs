@@ -142,6 +142,9 @@ namespace Security.Tests
                 Assert.Contains(B, next);
                 Assert.Equal(10, Machines(Post(site, "", "pagingBar$pagingButtonBack", "Back")).Count);
                 Assert.Equal(next, Machines(Post(site, "pagingBar$pagingGoTo", "pagingBar$pagingGoTo", "10")));
+                // a filter on the second page starts the list at its first page
+                Assert.Equal(new[] { A, B }, Machines(Post(site, "", "filterBar$filterMachineIDButton", "Apply", "filterBar$filterMachineID", "*ws-*")));
+                Post(site, "", "filterBar$filterViewReset", "Reset");
 
                 Post(site, "pagingBar$pagingGoTo", "pagingBar$pagingGoTo", "0");
                 page = Post(site, "pagingBar$pagingShow", "pagingBar$pagingShow", "25");

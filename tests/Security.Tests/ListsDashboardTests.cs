@@ -157,7 +157,7 @@ namespace Security.Tests
         }
 
         // add a dashboard, a pie, bar and line part through the part dialog (X, Y, limit, order, include-null), each
-        // emits its chart data; delete a part, delete the dashboard
+        // emits its chart data (x as a JavaScript string: a threat's path keeps its backslashes); delete a part, delete the dashboard
         [Fact]
         public void Dashboard_AddPartsSeeTheirDataDeletePartAndDashboard()
         {
@@ -170,7 +170,7 @@ namespace Security.Tests
             {
                 Assert.NotNull(board);
                 var parts = new[] {
-                    new[] { "1", "pie", "Threats", "Level", "Machine ID", "COUNT(machineid)", "{x:'warning',y:" },
+                    new[] { "1", "pie", "Threats", "Name", "Machine ID", "COUNT(machineid)", "{x:'C:\\\\Users\\\\Public\\\\Downloads\\\\eicar.com',y:" },
                     new[] { "2", "bar", "Scans", "Machine ID", "Status", "machineid", "{x:'srv-gamma.servers.root',y:" },
                     new[] { "3", "line", "Tasks", "Task Name", "Machine ID", "name", "{x:'Daily modules update',y:" } };
                 foreach (var p in parts)

@@ -66,7 +66,7 @@
                     Server: <asp:Label ID="modalDeploymentServer" runat="server" />
                     Product: <asp:Label ID="modalDeploymentProduct" runat="server" />
                     <asp:Label ID="modalDeploymentError" runat="server" />
-                    <asp:Button ID="actionBarInstallSubmit" runat="server" Text="Install" OnClick="actionBarInstallSubmit_Click" OnClientClick="hideDialog('installDialogPanel');" />
+                    <asp:Button ID="actionBarInstallSubmit" runat="server" Text="Install" OnClick="actionBarInstallSubmit_Click" />
                     <input type="button" value="Cancel" onclick="hideDialog('installDialogPanel');" />
                 </ContentTemplate>
             </asp:UpdatePanel>

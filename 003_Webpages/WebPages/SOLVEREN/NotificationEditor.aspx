@@ -111,7 +111,7 @@
                     To: <asp:TextBox ID="notificationActionEmailTo" runat="server" />
                     Subject: <asp:TextBox ID="notificationActionEmailSubject" runat="server" />
                     Body: <asp:TextBox ID="notificationActionEmailBody" runat="server" TextMode="MultiLine" />
-                    Macros: <asp:DropDownList ID="notificationEmailMacros" runat="server" />
+                    Macros: <asp:DropDownList ID="notificationEmailMacros" runat="server" onfocus="this.selectedIndex = -1;" onchange="notificationInsertMacro(this, 'notificationActionEmailBody');" />
                     <asp:Button ID="notificationActionAddEmailSubmit" runat="server" Text="OK" OnClick="notificationActionAddEmailSubmit_Click" OnClientClick="hideDialog('actionDialogEmail');" />
                     <input type="button" value="Cancel" onclick="hideDialog('actionDialogEmail');" />
                 </ContentTemplate>
@@ -123,7 +123,7 @@
                 <ContentTemplate>
                     Subject: <asp:TextBox ID="notificationActionAlarmSubject" runat="server" />
                     Message: <asp:TextBox ID="notificationActionAlarmMessage" runat="server" TextMode="MultiLine" />
-                    Macros: <asp:DropDownList ID="notificationAlarmMacros" runat="server" />
+                    Macros: <asp:DropDownList ID="notificationAlarmMacros" runat="server" onfocus="this.selectedIndex = -1;" onchange="notificationInsertMacro(this, 'notificationActionAlarmMessage');" />
                     <asp:Button ID="notificationActionAddAlarmSubmit" runat="server" Text="OK" OnClick="notificationActionAddAlarmSubmit_Click" OnClientClick="hideDialog('actionDialogAlarm');" />
                     <input type="button" value="Cancel" onclick="hideDialog('actionDialogAlarm');" />
                 </ContentTemplate>

@@ -45,12 +45,15 @@ function showMessage(text) {
     m.textContent = text;
 }
 
-// Endpoint.aspx: results of the deployment and activation tasks
+// Endpoint.aspx: results of the deployment and activation tasks (the install dialog stays open until then: it shows
+// what its handler refuses)
 function installDialog() {
+    hideDialog('installDialogPanel');
     showMessage('The SOLVEREN deployment task has been scheduled.');
 }
 
 function installDialogFailed(message) {
+    hideDialog('installDialogPanel');
     showMessage(message);
 }
 
@@ -121,6 +124,17 @@ function notificationAddAction(type) {
     notificationEditAction(type);
 }
 
+// NotificationEditor.aspx: the chosen macro goes into the text at the cursor as [ColumnName] (the notification engine
+// fills it in); the list chooses nothing when it gets the focus and after each macro, so that any macro can be chosen
+function notificationInsertMacro(list, textId) {
+    var text = el(textId);
+    if (text && list.value) {
+        var at = text.selectionStart;
+        text.value = text.value.substring(0, at) + '[' + list.value + ']' + text.value.substring(text.selectionEnd);
+    }
+    list.selectedIndex = -1;
+}
+
 // PutFile.aspx in an iframe: copy the uploaded file name into a hidden field of the parent page
 function putFileLoaded(frame, fieldId) {
     try {
@@ -156,8 +170,17 @@ function dashChart(panelId, points, xName, yName) {
     p.appendChild(list);
 }
 
+// the dashboard parts' dashChart calls (script type text/x-dashchart), each run once: ASP.NET AJAX calls pageLoad after
+// the first load and after every partial update, which runs no script that it brings
+function pageLoad() {
+    document.querySelectorAll('script[type="text/x-dashchart"]').forEach(function (s) {
+        if (!s.drawn) { s.drawn = true; new Function(s.textContent)(); }
+    });
+}
+
 // grid rows (table[data-select=n]): the first n cells of the clicked row into selectedRows ("c0|c1|c2," per row,
-// ctrl+click adds rows; n = 1: the first cell only), then loadProperties posts back.
+// ctrl+click adds a row or takes a selected one out; n = 1: the first cell only), marked as selected, then
+// loadProperties posts back.
 // Policy tree nodes ([data-policyid]): policy and server id into the hidden fields, then loadProperties.
 document.addEventListener('click', function (e) {
     var node = e.target.closest('[data-policyid]');
@@ -171,16 +194,22 @@ document.addEventListener('click', function (e) {
     if (!row || row.querySelector('th') || e.target.closest('a, input, button, select')) {
         return;
     }
-    var n = parseInt(row.closest('table[data-select]').getAttribute('data-select'), 10);
+    var table = row.closest('table[data-select]');
+    var n = parseInt(table.getAttribute('data-select'), 10);
     var cells = [];
     for (var i = 0; i < n && i < row.cells.length; i++) {
         cells.push(row.cells[i].textContent.trim());
     }
     var field = el('selectedRows');
-    if (n === 1) {
-        field.value = cells[0];
+    var key = cells.join('|') + ',';
+    if (n === 1 || !e.ctrlKey) {
+        field.value = '';
+        table.querySelectorAll('tr.selected').forEach(function (r) { r.classList.remove('selected'); });
+    }
+    if (row.classList.toggle('selected')) {
+        field.value += n === 1 ? cells[0] : key;
     } else {
-        field.value = (e.ctrlKey ? field.value : '') + cells.join('|') + ',';
+        field.value = (',' + field.value).replace(',' + key, ',').substring(1);
     }
     clickButton('loadProperties');
 });

@@ -43,11 +43,13 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
 
         }
 
-        // each list (Endpoint, Threat, Scan, Task) reloads its cached table when its own LastRefresh key is gone
+        // each list (Endpoint, Threat, Scan, Task) reloads its cached table when its own LastRefresh key is gone, and
+        // starts at its first page
         private void reloadLists()
         {
             foreach (string list in new[] { "endpoint", "threat", "scan", "task" })
                 Session.Remove(list + "LastRefresh");
+            Session.Remove("pagingStartIndex");
         }
 
         protected void filterMachineIDButton_Click(object sender, EventArgs e)

@@ -120,7 +120,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN.dashparts
                                 {
                                     foreach (DataRow row in chartDataSource.Rows)
                                     {
-                                        chartData += "{x:'" + row["x"].ToString() + "',y:" + row["y"].ToString() + "},";
+                                        chartData += "{x:'" + HttpUtility.JavaScriptStringEncode(row["x"].ToString()) + "',y:" + row["y"].ToString() + "},";
                                     }
                                     chartData = chartData.TrimEnd(',');
                                 }
