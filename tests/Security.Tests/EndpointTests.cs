@@ -88,6 +88,10 @@ namespace Security.Tests
         static void AssignToAlpha(string policy) =>
             ADOGateway.Execute("INSERT INTO solveren.PolicyMachine (policy_id, AgentGuid, MachineID) VALUES ('" + policy + "', '" + Alpha + "', '" + A + "')");
 
+        // a list's heading in the properties panel: its name and the agent's rows, as the master administrator sees them
+        static string Heading(string list, string function, string agent) =>
+            list + " (" + Sql("SELECT count(*) FROM solveren." + function + "(101) WHERE agentGuid = " + agent) + ")";
+
         static string PageSize(int adminId) => Sql("SELECT Value FROM solveren.PluginOptionsDisplay WHERE Option = 'PageSize' AND AdminID = " + adminId);
 
         [Fact]
@@ -230,15 +234,15 @@ namespace Security.Tests
             string page = Select(site, Row(Alpha));
             Assert.Contains("genClientName\">" + Sql("SELECT client_name FROM solveren.vClients WHERE agentGuid = " + Alpha) + "<", page);
             Assert.Contains("genPrimaryServer\">ERA v7<", page);
-            Assert.Contains("Threats (" + Sql("SELECT count(*) FROM solveren.fn_vThreats(101) WHERE agentGuid = " + Alpha) + ")", page);
-            Assert.Contains("Tasks (" + Sql("SELECT count(*) FROM solveren.fn_vTaskDetails(101) WHERE agentGuid = " + Alpha) + ")", page);
+            Assert.Contains(Heading("Threats", "fn_vThreats", Alpha), page);
+            Assert.Contains(Heading("Tasks", "fn_vTaskDetails", Alpha), page);
             Assert.Contains("policyRemove(" + policy + ")\"></button></td><td>Antivirus - Balanced (Machine)", page);
 
             // a second agent, selected on the page the first one returned: its own counts, not the first one's policy row
             page = Select(site, Row(Gamma));
-            Assert.Contains("Threats (" + Sql("SELECT count(*) FROM solveren.fn_vThreats(101) WHERE agentGuid = " + Gamma) + ")", page);
-            Assert.Contains("Scans (" + Sql("SELECT count(*) FROM solveren.fn_vScans(101) WHERE agentGuid = " + Gamma) + ")", page);
-            Assert.Contains("Tasks (" + Sql("SELECT count(*) FROM solveren.fn_vTaskDetails(101) WHERE agentGuid = " + Gamma) + ")", page);
+            Assert.Contains(Heading("Threats", "fn_vThreats", Gamma), page);
+            Assert.Contains(Heading("Scans", "fn_vScans", Gamma), page);
+            Assert.Contains(Heading("Tasks", "fn_vTaskDetails", Gamma), page);
             Assert.DoesNotContain("policyRemove(" + policy + ")", page);
 
             // two rows selected: the properties show the first row, the removal is for its agent
