@@ -147,11 +147,11 @@ namespace Security.Tests
             // MainView.Button_Click, "install_next" and "uninstall_next".
             public void ClickInstall(string path)
             {
+                view.InstallPath = path;
                 if (view.InstallCommand.CanExecute(null))
                 {
                     view.InstallCommand.Execute(null);
                 }
-                view.InstallPath = path;
             }
 
             public void ClickUninstall()

@@ -14,13 +14,18 @@ namespace ERA_for_Kaseya_v2___Installer_Bootstrapper_UI
 
             BootstrapperDispatcher = Dispatcher.CurrentDispatcher;
 
+            // the exit code Burn reports: the status of a failed plan, else of the apply (0 = success)
+            int status = 0;
+            PlanComplete += (sender, e) => status = e.Status;
+            ApplyComplete += (sender, e) => status = e.Status;
+
             var viewModel = new MainViewModel(this);
             viewModel.Bootstrapper.Engine.Detect();
             var view = new MainView() { DataContext = viewModel };
             view.Closed += (sender, e) => BootstrapperDispatcher.InvokeShutdown();
             view.Show();
             Dispatcher.Run();
-            Engine.Quit(0);
+            Engine.Quit(status);
         }
     }
 }

@@ -88,12 +88,12 @@ namespace ERA_for_Kaseya_v2___Installer_Bootstrapper_UI
                     break;
 
                 case "install_next":
+                    view.InstallPath = install_location.Text;
+
                     if (view.InstallCommand.CanExecute(null))
                     {
                         view.InstallCommand.Execute(null);
                     }
-
-                    view.InstallPath = install_location.Text;
 
                     install_location.Visibility = Visibility.Hidden;
                     install_label.Visibility = Visibility.Hidden;
@@ -141,8 +141,7 @@ namespace ERA_for_Kaseya_v2___Installer_Bootstrapper_UI
 
             try
             {
-                RegistryKey rk = null;
-                rk = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\services\Kserver.exe");
+                using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\services\Kserver.exe"))
                 if (rk != null)
                 {
                     object o = rk.GetValue("ImagePath");
