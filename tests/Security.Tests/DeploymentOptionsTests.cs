@@ -193,6 +193,62 @@ namespace Security.Tests
             }
         }
 
+        // an installer field naming a file outside the temp folder (through "..") takes nothing from there
+        [Fact]
+        public void CustomPackageTakesInstallersFromTheTempFolderOnly()
+        {
+            int v7 = Site.EnsureServers().v7;
+            string name = "pkgt-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string outside = Path.Combine(SiteDir, name + ".msi");
+            File.WriteAllText(outside, "msi");
+            try
+            {
+                Site site = NewPackage(v7, "2");
+                site.PostBack("", Save(name, v7, "127.0.0.1", "2", "ddlEditPackageLicense", Option(site.Page, "ddlEditPackageLicense"),
+                    "ddlEditPackageCert", Option(site.Page, "ddlEditPackageCert"), "upEditPackageWindows32Installer", "../../../../.." + outside));
+                Assert.False(File.Exists(Path.Combine(PackageDir(Convert.ToInt64(Package(name)["ID"])), "solveren32.msi")));
+                Assert.True(File.Exists(outside));
+            }
+            finally
+            {
+                Drop(name);
+                File.Delete(outside);
+            }
+        }
+
+        // the operator, allowed to edit packages and given one package to edit, neither loads, saves nor deletes another by its id
+        [Fact]
+        public void SecondAdministratorReachesOnlyPackagesHeMayEditOrDelete()
+        {
+            int v7 = Site.EnsureServers().v7;
+            string shared = "pkgo-" + Guid.NewGuid().ToString("N").Substring(0, 8), other = "pkgm-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            foreach (string n in new[] { shared, other })
+                ADOGateway.Execute("INSERT INTO solveren.DeploymentPackages (Name, ERAServerID, Product, AdminID, CertPassphrase) VALUES ('" + n + "', " + v7 + ", 1, 101, 'pass-" + n + "')");
+            string sharedId = Package(shared)["ID"].ToString(), otherId = Package(other)["ID"].ToString();
+            ADOGateway.Execute("INSERT INTO solveren.DeploymentPermissions (DeploymentID, Type, RoleUserID, Permission) VALUES (" + sharedId + ", 1, 3, 1)");
+            ADOGateway.Execute("DELETE FROM dbo.funcAccess WHERE id IN (1380403, 1380404) AND adminGroupId = 3");
+            try
+            {
+                var site = new Site(22222);
+                site.Get("DeploymentPackage.aspx");
+                site.PostBack("", F("loadProperties", "", "selectedRows", sharedId));
+                site.PostBack("", F("actionBarEdit", "Edit", "selectedRows", otherId));
+                Assert.DoesNotContain("pass-" + other, site.Page);
+                site.PostBack("", F("actionBarEdit", "Edit", "selectedRows", sharedId));
+                Assert.Contains("value=\"pass-" + shared + "\"", site.Page);
+                site.PostBack("", Save(other, v7, "127.0.0.1", "1", "tbEditPackageCertPassphrase", "pass-2", "hfEditPackageCurrentID", otherId));
+                site.Get("DeploymentPackage.aspx");
+                site.PostBack("", F("actionBarDeleteSubmit", "Delete", "selectedRows", otherId));
+                Assert.Equal("pass-" + other, Package(other)?["CertPassphrase"]);
+            }
+            finally
+            {
+                ADOGateway.Execute("INSERT INTO dbo.funcAccess (id, adminGroupId) VALUES (1380403, 3), (1380404, 3)");
+                Drop(shared);
+                Drop(other);
+            }
+        }
+
         // the master shares a package with the operators' admin group (edit) or the operator himself (execute)
         [Theory]
         [InlineData("Roles", "Operators", true, "True", "3")]
@@ -411,6 +467,8 @@ namespace Security.Tests
             site.Get("ConfigurationUploader.aspx");
             site.PostBack("", F("uploaderButton", "Upload"));
             Assert.Contains("You must choose a configuration file to upload!", site.Page);
+            // a file that is not a configuration (.xml, .dat) is not stored
+            Assert.Contains("You must choose a configuration file to upload!", Upload(site, "uploaderFile", "config.aspx", "<config/>", "uploaderButton"));
             string page = Upload(site, "uploaderFile", "config.xml", "<config/>", "uploaderButton");
             Assert.Contains("Successfully uploaded configuration.", page);
             string stored = Regex.Match(page, "<span id=\"uploaderFileName\">(\\d+_config\\.xml)</span>").Groups[1].Value;

@@ -105,6 +105,7 @@ namespace Security.Tests
                 Assert.Contains("<td>" + Sql("SELECT product_name FROM solveren.vClients WHERE agentGuid = " + agent) + "</td>", page);
             Assert.Matches("enterIcon\\(\"" + Alpha + "\", this\\)[^>]*src='[^']*/go_login.gif'", page);
             Assert.Matches("enterIcon\\(\"" + Gamma + "\", this\\)[^>]*src='[^']*/stop_offline.gif'", page);
+            Assert.Contains("launchClientApp(event, \"" + Alpha + "\");", page);   // the agent's id whole, not a rounded number
             Assert.Contains("Sort$computer_name", page);         // the global default column set
         }
 

@@ -154,8 +154,8 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
             catch { }
 
             // copy files
-            File.Copy(sourceDir + install_cmd, destDir + install_cmd);
-            File.Copy(sourceDir + install_sh, destDir + install_sh);
+            File.Copy(sourceDir + install_cmd, destDir + install_cmd, true);
+            File.Copy(sourceDir + install_sh, destDir + install_sh, true);
 
             if (File.Exists(destDir + install_cmd) && File.Exists(destDir + install_sh))
             {

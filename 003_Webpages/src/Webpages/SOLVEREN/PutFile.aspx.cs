@@ -16,7 +16,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
             {
                 try
                 {
-                    string name = Path.GetFileName(uploadControl.FileName) + "." + DateTime.Now.ToString("yyyyMdhmmss");
+                    string name = Path.GetFileName(uploadControl.FileName) + "." + DateTime.Now.ToString("yyyyMMddHHmmss");
 
                     uploadControl.SaveAs(Path.GetTempPath() + name);
                     uploadLabel.Text = name;

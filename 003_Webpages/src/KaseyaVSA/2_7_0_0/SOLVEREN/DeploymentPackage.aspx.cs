@@ -125,7 +125,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
         protected void actionBarEdit_Click(object sender, EventArgs e)
         {
             long packageId;
-            if (!string.IsNullOrWhiteSpace(selectedRows.Value) && long.TryParse(selectedRows.Value, out packageId))
+            if (!string.IsNullOrWhiteSpace(selectedRows.Value) && long.TryParse(selectedRows.Value, out packageId) && funcEdit && new DeploymentPermission(selectedRows.Value, appSession).CanEdit)
             {
                 DataTable dt = ADOGateway.InvokeSimpleQuery("SELECT a.*, b.Address FROM solveren.DeploymentPackages a JOIN solveren.ERAServer b ON a.ERAServerID = b.ID WHERE a.ID = " + packageId);
                 if (dt != null && dt.Rows.Count == 1)
@@ -203,7 +203,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
             if (selectedRows.Value != "")
             {
                 long id = 0;
-                if (long.TryParse(selectedRows.Value, out id))
+                if (long.TryParse(selectedRows.Value, out id) && funcDelete && new DeploymentPermission(selectedRows.Value, appSession).CanDelete)
                 {
                     Deployment.deleteDeploymentPackage(id);
                     Response.Redirect(Request.RawUrl);
@@ -423,6 +423,11 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
                     }
                     if (!string.IsNullOrWhiteSpace(hfEditPackageCurrentID.Value))
                     {
+                        if (!funcEdit || !new DeploymentPermission(hfEditPackageCurrentID.Value, appSession).CanEdit)
+                        {
+                            lbEditPackageError.InnerText = "You are not allowed to edit this package!";
+                            return;
+                        }
                         DbParameter[] parms = new DbParameter[]
                         {
                             CommonsGateway.CreateParameter("@PackageID", DbType.Int64, ParameterDirection.Input, hfEditPackageCurrentID.Value),
@@ -535,7 +540,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
             if (!string.IsNullOrEmpty(fileName))
             {
                 string outputPath = System.Web.HttpRuntime.AppDomainAppPath + "\\ManagedFiles\\VSASharedFiles\\SOLVEREN\\Deployment\\Packages\\" + packageId.ToString() + "\\";
-                string uploadedFilePath = System.IO.Path.GetTempPath() + fileName;
+                string uploadedFilePath = System.IO.Path.GetTempPath() + System.IO.Path.GetFileName(fileName);
                 if (System.IO.File.Exists(uploadedFilePath))
                 {
                     try

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using SOLVEREN.Plugins.KaseyaVSA.v2.Common;
 using Kaseya.DataAccess.ADO;
 using Kaseya.Model.Session;
@@ -12,12 +13,12 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
 
         protected void uploaderButton_Click(object sender, EventArgs e)
         {
-            if (uploaderFile.HasFile)
+            if (uploaderFile.HasFile && new[] { ".xml", ".dat" }.Contains(System.IO.Path.GetExtension(uploaderFile.FileName).ToLowerInvariant()))
             {
                 try
                 {
                     //create a new time stamped filename with the time at UTC
-                    String timeStampNewName = DateTime.UtcNow.ToString("MMddyyyyhmmss") + "_" + uploaderFile.FileName;
+                    String timeStampNewName = DateTime.UtcNow.ToString("MMddyyyyHHmmss") + "_" + uploaderFile.FileName;
                     
                     //upload file
                     uploaderFile.SaveAs(Server.MapPath("~/SOLVEREN/configurations/") + timeStampNewName);

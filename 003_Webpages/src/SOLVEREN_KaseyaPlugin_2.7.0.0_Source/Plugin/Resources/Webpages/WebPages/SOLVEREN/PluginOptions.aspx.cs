@@ -48,9 +48,9 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
                 
                 //check for the latest published version.
                 String latestVersion = getCurrentVersion();
-                if (latestVersion != "")
+                Version ver1;
+                if (latestVersion != "" && Version.TryParse(latestVersion, out ver1))
                 {
-                    Version ver1 = new Version(latestVersion);
                     Version ver2 = new Version(currentVersion);
                     if (ver1 > ver2)
                     {
