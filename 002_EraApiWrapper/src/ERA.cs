@@ -622,7 +622,7 @@ namespace EraApiWrapper
                     request.AddProperty("groupUuid", new JObject(new JProperty("uuid", groupUuid)));
                     ERAResponse return_obj = request.Process();
 
-                    return String.IsNullOrEmpty(return_obj.FindPropertyValue("versionGuard", false).ToString()) ? 0 : (int) return_obj.FindPropertyValue("versionGuard", false) + 1000;
+                    return String.IsNullOrEmpty(return_obj.FindPropertyValue("versionGuard", false).ToString()) ? 0 : (int) return_obj.FindPropertyValue("versionGuard", false);
                 }
             }
 

@@ -229,7 +229,11 @@ static class G2Handler
     {
         string uuid = Uuid(p["staticObjectIdentification"]?["uuid"]);
         var groups = Section(seed, "dynamicGroups");
-        if (Find(groups, uuid) == null) return NotFound("dynamic group", uuid);
+        var g = Find(groups, uuid);
+        if (g == null) return NotFound("dynamic group", uuid);
+        // the server's concurrency check: the versionGuard sent must be the group's current one
+        if ((int?)p["staticObjectIdentification"]?["versionGuard"] != (int?)g["versionGuard"])
+            return Program.Error("RpcInvalidArgumentException", "versionGuard of dynamic group " + uuid + " is " + g["versionGuard"]);
         groups.Properties().First(x => x.Name.ToLowerInvariant() == uuid).Remove();
         foreach (var ds in new[] { "11", "22" })
             foreach (var r in Reports.Rows(seed, ds).Where(r => Reports.Value(r, "698") == uuid).ToList()) r.Remove();

@@ -268,6 +268,9 @@ namespace Security.Tests
             Assert.Equal("", G2_Server.DynamicGroup.getGroupIdByName("Linux computers"));
             Assert.Equal(0, G2_Server.DynamicGroup.getClientsInGroup(group).Rows.Count);
             Assert.Throws<G2_Exception>(() => G2_Server.DynamicGroup.deleteGroup(group));
+
+            G2_Server.DynamicGroup.deleteGroup(G2_Server.DynamicGroup.getGroupIdByName("Windows computers"));
+            Assert.Equal("", G2_Server.DynamicGroup.getGroupIdByName("Windows computers"));
         }
 
         [Fact]

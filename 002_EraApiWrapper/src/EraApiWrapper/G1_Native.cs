@@ -1,4 +1,5 @@
 using System;
+using System.Text;
 using System.Threading.Tasks;
 using System.Runtime.InteropServices;
 
@@ -71,10 +72,10 @@ namespace EraApiWrapper
             }
 
             [DllImport("eraapi.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)]
-            public static extern uint era_GetErrorMessage(uint errorCode, string errorMessage, ref uint bufferSize);
+            public static extern uint era_GetErrorMessage(uint errorCode, StringBuilder errorMessage, ref uint bufferSize);
 
             [DllImport("eraapi.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)]
-            public static extern void era_GetCurrentThreadLastErrorMessage(string message);
+            public static extern void era_GetCurrentThreadLastErrorMessage(StringBuilder message);
         }
 
         public static class Group
@@ -185,7 +186,7 @@ namespace EraApiWrapper
             public static extern uint era_AddLicense(IntPtr fileList, bool replace);
 
             [DllImport("eraapi.dll", CharSet = CharSet.Unicode)]
-            public static extern void era_LicenseInfo_delete(LicenseInfo licenseInfo);
+            public static extern void era_LicenseInfo_delete(IntPtr licenseInfo);
         }
 
         public static class Password
@@ -498,7 +499,7 @@ namespace EraApiWrapper
             public static extern uint era_GetServerInfo(ref IntPtr serverInfo);
 
             [DllImport("eraapi.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)]
-            public static extern void era_ServerInfo_delete(serverInfo serverInfo);
+            public static extern void era_ServerInfo_delete(IntPtr serverInfo);
 
             [DllImport("eraapi.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)]
             public static extern uint era_GetServerConfiguration(string fileName);
@@ -516,7 +517,7 @@ namespace EraApiWrapper
             public static extern void era_ServerConfigurationList_delete(era_ServerConfigurationListPtr serverConfigurationList);
 
             [DllImport("eraapi.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)]
-            public static extern uint era_GetLocalEraPath(LocalPathType pathType, out string path, uint bufferSize);
+            public static extern uint era_GetLocalEraPath(LocalPathType pathType, StringBuilder path, uint bufferSize);
 
             [DllImport("eraapi.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)]
             public static extern uint era_GetData(dataType dataType, uint dataID, string localFile);

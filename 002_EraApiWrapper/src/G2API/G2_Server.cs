@@ -62,7 +62,10 @@ namespace EraApiWrapper
                 req.AddProperty("port", port);
                 var data = req.Process();
                 if (data.ContainsFalse())
+                {
+                    Disconnect();
                     return Connection.ConnectionFailure;
+                }
             }
             using (ERARequest req = new ERARequest("Era.ServerApi.VerifyUserResponse", false))
             {
@@ -81,7 +84,10 @@ namespace EraApiWrapper
 
 
                 if (data.Contains("RpcAuthLoginException"))
+                {
+                    Disconnect();
                     return Connection.AuthFailure;
+                }
 
                 KeepAlive(true);
                 return Connection.Success;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Data;
 using System.Globalization;
 
@@ -120,9 +121,12 @@ namespace EraApiWrapper
             }
 
             uint total = 0;
-            G1_Native.Query.era_GetCount(queryParams, ref total); // Get the number of rows that the query will return
+            uint errorCode = G1_Native.Query.era_GetCount(queryParams, ref total); // Get the number of rows that the query will return
 
-            uint errorCode = G1_Native.Query.era_OpenQuery(queryParams, ref handle);
+            if (errorCode == G1_Native.Errors.ErrorCodes.ERAERROR_SUCCESS)
+            {
+                errorCode = G1_Native.Query.era_OpenQuery(queryParams, ref handle);
+            }
 
             if (errorCode == G1_Native.Errors.ErrorCodes.ERAERROR_SUCCESS)
             {
@@ -138,6 +142,10 @@ namespace EraApiWrapper
 
                 if (total == 0)
                 {
+                    G1_Native.Query.era_TableReader_delete(handle);
+                    G1_Native.Query.era_CloseQuery(handle);
+                    G1_Native.Query.era_Query_delete(queryParams);
+
                     return resultsTable;
                 }
 
@@ -462,13 +470,13 @@ namespace EraApiWrapper
         public string GetErrorMessage(uint errorCode)
         {
             uint bufSize = 256; // function will overwrite with actual buffer size
-            string errorMessage = new string(new char[(int)bufSize]);
+            StringBuilder errorMessage = new StringBuilder((int)bufSize);
 
             uint errorCode2 = G1_Native.Errors.era_GetErrorMessage(errorCode, errorMessage, ref bufSize);
 
             if (errorCode2 == G1_Native.Errors.ErrorCodes.ERAERROR_SUCCESS)
             {
-                return errorMessage.Trim('\x0');
+                return errorMessage.ToString();
             }
             else
             {
@@ -1143,9 +1151,14 @@ namespace EraApiWrapper
             }
 
             uint total = 0;
-            G1_Native.Query.era_GetCount(queryParams, ref total); // Get the number of rows that the query will return
+            uint errorCode = G1_Native.Query.era_GetCount(queryParams, ref total); // Get the number of rows that the query will return
 
             G1_Native.Query.era_Query_delete(queryParams);
+
+            if (errorCode != G1_Native.Errors.ErrorCodes.ERAERROR_SUCCESS)
+            {
+                throw new Exception(GetErrorMessage(errorCode));
+            }
 
             return Convert.ToInt32(total);
         }
