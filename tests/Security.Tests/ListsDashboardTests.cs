@@ -122,6 +122,12 @@ namespace Security.Tests
                 Assert.Equal(asc.OrderBy(m => m, System.StringComparer.Ordinal), asc);
                 var desc = Machines(site.PostBack("dataGrid", null, "Sort$MachineId"));
                 Assert.Equal(desc.OrderByDescending(m => m, System.StringComparer.Ordinal), desc);
+
+                // a refresh that leaves fewer rows than the page's start shows the first page
+                ADOGateway.Execute("DELETE FROM solveren.ThreatData WHERE threat_id LIKE 'h11-%'; UPDATE solveren.ERAServer SET LastRefresh = LastRefresh - interval '1 second'");
+                page = site.Get("Threat.aspx");
+                Assert.Equal(before, Count(page));
+                Assert.NotEmpty(Machines(page));
             }
             finally
             {
@@ -153,6 +159,67 @@ namespace Security.Tests
             {
                 ADOGateway.Execute("DELETE FROM solveren.ColumnSetMap WHERE SetID = " + setId);
                 ADOGateway.Execute("DELETE FROM solveren.ColumnSet WHERE ID = " + setId);
+            }
+        }
+
+        // a column set's name and the values of the threat, scan and task rows show as text in the menu and the grid
+        [Fact]
+        public void Lists_ShowSetNamesAndRowValuesAsText()
+        {
+            var (v7, _) = Site.EnsureServers();
+            const string Markup = "<b>x</b>";
+            string client = ClientOf(Alpha);
+            try
+            {
+                ADOGateway.Execute("INSERT INTO solveren.ColumnSet (SetName, AdminID, TypeID) VALUES ('" + Markup + "', 101, 2), ('" + Markup + "', 101, 3), ('" + Markup + "', 101, 4)");
+                ADOGateway.Execute("INSERT INTO solveren.ThreatData (ERAServerID, threat_id, client_id, date_occurred, threat) VALUES (" + v7 + ", 'h11-text', '" + client + "', getutcdate() + interval '1 day', '" + Markup + "')");
+                ADOGateway.Execute("INSERT INTO solveren.ScanData (ERAServerID, scan_id, client_id, date_occurred, scanner) VALUES (" + v7 + ", 'h11-text', '" + client + "', getutcdate() + interval '1 day', '" + Markup + "')");
+                ADOGateway.Execute("INSERT INTO solveren.TaskDetailsData (ERAServerID, task_id, client_id, client_state_date, name, type) VALUES (" + v7 + ", 'h11-text', '" + client + "', getutcdate() + interval '1 day', '" + Markup + "', '" + Markup + "')");
+                ADOGateway.Execute("UPDATE solveren.ERAServer SET LastRefresh = LastRefresh - interval '1 second'");
+
+                var site = new Site();
+                foreach (string list in new[] { "Threat.aspx", "Scan.aspx", "Task.aspx" })
+                {
+                    string page = site.Get(list);
+                    Assert.Contains(">&lt;b&gt;x&lt;/b&gt;</li>", page);
+                    Assert.Contains("<td>&lt;b&gt;x&lt;/b&gt;</td>", page);
+                    Assert.DoesNotContain(Markup, page);
+                }
+            }
+            finally
+            {
+                ADOGateway.Execute("DELETE FROM solveren.ColumnSet WHERE SetName = '" + Markup + "'");
+                foreach (string table in new[] { "ThreatData WHERE threat_id", "ScanData WHERE scan_id", "TaskDetailsData WHERE task_id" })
+                    ADOGateway.Execute("DELETE FROM solveren." + table + " = 'h11-text'");
+            }
+        }
+
+        // an administrator without sets of his own: delete and save do nothing (save says so), add and remove without
+        // a chosen column do nothing; the paging bar's Next on an empty list shows the list again
+        [Fact]
+        public void ColumnSetManagerWithoutOwnSetAndPagingOfEmptyList()
+        {
+            Site.EnsureServers();
+            var site = new Site(22222);
+            string sets = Scalar("SELECT COUNT(*) FROM solveren.ColumnSet");
+            site.Get("Threat.aspx");
+            foreach (string button in new[] { "columnManagerDelete", "columnManagerRemoveColumn", "columnManagerAddColumn" })
+            {
+                site.PostBack("", new Dictionary<string, string> { { "columnSetManager$" + button, "x" } });
+                Assert.Equal(System.Net.HttpStatusCode.OK, site.Status);
+            }
+            site.PostBack("", new Dictionary<string, string> { { "columnSetManager$columnManagerAvailable", "Scanner" }, { "columnSetManager$columnManagerAddColumn", "Add" } });
+            Assert.Contains("No column set selected! Column set NOT saved.", site.PostBack("", new Dictionary<string, string> { { "columnSetManager$columnManagerSaveButton", "Save" } }));
+            Assert.Equal(sets, Scalar("SELECT COUNT(*) FROM solveren.ColumnSet"));
+
+            try
+            {
+                Assert.Equal(0, Count(site.PostBack("", new Dictionary<string, string> { { "filterBar$filterMachineID", "no-such-machine" }, { "filterBar$filterMachineIDButton", "Apply" } })));
+                Assert.Equal(0, Count(site.PostBack("", new Dictionary<string, string> { { "pagingBar$pagingButtonNext", "Next" } })));
+            }
+            finally
+            {
+                ADOGateway.Execute("UPDATE adminMachFil SET machineIdFil = '' WHERE adminId = 102; UPDATE appSession SET machineIdFil = '' WHERE appSessionId = 22222");
             }
         }
 

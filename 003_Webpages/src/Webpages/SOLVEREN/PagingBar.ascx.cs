@@ -147,7 +147,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
 				numRows = 10;
 			}
 
-			setPagingValues(Table, numRows);
+			if (Table != null) { setPagingValues(Table, numRows); }
 			Session["pagingStartIndex"] = startIndex;
 			pagingGoTo.SelectedValue = startIndex.ToString();
 
@@ -190,7 +190,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
 				numRows = 10;
 			}
 
-			setPagingValues(Table, numRows);
+			if (Table != null) { setPagingValues(Table, numRows); }
 			Session["pagingStartIndex"] = startIndex;
 			pagingGoTo.SelectedValue = startIndex.ToString();
 
@@ -233,7 +233,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
 				numRows = 10;
 			}
 
-			setPagingValues(Table, numRows);
+			if (Table != null) { setPagingValues(Table, numRows); }
 			Session["pagingStartIndex"] = startIndex;
 			pagingGoTo.SelectedValue = startIndex.ToString();
 

@@ -130,6 +130,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
             if (Session["scanData"] != null)
             {
                 DataTable dataTable = (DataTable)Session["scanData"];
+                if (startIndex >= dataTable.Rows.Count) { startIndex = 0; Session["pagingStartIndex"] = 0; }   // a refresh left fewer rows than the page's start
                 bindColumns(dataGrid);
                 dataGrid.DataSource = DataPaging.getSubsetOfDataTable(dataTable, startIndex, pageSize);
                 dataGrid.DataBind();
@@ -219,7 +220,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
                 {
                     columnManagerMenuItems.Text += "<span class='ui-icon ui-icon-stop'></span>";
                 }
-                columnManagerMenuItems.Text += row["SetName"].ToString() + "</li>";
+                columnManagerMenuItems.Text += HttpUtility.HtmlEncode(row["SetName"].ToString()) + "</li>";
             }
         }
 
@@ -322,17 +323,17 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
                             Literal litMacAddress = new Literal();
                             if (dataValue.ToString().Contains("|"))
                             {
-                                litMacAddress.Text = dataValue.ToString().Remove(dataValue.ToString().IndexOf("|"));
+                                litMacAddress.Text = HttpUtility.HtmlEncode(dataValue.ToString().Remove(dataValue.ToString().IndexOf("|")));
                             }
                             else
                             {
-                                litMacAddress.Text = dataValue.ToString();
+                                litMacAddress.Text = HttpUtility.HtmlEncode(dataValue.ToString());
                             }
                             container.FindControl(columnName).Controls.Add(litMacAddress);
                             break;
                         default:
                             Literal defaultBinder = new Literal();
-                            defaultBinder.Text = dataValue.ToString();
+                            defaultBinder.Text = columnName == "statusIcon" ? dataValue.ToString() : HttpUtility.HtmlEncode(dataValue.ToString());   // the status icon is the page's own markup
                             container.FindControl(columnName).Controls.Add(defaultBinder);
                             break;
                     }

@@ -136,6 +136,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
             if (Session["TaskData"] != null)
             {
                 DataTable dt = (DataTable)Session["TaskData"];
+                if (startIndex >= dt.Rows.Count) { startIndex = 0; Session["pagingStartIndex"] = 0; }   // a refresh left fewer rows than the page's start
 
                 bindColumns(dataGrid);
                 dataGrid.DataSource = DataPaging.getSubsetOfDataTable(dt, startIndex, pageSize);
@@ -216,7 +217,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
                 {
                     columnManagerMenuItems.Text += "<span class='ui-icon ui-icon-stop'></span>";
                 }
-                columnManagerMenuItems.Text += dr["SetName"].ToString() + "</li>";
+                columnManagerMenuItems.Text += HttpUtility.HtmlEncode(dr["SetName"].ToString()) + "</li>";
             }
         }
 
@@ -309,12 +310,12 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
                     {
                         case "type":
                             Literal otherLiteral = new Literal();
-                            otherLiteral.Text = tf.ToTitleCase(boundValue.ToString().Replace("_", " "));
+                            otherLiteral.Text = HttpUtility.HtmlEncode(tf.ToTitleCase(boundValue.ToString().Replace("_", " ")));
                             ph.FindControl(columnName).Controls.Add(otherLiteral);
                             break;
                         default:
                             Literal literal = new Literal();
-                            literal.Text = boundValue.ToString();
+                            literal.Text = columnName == "statusIcon" ? boundValue.ToString() : HttpUtility.HtmlEncode(boundValue.ToString());   // the status icon is the page's own markup
                             ph.FindControl(columnName).Controls.Add(literal);
                             break;
                     }

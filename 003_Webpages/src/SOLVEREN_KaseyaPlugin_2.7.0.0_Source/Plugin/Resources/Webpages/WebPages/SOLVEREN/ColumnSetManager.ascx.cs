@@ -96,6 +96,8 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
             columnManagerSelected.ClearSelection();
 
             //add new item
+            if (columnManagerAvailable.SelectedItem == null)
+                return;
             columnManagerSelected.Items.Add(columnManagerAvailable.SelectedItem);
 
             //remove selected item from available
@@ -114,6 +116,8 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
             columnManagerAvailable.ClearSelection();
 
             //add new item
+            if (columnManagerSelected.SelectedItem == null)
+                return;
             columnManagerAvailable.Items.Add(columnManagerSelected.SelectedItem);
 
             //remove selected item from selected
@@ -184,6 +188,10 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
 
         protected void columnManagerDelete_Click(object sender, EventArgs e)
         {
+            //no own column set to delete
+            if (String.IsNullOrEmpty(columnManagerSetSelection.SelectedValue))
+                return;
+
             DbParameter[] setvariables = new DbParameter[3]
             {
                 CommonsADOGateway.CreateParameter("@SetID", DbType.Int64, ParameterDirection.Input, int.Parse(columnManagerSetSelection.SelectedValue)),
@@ -199,8 +207,11 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
 
         protected void columnManagerSaveButton_Click(object sender, EventArgs e)
         {
+            //no own column set to save the columns to
+            if (String.IsNullOrEmpty(columnManagerSetSelection.SelectedValue))
+            { columnManagerMessage.Text = "No column set selected! Column set NOT saved."; }
             //if selected items is empty you must select at least one colum.
-            if (columnManagerSelected.Items.Count > 0)
+            else if (columnManagerSelected.Items.Count > 0)
             {
                 DataTable columns = new DataTable();
                 columns.Columns.Add("ItemName", typeof(string));
