@@ -135,24 +135,35 @@ namespace Security.Tests
         public void V5PolicyIsCreatedEditedDownloadedAndDeletedOnTheServer()
         {
             var (v7, v5) = Site.EnsureServers();
-            string name = "Kaseya v5 " + Stamp, parent = PolicyId(v5, "Server Policy (1.0.0000)"), id = null;
+            string name = "Kaseya v5 & " + Stamp, parent = PolicyId(v5, "Server Policy (1.0.0000)"), id = null;
+            // a policy file beside the site, named from the temp folder: not read
+            string outside = System.IO.Path.Combine(Root, ".site", "outside-" + Stamp + ".xml"), outsideName = "../../../.." + outside;
+            System.IO.File.WriteAllText(outside, PolicyXml("outside"));
             var site = new Site();
             try
             {
                 Select(site, parent, v5);
                 site.PostBack("", F("actionBarNewV5", "New"));
+                site.PostBack("", F("modalNewNameV5", name, "uploadFileName", outsideName, "actionBarNewSaveV5", "Save"));
+                Assert.Null(PolicyId(v5, name + " (1.0.0000)"));
                 site.PostBack("", F("modalNewNameV5", name, "uploadFileName", Upload(PolicyXml("first")), "actionBarNewSaveV5", "Save"));
                 id = PolicyId(v5, name + " (1.0.0000)");
                 Assert.NotNull(id);
                 Assert.Equal("Server Policy (1.0.0000)(ERA5-SERVER)", Policy(id)["parent_policy"]);
                 Assert.True(Under(site.Page, name + " (1.0.0000)(ERA5-SERVER)", "Server Policy (1.0.0000)(ERA5-SERVER)"));
+                Assert.Contains(">" + System.Net.WebUtility.HtmlEncode(name) + " (1.0.0000)(ERA5-SERVER)</span>", site.Page);
 
                 Select(site, id, v5);
                 site.PostBack("", F("actionBarEditV5", "Edit"));
-                Assert.Contains(">" + name + " (1.0.0000)</span>", site.Page);
+                Assert.Contains(">" + System.Net.WebUtility.HtmlEncode(name) + " (1.0.0000)</span>", site.Page);
                 site.PostBack("", F("modalEditIsDefaultV5", "on", "uploadFileName", Upload(PolicyXml("second")), "actionBarEditSaveV5", "Save"));
                 Assert.Equal("Default Clients Policy", Policy(id)["flags"].ToString());
                 Assert.Equal("", Policy(parent)["flags"].ToString());
+
+                // edited with the file beside the site: the download below still has the uploaded one
+                Select(site, id, v5);
+                site.PostBack("", F("actionBarEditV5", "Edit"));
+                site.PostBack("", F("uploadFileName", outsideName, "actionBarEditSaveV5", "Save"));
 
                 Select(site, id, v5);
                 site.PostBack("", F("actionBarDownload", "Download"));
@@ -166,6 +177,7 @@ namespace Security.Tests
             }
             finally
             {
+                System.IO.File.Delete(outside);
                 if (id != null) { Select(site, id, v5); site.PostBack("", F("actionBarDeleteSubmit", "Delete")); }
                 // the seeded default clients policy again
                 Select(site, parent, v5);
@@ -194,7 +206,7 @@ namespace Security.Tests
         {
             const string Endpoint = "solveren.local.products.endpoint";
             var (v7, v5) = Site.EnsureServers();
-            string name = "Kaseya v7 " + Stamp, id = null;
+            string name = "Kaseya v7 & 1/2 " + Stamp, id = null;
             var site = new Site();
             try
             {
@@ -215,6 +227,7 @@ namespace Security.Tests
                 Assert.Matches("^[0-9a-f-]{36}$", row["policy_id"].ToString());
                 Assert.True(Under(site.Page, name, "ESET Security Product for Windows"));
                 Assert.True(Under(site.Page, name, "Custom Policies"));
+                Assert.Contains(">" + System.Net.WebUtility.HtmlEncode(name) + "</span>", site.Page);
 
                 // open it, change one setting, Save: the policy the plug-in reads back from the ERA server has the change
                 Select(site, id, v7);
@@ -240,6 +253,12 @@ namespace Security.Tests
                 site.PostBack("", F("actionBarDownload", "Download"));
                 Assert.Contains("\"name\":\"" + name + " b\"", site.Page);
                 Assert.Contains("\"data\":\"" + row["data"] + "\"", site.Page);
+
+                // the second administrator, without the right to delete, submits the delete dialog: the policy stays
+                var other = new Site(22222);
+                Select(other, id, v7);
+                other.PostBack("", F("actionBarDeleteSubmit", "Delete"));
+                Assert.NotNull(Policy(id));
 
                 Select(site, id, v7);
                 site.PostBack("", F("actionBarDeleteSubmit", "Delete"));
@@ -383,6 +402,10 @@ namespace Security.Tests
                 site.PostBack("", F("actionBarAssignPolicyGroupSave", "Save"));
                 Assert.Equal("200000000000000002", Scalar("SELECT string_agg(GroupName::text, ',') FROM solveren.PolicyMachineGroup WHERE policy_id = '" + id + "'"));
                 Assert.Contains("Groups (1)", site.Page);
+                // Save posted again once the dialog's choice is saved: the assignment stays
+                Select(site, id, v7);
+                site.PostBack("", F("actionBarAssignPolicyGroupSave", "Save"));
+                Assert.Equal("200000000000000002", Scalar("SELECT string_agg(GroupName::text, ',') FROM solveren.PolicyMachineGroup WHERE policy_id = '" + id + "'"));
 
                 Site.Refresh();
                 Assert.Contains("Antivirus - Balanced", Requested(v7, "WS-ALPHA"));

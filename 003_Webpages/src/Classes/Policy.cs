@@ -73,19 +73,19 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                         switch (server.Version)
                         {
                             case "5":
-                                tmpFile = policyData.Rows[0]["Name"].ToString().Replace(" ", "_") + ".xml";
+                                tmpFile = System.IO.Path.GetFileName(policyData.Rows[0]["Name"].ToString().Replace(" ", "_")) + ".xml";
                                 path = System.IO.Path.GetTempPath() + tmpFile;
                                 server.V5Server.getData(G1_Server.dataType.ERA_DATA_POLICY, Convert.ToUInt32(policyData.Rows[0]["policy_id"].ToString()), path);
                                 break;
                             case "6":
                             case "7":
-                                tmpFile = policyData.Rows[0]["Name"].ToString().Replace(" ", "_") + ".dat";
+                                tmpFile = System.IO.Path.GetFileName(policyData.Rows[0]["Name"].ToString().Replace(" ", "_")) + ".dat";
                                 path = System.IO.Path.GetTempPath() + tmpFile;
                                 System.IO.File.WriteAllText(path, G2_Server.Policy.exportPolicy(policyData.Rows[0]["policy_id"].ToString()), System.Text.Encoding.Default);
                                 break;
                         }
                     }
-                }catch(Exception ex){ Plugin.writeLog(ex.Message, true); }
+                }catch(Exception ex){ Plugin.writeLog(ex.Message, true); tmpFile = ""; }
             }
 
             return tmpFile;

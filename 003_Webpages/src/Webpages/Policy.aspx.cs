@@ -55,7 +55,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
                         DataTable policyData = ADOGateway.InvokeSimpleQuery("SELECT * FROM solveren.PolicyData WHERE ERAServerID = " + era["ID"].ToString() + " AND parent_policy = 'N/A' ORDER BY Name");
                         foreach (DataRow policyRow in policyData.Rows)
                         {
-                            String nodeText = policyRow["Name"].ToString() + "(" + policyRow["primary_server"].ToString() + ")";
+                            String nodeText = Server.HtmlEncode(policyRow["Name"].ToString() + "(" + policyRow["primary_server"].ToString() + ")");
                             CustomTreeNode tvPolicy = CreateNode(nodeText, policyRow["ID"].ToString(), era["ID"].ToString());
                             tvPolicy.ImageUrl = "images/eratree-policy.png";
                             tvPolicy.SelectAction = TreeNodeSelectAction.None;
@@ -261,7 +261,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
                         DataTable policyData = ADOGateway.InvokeSimpleQuery("SELECT * FROM solveren.PolicyData WHERE ERAServerID = " + era["ID"].ToString() + " ORDER BY Priority DESC, Name ASC");
                         foreach (DataRow policyRow in policyData.Rows)
                         {
-                            String nodeText = policyRow["Name"].ToString();
+                            String nodeText = Server.HtmlEncode(policyRow["Name"].ToString());
                             CustomTreeNode tvPolicy = CreateNode(nodeText, policyRow["ID"].ToString(), era["ID"].ToString());
                             if (policyRow["enabled"].ToString() == "1")
                             {
@@ -486,10 +486,10 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
                     {
                         for (int j = childNodesTable.Rows.Count - 1; j >= 0; j--)
                         {
-                            CustomTreeNode tvMatchNode = FindChildNode(tvEra, childNodesTable.Rows[j]["parent_policy"].ToString());
+                            CustomTreeNode tvMatchNode = FindChildNode(tvEra, Server.HtmlEncode(childNodesTable.Rows[j]["parent_policy"].ToString()));
                             if (tvMatchNode != null)
                             {
-                                CustomTreeNode tvPolicy = CreateNode(childNodesTable.Rows[j]["Name"].ToString() + "(" + childNodesTable.Rows[j]["primary_server"].ToString() + ")", childNodesTable.Rows[j]["id"].ToString(), tvEraId);
+                                CustomTreeNode tvPolicy = CreateNode(Server.HtmlEncode(childNodesTable.Rows[j]["Name"].ToString() + "(" + childNodesTable.Rows[j]["primary_server"].ToString() + ")"), childNodesTable.Rows[j]["id"].ToString(), tvEraId);
                                 tvPolicy.SelectAction = TreeNodeSelectAction.None;
 
                                 if (childNodesTable.Rows[j]["enabled"].ToString() == "1")
@@ -726,7 +726,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
             DataTable dt = ADOGateway.InvokeSimpleQuery("SELECT * FROM solveren.PolicyData WHERE ID = " + SqlNumber(selectedNodePolicyId.Value));
             if (dt != null && dt.Rows.Count > 0)
             {
-                modalEditNameV5.Text = dt.Rows[0]["name"].ToString();
+                modalEditNameV5.Text = Server.HtmlEncode(dt.Rows[0]["name"].ToString());
                 modalEditErrorV5.Text = "";
 
                 if (dt.Rows[0]["flags"].ToString().Contains("Default Clients Policy"))
@@ -806,7 +806,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
 
             if (!string.IsNullOrEmpty(selectedNodeValue) && !string.IsNullOrEmpty(modalNewNameV5.Text))
             {
-                string error = Common.Policy.addV5Policy(modalNewNameV5.Text, Path.GetTempPath() + uploadFileName.Value, selectedNodeValue, modalNewIsDefaultV5.Checked);
+                string error = Common.Policy.addV5Policy(modalNewNameV5.Text, Path.GetTempPath() + Path.GetFileName(uploadFileName.Value), selectedNodeValue, modalNewIsDefaultV5.Checked);
                 if (error == "")
                 {
                     Plugin.writeAuditLog(appSession.AdminId.ToString(), "Created new ERA policy: " + modalNewNameV5.Text);
@@ -842,7 +842,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
 
                 if (uploadFileName.Value != "")
                 {
-                    error = Common.Policy.editV5Policy(modalEditNameV5.Text, Path.GetTempPath() + uploadFileName.Value, policyId, isDefault);
+                    error = Common.Policy.editV5Policy(modalEditNameV5.Text, Path.GetTempPath() + Path.GetFileName(uploadFileName.Value), policyId, isDefault);
                 }
                 else
                 {
@@ -851,7 +851,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
 
                 if (error == "")
                 {
-                    Plugin.writeAuditLog(appSession.AdminId.ToString(), "Modified ERA policy: " + modalEditNameV5.Text);
+                    Plugin.writeAuditLog(appSession.AdminId.ToString(), "Modified ERA policy: " + Server.HtmlDecode(modalEditNameV5.Text));
                     Response.Redirect(Request.RawUrl);
                 }
                 else
@@ -969,7 +969,10 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
 
         protected void actionBarDeleteSubmit_Click(object sender, EventArgs e)
         {
-            Common.Policy.deletePolicy(selectedNodePolicyId.Value);
+            if (funcDelete && ADOGateway.ExecuteScalarInt("SELECT COUNT(*) FROM solveren.PolicyData a JOIN solveren.ERAServer b ON a.ERAServerID = b.ID WHERE a.ID = " + SqlNumber(selectedNodePolicyId.Value) + " AND b.PartitionID = '" + appSession.PartitionStr + "'") == 1)
+            {
+                Common.Policy.deletePolicy(selectedNodePolicyId.Value);
+            }
 
             Response.Redirect(Request.RawUrl);
         }
@@ -987,6 +990,10 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
         protected void actionBarAssignPolicyGroupSave_Click(object sender, EventArgs e)
         {
             Dictionary<string, Classes.AssignmentTarget> assignedTarget = (Dictionary<string, Classes.AssignmentTarget>)Session["AssignedTargets"];
+            if (assignedTarget == null)
+            {
+                return;
+            }
 
             //
             // Unassign groups that were passed

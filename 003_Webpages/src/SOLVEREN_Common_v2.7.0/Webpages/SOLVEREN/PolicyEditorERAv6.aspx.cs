@@ -29,6 +29,8 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
                 catch (Exception ex)
                 {
                     Plugin.writeLog(ex.Message + " " + ex.StackTrace, false);
+                    policyEditMessages.Text = "Error loading policy editor.";
+                    return;
                 }
 
                 //clear dropdowns 
@@ -47,7 +49,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
                 policyEditPageHeader.Text = "New Policy";
                 ERAv6PolicyEditor.Controls.Add(policyEditor);
             }
-            else if (Session["pe_policyID"] != null && Session["pe_action"].ToString() == "edit")
+            else if (Session["pe_policyID"] != null && Session["pe_action"] != null && Session["pe_action"].ToString() == "edit")
             {
                 policyEditPageHeader.Text = "Edit Policy";
                 long policyId;
