@@ -213,7 +213,8 @@ namespace Security.Tests
         }
 
         // each administrator sees only their own dashboards; parts (charts and the table part) count and list only the
-        // session's filtered agents; a part whose query fails renders empty instead of breaking the page
+        // session's filtered agents; a part sorted by none of its columns lists its rows unsorted; another administrator
+        // can neither open nor delete a part of a dashboard not theirs
         [Fact]
         public void Dashboard_OwnDashboardsAndPartDataOfFilteredAgents()
         {
@@ -244,11 +245,61 @@ namespace Security.Tests
                 Assert.Contains("<td>ws-alpha.workstations.root</td><td>Win32/Adware.Example.A</td>", operatorPage);
                 Assert.DoesNotContain("srv-gamma", operatorPage);
                 Assert.Contains("h11 broken</span>", operatorPage);
+                Assert.Matches("<td>ws-alpha\\.workstations\\.root</td>\\s*</tr>", operatorPage);   // the broken part's one column
+
+                var op = new Site(22222);
+                Open(op, boards[1]);
+                string own = Scalar("SELECT ID FROM solveren.DashboardPart WHERE DashboardID = " + boards[1] + " AND Position = 1"),
+                    foreign = Scalar("SELECT ID FROM solveren.DashboardPart WHERE DashboardID = " + boards[0] + " AND Position = 1");
+                Assert.DoesNotContain("value=\"h11 bar\"", op.PostBack("", Site.F("actionBarDashboardDdl", boards[1], "currentDashPartID", foreign, "actionBarDashboardPartEdit", "x")));
+                Assert.Contains("value=\"h11 bar\"", op.PostBack("", Site.F("actionBarDashboardDdl", boards[1], "currentDashPartID", own, "actionBarDashboardPartEdit", "x")));
+                op.PostBack("", Site.F("actionBarDashboardDdl", boards[1], "currentDashPartID", foreign, "actionBarDashboardPartDelete", "x"));
+                Assert.Equal("1", Scalar("SELECT COUNT(*) FROM solveren.DashboardPart WHERE ID = " + foreign));
             }
             finally
             {
                 foreach (string board in boards)
                     ADOGateway.Execute("DELETE FROM solveren.DashboardPart WHERE DashboardID = " + board + "; DELETE FROM solveren.Dashboard WHERE ID = " + board);
+            }
+        }
+
+        // a chart sorts only by a column its dialog offers (x, y, count of y): sorted by any other, it shows its data unsorted
+        [Fact]
+        public void Dashboard_ChartSortedByNoneOfItsColumnsShowsItsData()
+        {
+            Site.EnsureServers();
+            string board = Scalar("INSERT INTO solveren.Dashboard (Name, AdminID) VALUES ('h11 sort', 101) RETURNING ID");
+            try
+            {
+                ADOGateway.Execute("INSERT INTO solveren.DashboardPart (DashboardID, Name, Type, Position, Data) SELECT " + board + ", 'h11 ' || t, t, p, '"
+                    + ItemId("Threats", "Machine ID") + "|" + ItemId("Threats", "Threat") + "|10|no_such_column|ASC|False' FROM (VALUES ('pie', 1), ('bar', 2), ('line', 3)) AS c(t, p)");
+                Assert.Equal(3, Regex.Matches(Open(new Site(), board), "\\{x:'srv-gamma\\.servers\\.root',y:").Count);
+            }
+            finally
+            {
+                ADOGateway.Execute("DELETE FROM solveren.DashboardPart WHERE DashboardID = " + board + "; DELETE FROM solveren.Dashboard WHERE ID = " + board);
+            }
+        }
+
+        // the debug log turns to its next page only while its administrator still has the right (1380305)
+        [Fact]
+        public void DebugLog_PagesOnlyWithItsRight()
+        {
+            ADOGateway.Execute("INSERT INTO solveren.PluginLog (Date, Message) SELECT timezone('utc', now()) + interval '1 day' + g * interval '1 second', "
+                + "'h11-log ' || g FROM generate_series(0, 59) g");
+            try
+            {
+                var site = new Site();
+                Assert.Contains("<td>h11-log 59</td>", site.Get("DebugLog.aspx"));
+                ADOGateway.Execute("INSERT INTO dbo.funcaccess (id, admingroupid) VALUES (1380305, 2)");
+                string page = site.PostBack("pluginLog", null, "Page$2");
+                Assert.StartsWith("Access Deined", page);
+                Assert.DoesNotContain("<td>h11-log 0</td>", page);   // page 2
+            }
+            finally
+            {
+                ADOGateway.Execute("DELETE FROM dbo.funcaccess WHERE id = 1380305 AND admingroupid = 2");
+                ADOGateway.Execute("DELETE FROM solveren.PluginLog WHERE Message LIKE 'h11-log %'");
             }
         }
     }

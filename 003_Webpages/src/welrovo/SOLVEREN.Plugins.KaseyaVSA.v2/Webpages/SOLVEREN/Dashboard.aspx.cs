@@ -82,6 +82,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN {
 
 		protected void populateActionBarDashboardDdl() {
 			actionBarDashboardDdl.Items.Clear();
+			actionBarDelete.Visible = false;
 			DataTable data = ADOGateway.InvokeSimpleQuery("SELECT * FROM solveren.Dashboard WHERE AdminID = " + appSession.AdminId + " ORDER BY ID ASC");
 			if (data != null && data.Rows.Count > 0) {
 				actionBarDelete.Visible = true;
@@ -227,14 +228,14 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN {
 		protected void actionBarDashboardPartDelete_Click(object sender, EventArgs e) {
 			string partID = numericId(currentDashPartID.Value);
 			if (partID != null) {
-				ADOGateway.Execute("DELETE FROM solveren.DashboardPart WHERE ID = " + partID);
+				ADOGateway.Execute("DELETE FROM solveren.DashboardPart WHERE ID = " + partID + " AND DashboardID IN (SELECT ID FROM solveren.Dashboard WHERE AdminID = " + appSession.AdminId + ")");
 			}
 			loadDashboard();
 		}
 
 		protected void actionBarDashboardPartEdit_Click(object sender, EventArgs e) {
 			string partID = numericId(currentDashPartID.Value);
-			DataTable data = partID == null ? null : ADOGateway.InvokeSimpleQuery("SELECT * FROM solveren.DashboardPart WHERE ID = " + partID);
+			DataTable data = partID == null ? null : ADOGateway.InvokeSimpleQuery("SELECT * FROM solveren.DashboardPart WHERE ID = " + partID + " AND DashboardID IN (SELECT ID FROM solveren.Dashboard WHERE AdminID = " + appSession.AdminId + ")");
 			if (data != null && data.Rows.Count == 1) {
 				modalDashboardPartPosition.Value = data.Rows[0]["Position"].ToString();
 				modalDashboardPartName.Text = data.Rows[0]["Name"].ToString();

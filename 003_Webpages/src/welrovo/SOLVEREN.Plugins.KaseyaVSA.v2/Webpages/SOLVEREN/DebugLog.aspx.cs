@@ -39,6 +39,8 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN {
 		}
 
 		protected void pluginLog_PageIndexChanging(object sender, GridViewPageEventArgs e) {
+			if (!funcOptionsEnabled || appSession.PartitionStr != "1")
+				return;
 			pluginLog.PageIndex = e.NewPageIndex;
 			loadGridData();
 		}

@@ -52,7 +52,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN.dashparts
                     {
                         DataTable dashParts = Kaseya.DataAccess.ADO.ADOGateway.InvokeSimpleQuery("SELECT * FROM solveren.DashboardPartItems WHERE ViewValue IN (SELECT ViewValue FROM solveren.DashboardPartItems WHERE ID = " + xItemID + ")");
 
-                        if (dashParts != null && dashParts.Rows.Count > 0)
+                        if (dashParts != null && dashParts.Rows.Count > 0 && dashParts.Select("ID = " + inputData[1]).Any())
                         {
                             string viewValue = dashParts.Rows[0]["ViewValue"].ToString();
                             string xAxis = dashParts.Select("ID = " + inputData[0]).First()["ItemValue"].ToString();
@@ -75,7 +75,8 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN.dashparts
                                 maxResult = topCount.ToString();
                             }
 
-                            if (!string.IsNullOrEmpty(inputData[3]))
+                            //Sort only by a column the part dialog offers: x, y or the count of y
+                            if (new[] { xAxis, yAxis, "COUNT(" + yAxis + ")" }.Contains(inputData[3]))
                             {
                                 sortColumn = inputData[3];
 

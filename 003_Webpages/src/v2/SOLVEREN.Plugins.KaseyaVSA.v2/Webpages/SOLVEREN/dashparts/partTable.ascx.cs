@@ -26,11 +26,11 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN.dashparts
                     Kaseya.Commons.DataAccess.ADO.ADOGateway.CreateParameter("@tableName", DbType.String, 100, ParameterDirection.InputOutput, "")
                 };
 
-                if (inputData.Length >= 4 && Kaseya.Commons.DataAccess.ADO.ADOGateway.ExecuteScalarIntSProc("dbo.sp_GetFilteredMachineList", spParameters) == 0)
+                if (inputData.Length >= 4 && inputData.Take(inputData.Length - 2).All(i => int.TryParse(i, out _)) && Kaseya.Commons.DataAccess.ADO.ADOGateway.ExecuteScalarIntSProc("dbo.sp_GetFilteredMachineList", spParameters) == 0)
                 {
                     DataTable dashParts = Kaseya.DataAccess.ADO.ADOGateway.InvokeSimpleQuery("SELECT * FROM solveren.DashboardPartItems WHERE ViewValue IN (SELECT ViewValue FROM solveren.DashboardPartItems WHERE ID = " + inputData[0] + ")");
 
-                    if (dashParts != null && dashParts.Rows.Count > 0)
+                    if (dashParts != null && dashParts.Rows.Count > 0 && inputData.Take(inputData.Length - 3).All(i => dashParts.Select("ID = " + i).Any()))
                     {
                         string viewValue = dashParts.Rows[0]["ViewValue"].ToString();
 
@@ -49,8 +49,12 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN.dashparts
 
                         query += " FROM " + viewValue + "(" + appSession.AdminId + ")";
                         query += " WHERE agentGuid IN (SELECT agentGUID FROM " + spParameters[1].Value.ToString() + ")";
-                        query += " ORDER BY " + inputData[inputData.Length - 2];
-                        query += " " + inputData[inputData.Length - 1];
+                        //Sort only by one of the part's columns
+                        if (inputData.Take(inputData.Length - 3).Any(i => dashParts.Select("ID = " + i).First()["ItemValue"].ToString() == inputData[inputData.Length - 2]))
+                        {
+                            query += " ORDER BY " + inputData[inputData.Length - 2];
+                            query += " " + (inputData[inputData.Length - 1].Trim().Equals("DESC", StringComparison.OrdinalIgnoreCase) ? "DESC" : "ASC");
+                        }
 
                         try
                         {
