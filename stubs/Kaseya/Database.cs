@@ -4,6 +4,7 @@
 using System;
 using System.Configuration;
 using System.Data;
+using System.Data.Common;
 using System.Web.Configuration;
 using System.Web.Hosting;
 using Npgsql;
@@ -43,6 +44,17 @@ namespace Kaseya.DataAccess
             using (NpgsqlConnection connection = Open())
             using (var command = new NpgsqlCommand(TSqlRewriter.Rewrite(sql), connection))
                 return Fill(command);
+        }
+
+        public static DataTable Query(string sql, DbParameter[] parameters)
+        {
+            using (NpgsqlConnection connection = Open())
+            using (var command = new NpgsqlCommand(TSqlRewriter.Rewrite(sql), connection))
+            {
+                foreach (DbParameter parameter in parameters)
+                    command.Parameters.Add(Kaseya.Commons.DataAccess.ADO.ADOGateway.Inline(parameter));
+                return Fill(command);
+            }
         }
 
         public static object Scalar(string sql)
