@@ -106,6 +106,16 @@ namespace Security.Tests
                 Assert.DoesNotContain("<td>" + name + "</td>", site.Page);
                 Assert.Equal(0, Count("solveren.Notification WHERE ID = " + id));
                 Assert.Equal(0, Count("solveren.NotificationMachine WHERE NotificationID = " + id) + Count("solveren.NotificationActionSet WHERE NotificationID = " + id));
+
+                // the other scope's notification, posted in the selection, is neither opened for editing nor deleted
+                string op = Scalar("SELECT ID FROM solveren.Notification WHERE Name = '" + name + "-op'");
+                site.PostBack("", F("selectedRows", other + "|" + name + "-2|,", "loadProperties", ""));
+                site.PostBack("", F("selectedRows", op + "|" + name + "-op|,", "actionBarEdit", "Edit"));
+                Assert.DoesNotContain(name + "-op", site.Get("NotificationEditor.aspx"));
+                site.Get("Notification.aspx");
+                site.PostBack("", F("selectedRows", other + "|" + name + "-2|,", "loadProperties", ""));
+                site.PostBack("", F("selectedRows", op + "|" + name + "-op|,", "actionBarDelete", "Delete"));
+                Assert.Equal(1, Count("solveren.Notification WHERE ID = " + op));
             }
             finally { Delete(name); }
         }
@@ -236,6 +246,35 @@ namespace Security.Tests
             finally { DeleteAndReadBack(name); }
         }
 
+        // a threat that comes in while a run is going on (here: as the run marks the notification triggered, once) is seen by the
+        // next run
+        [Fact]
+        public void ThreatsComingInDuringARunAreSeenByTheNext()
+        {
+            string name = "n-late-" + Stamp, to = "late-" + Stamp + "@example.local";
+            try
+            {
+                Site.EnsureServers();
+                string id = Add(name, "solveren.vThreats", "threat", "LIKE", name, 0, new[] { "EMAIL:" + to }, Beta);
+                string copy = " SELECT EraServerID, '" + name + "-{0}', client_id, '" + name + "' FROM solveren.ThreatData WHERE ";
+                ADOGateway.Execute("INSERT INTO solveren.ThreatData (EraServerID, threat_id, client_id, threat)" + string.Format(copy, 1)
+                    + "ID IN (SELECT ID FROM solveren.vThreats WHERE agentGuid = " + Beta + ") LIMIT 1");
+                ADOGateway.Execute("CREATE RULE late_threat AS ON UPDATE TO solveren.Notification WHERE NEW.ID = " + id + " AND OLD.LastTriggered IS NULL"
+                    + " DO ALSO INSERT INTO solveren.ThreatData (EraServerID, threat_id, client_id, threat)" + string.Format(copy, 2) + "threat_id = '" + name + "-1'");
+                Site.Refresh(); // a mail for each threat of WS-BETA
+                int first = Mails(to);
+                Assert.True(first >= 1);
+                Site.Refresh();
+                Assert.Equal(first + 1, Mails(to));
+            }
+            finally
+            {
+                ADOGateway.Execute("DROP RULE IF EXISTS late_threat ON solveren.Notification");
+                ADOGateway.Execute("DELETE FROM solveren.ThreatData WHERE threat_id LIKE '" + name + "-%'");
+                Delete(name);
+            }
+        }
+
         [Theory]
         [InlineData(3600, 1)]
         [InlineData(0, 2)]
@@ -255,17 +294,20 @@ namespace Security.Tests
         }
 
         // each kind of condition (text, LIKE, number, days ago, signature age, agent status) on WS-ALPHA as target;
-        // a condition holding only on a client that is no target, or one the database cannot evaluate, does nothing
+        // a condition holding only on a client that is no target, one the database cannot evaluate, or one with an operator
+        // its field does not offer, does nothing
         [Theory]
         [InlineData("computername", "=", "WS-ALPHA", true)]
         [InlineData("computername", "=", "WS-BETA", false)]
         [InlineData("client_name", "LIKE", "ALPH", true)]
         [InlineData("last_files_scanned", ">=", "0", true)]
         [InlineData("last_connected", ">", "0", true)]
+        [InlineData("last_connected", ">", "-1", true)]
         [InlineData("virus_signature_db", ">", "30", true)]
         [InlineData("online", "=", "Online", true)]
         [InlineData("online", "=", "Offline", false)]
         [InlineData("last_files_infected", ">", "many", false)]
+        [InlineData("last_files_scanned", "<>", "0", false)]
         public void ActionsRunOnlyWhereTheConditionsHold(string column, string op, string value, bool fires)
         {
             string name = "n-cond-" + Stamp, to = "cond-" + Stamp + "@example.local";

@@ -155,6 +155,8 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
 				catch (Exception ex)
 				{
 					Plugin.writeLog("Exception while deleting ERA server: " + ex.Message + " " + ex.StackTrace, true);
+					ScriptManager.RegisterStartupScript(this, typeof(Page), "deleteFailed", "alert('The ERA server could not be deleted.');", true);
+					return;
 				}
 
 				Response.Redirect(Request.RawUrl);

@@ -92,7 +92,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
                     if (!long.TryParse(notificationId, out parsedNotificationId))
                         return;
 
-                    DataTable dt = ADOGateway.InvokeSimpleQuery("SELECT Name FROM solveren.Notification WHERE ID = " + notificationId);
+                    DataTable dt = ADOGateway.InvokeSimpleQuery("SELECT Name FROM solveren.Notification WHERE ID = " + notificationId + " AND ScopeID = " + appSession.AdminScopeStr);
 
                     if (dt != null && dt.Rows.Count > 0)
                     {
@@ -199,6 +199,8 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
                 if (records[0].Contains('|'))
                 {
                     String notificationId = records[0].Split('|')[0];
+                    if (!inScope(notificationId))
+                        return;
 
                     DbParameter[] sprocParams = new DbParameter[] {
                         Kaseya.Commons.DataAccess.ADO.ADOGateway.CreateParameter("@NotificationID", System.Data.DbType.Int64, System.Data.ParameterDirection.Input, notificationId)
@@ -227,6 +229,8 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
                 if (records[0].Contains('|'))
                 {
                     String notificationId = records[0].Split('|')[0];
+                    if (!inScope(notificationId))
+                        return;
 
                     NotificationProperties dataProperties = (NotificationProperties)LoadControl("NotificationProperties.ascx");
                     dataProperties.notificationId = notificationId;
@@ -249,6 +253,13 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
             }
         }
 
+        //Whether the notification belongs to the admin's scope, the only ones the list shows
+        private bool inScope(string notificationId)
+        {
+            long parsedNotificationId;
+            return long.TryParse(notificationId, out parsedNotificationId)
+                && ADOGateway.ExecuteScalarString("SELECT ID FROM solveren.Notification WHERE ID = " + parsedNotificationId + " AND ScopeID = " + appSession.AdminScopeStr) != null;
+        }
 
     }
 }

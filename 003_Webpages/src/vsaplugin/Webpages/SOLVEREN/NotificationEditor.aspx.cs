@@ -444,8 +444,10 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
                 Session.Remove("notificationSet");
                 Response.Redirect("Notification.aspx");
             }
-            catch
+            catch (Exception ex) when (!(ex is System.Threading.ThreadAbortException))
             {
+                Common.Plugin.writeLog("Exception while saving notification: " + ex.Message + " " + ex.StackTrace, true);
+                ScriptManager.RegisterStartupScript((Page)this, typeof(Page), "saveFailed", "alert('The notification could not be saved completely. Please check it and save it again.');", true);
             }
             
         }
@@ -652,7 +654,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
                             ScriptManager.RegisterStartupScript((Page)this, typeof(Page), "triggerEdit", "notificationEditAction('alarm');", true);
                             break;
                         case ActionType.RUNSCRIPT:
-                            notificationActionProcedureDdl.SelectedValue = notificationActionProcedureDdl.Items.FindByValue(action.parameters).Value;
+                            notificationActionProcedureDdl.SelectedIndex = notificationActionProcedureDdl.Items.IndexOf(notificationActionProcedureDdl.Items.FindByValue(action.parameters));
                             notificationActionsDialogProcedure.Update();
                             ScriptManager.RegisterStartupScript((Page)this, typeof(Page), "triggerEdit", "notificationEditAction('procedure');", true);
                             break;

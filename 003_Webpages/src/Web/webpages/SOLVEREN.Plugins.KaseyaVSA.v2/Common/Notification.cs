@@ -22,26 +22,33 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
             
             if (Notifications != null && Notifications.Rows.Count > 0)
             {
+                //Threats and scans up to these are seen by this run; rows added meanwhile are left for the next one
+                string maxThreatId = ADOGateway.ExecuteScalarString("SELECT MAX([ID]) FROM solveren.ThreatData") ?? "0";
+                string maxScanId = ADOGateway.ExecuteScalarString("SELECT MAX([ID]) FROM solveren.ScanData") ?? "0";
+
                 foreach (DataRow currentNotification in Notifications.Rows)
                 {
                     DataTable actions = getNotificationActions(currentNotification["ID"].ToString());
                     DataTable triggers = getNotificationTriggers(currentNotification["ID"].ToString());
+                    List<DbParameter> parameters = new List<DbParameter>();
+                    bool triggerQueryFailed = false;
 
                     if (actions != null && triggers != null )
                     {
-                        string triggerQuery = buildTriggerQuery(triggers, currentNotification["ID"].ToString(), currentNotification["LastTriggered"].ToString(), currentNotification["LastThreatId"].ToString(), currentNotification["LastScanId"].ToString());
+                        string triggerQuery = buildTriggerQuery(triggers, currentNotification["ID"].ToString(), currentNotification["LastTriggered"].ToString(), currentNotification["LastThreatId"].ToString(), currentNotification["LastScanId"].ToString(), maxThreatId, maxScanId, parameters);
                         if (triggerQuery != "")
                         {
                             //Trigger Query String
                             DataTable actionableResults=null;
                             try
                             {
-                                actionableResults = ADOGateway.InvokeSimpleQuery(triggerQuery);
+                                actionableResults = ADOGateway.InvokeSimpleQuery(triggerQuery, parameters.ToArray());
                             }
                             catch (Exception ex)
                             {
                                 Plugin.writeLog("Notification query failed: (" + ex.Message + ") " + triggerQuery, false);
                                 actionableResults = null;
+                                triggerQueryFailed = true;
                             }
 
                             if (actionableResults != null && actionableResults.Rows.Count > 0)
@@ -83,14 +90,19 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                         else
                         {
                             Plugin.writeLog("Unable to create trigger query for " + currentNotification["ID"].ToString(), false);
+                            triggerQueryFailed = true;
                         }
                     }
 
                     ADOGateway.Execute("UPDATE solveren.Notification SET [LastTriggered] = GETUTCDATE() WHERE ID = " + currentNotification["ID"]);
 
-                    ADOGateway.Execute("UPDATE solveren.Notification SET [LastThreatId] = (SELECT MAX([ID]) FROM solveren.ThreatData) WHERE ID = " + currentNotification["ID"]);
+                    //A trigger query that failed leaves its threats and scans pending
+                    if (!triggerQueryFailed)
+                    {
+                        ADOGateway.Execute("UPDATE solveren.Notification SET [LastThreatId] = " + maxThreatId + " WHERE ID = " + currentNotification["ID"]);
 
-                    ADOGateway.Execute("UPDATE solveren.Notification SET [LastScanId] = (SELECT MAX([ID]) FROM solveren.ScanData) WHERE ID = " + currentNotification["ID"]);
+                        ADOGateway.Execute("UPDATE solveren.Notification SET [LastScanId] = " + maxScanId + " WHERE ID = " + currentNotification["ID"]);
+                    }
 
                 }
 
@@ -323,7 +335,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
             return Content;
         }
 
-        protected static string buildTriggerQuery(DataTable Triggers,string notificationID, string lastTriggered, string lastThreatId, string lastScanId)
+        protected static string buildTriggerQuery(DataTable Triggers,string notificationID, string lastTriggered, string lastThreatId, string lastScanId, string maxThreatId, string maxScanId, List<DbParameter> parameters)
         {
             if (Triggers.Rows.Count == 0)
                 return "";
@@ -347,6 +359,10 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
             foreach (DataRow currentTrigger in Triggers.Rows)
             {
 
+                //The operator goes into the SQL text: only one of the symbol's operators
+                if (!currentTrigger["Operators"].ToString().Split('|').Contains(currentTrigger["Operator"].ToString()))
+                    return "";
+
                 Query += " (SELECT agentGuid FROM " + currentTrigger["TableName"].ToString() + " WHERE ";
 
                 currentTable = currentTrigger["DataType"].ToString();
@@ -368,16 +384,16 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                         if (currentTrigger["Value"].ToString() == "")
                             currentTrigger["Value"] = "0";
                         Query += currentTrigger["ColumnName"].ToString() + " " + currentTrigger["Operator"].ToString();
-                        Query += " " + currentTrigger["Value"].ToString();
+                        Query += " " + addValueParameter(currentTrigger, parameters);
                         break;
                     case "date":
                         Query += currentTrigger["ColumnName"].ToString() + " " + "<";
-                        Query += " DATEADD(DAY,-" + currentTrigger["Value"].ToString() + ",GETUTCDATE())";
+                        Query += " DATEADD(DAY,-" + addValueParameter(currentTrigger, parameters) + ",GETUTCDATE())";
                         break;
                     case "virusdb":
                         Query += "CONVERT(datetime,SUBSTRING(virus_signature_db,CHARINDEX('(', virus_signature_db) + 1,8)) ";
                         Query += "<";
-                        Query += " DATEADD(DAY,-" + currentTrigger["Value"].ToString() + ",GETUTCDATE())";
+                        Query += " DATEADD(DAY,-" + addValueParameter(currentTrigger, parameters) + ",GETUTCDATE())";
                         break;
                     case "agentonline":
                         Query += currentTrigger["ColumnName"].ToString() + " " ;
@@ -399,10 +415,10 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                         Query += ")";
                         break;
                     case "solveren.vThreats":
-                        Query += ") AND ([ID] > " + (lastThreatId == "" ? "0" : lastThreatId) + ")";
+                        Query += ") AND ([ID] > " + (lastThreatId == "" ? "0" : lastThreatId) + " AND [ID] <= " + maxThreatId + ")";
                         break;
                     case "solveren.vScans":
-                        Query += ") AND ([ID] > " + (lastScanId == "" ? "0" : lastScanId) + ")";
+                        Query += ") AND ([ID] > " + (lastScanId == "" ? "0" : lastScanId) + " AND [ID] <= " + maxScanId + ")";
                         break;
                 }
 
@@ -420,10 +436,18 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
             return Query;
         }
 
+        //The trigger's value as a parameter of the trigger query (an empty value counts as 0); returns its name
+        protected static string addValueParameter(DataRow Trigger, List<DbParameter> parameters)
+        {
+            string name = "@Value" + parameters.Count;
+            parameters.Add(Kaseya.Commons.DataAccess.ADO.ADOGateway.CreateParameter(name, DbType.Decimal, ParameterDirection.Input, Trigger["Value"].ToString() == "" ? "0" : Trigger["Value"].ToString()));
+            return name;
+        }
+
         protected static DataTable getNotificationTriggers(string notificationID)
         {
             DataTable actionableTriggers = ADOGateway.InvokeSimpleQuery(
-             "SELECT a.Operator, a.Value, b.TableName, b.ColumnName, b.DataType , c.Cooldown " +
+             "SELECT a.Operator, a.Value, b.TableName, b.ColumnName, b.DataType , b.Operators, c.Cooldown " +
              "FROM solveren.NotificationTriggerCondition a " +
              "JOIN solveren.NotificationSymbols b ON a.SymbolID = b.ID " +
              "JOIN solveren.NotificationTriggerSet c ON a.NotificationTriggerSetID = c.ID " +
