@@ -4,7 +4,6 @@
 // (outside a web site: tests) by the environment variable KASEYA_SESSION_ID, else 11111).
 using System;
 using System.Data;
-using System.Data.Common;
 using System.Globalization;
 using System.Web;
 using System.Web.Configuration;
@@ -18,12 +17,6 @@ namespace Kaseya.DataAccess.ADO
         public static DataTable InvokeSimpleQuery(string sql)
         {
             return Database.Query(sql);
-        }
-
-        // the statement with its @name parameters (made by Kaseya.Commons.DataAccess.ADO.ADOGateway.CreateParameter)
-        public static DataTable InvokeSimpleQuery(string sql, params DbParameter[] parameters)
-        {
-            return Database.Query(sql, parameters);
         }
 
         public static void Execute(string sql)

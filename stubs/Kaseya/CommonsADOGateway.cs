@@ -73,15 +73,6 @@ namespace Kaseya.Commons.DataAccess.ADO
             }
         }
 
-        // a parameter of an inline statement (ADO.ADOGateway.InvokeSimpleQuery): typed by its DbType as SQL Server types it,
-        // text handed over untyped as in Call
-        internal static NpgsqlParameter Inline(DbParameter p)
-        {
-            if (ClrType(p.DbType) == typeof(string) || p.Value == null || p.Value is DBNull)
-                return new NpgsqlParameter(p.ParameterName.TrimStart('@'), NpgsqlDbType.Unknown) { Value = Text(p) };
-            return new NpgsqlParameter(p.ParameterName.TrimStart('@'), p.DbType) { Value = System.Convert.ChangeType(p.Value, ClrType(p.DbType), CultureInfo.InvariantCulture) };
-        }
-
         private static string Name(DbParameter p)
         {
             return p.ParameterName.TrimStart('@').ToLowerInvariant();

@@ -4,7 +4,6 @@
 using System;
 using System.Configuration;
 using System.Data;
-using System.Data.Common;
 using System.Web.Configuration;
 using System.Web.Hosting;
 using Npgsql;
@@ -44,17 +43,6 @@ namespace Kaseya.DataAccess
             using (NpgsqlConnection connection = Open())
             using (var command = new NpgsqlCommand(TSqlRewriter.Rewrite(sql), connection))
                 return Fill(command);
-        }
-
-        public static DataTable Query(string sql, DbParameter[] parameters)
-        {
-            using (NpgsqlConnection connection = Open())
-            using (var command = new NpgsqlCommand(TSqlRewriter.Rewrite(sql), connection))
-            {
-                foreach (DbParameter parameter in parameters)
-                    command.Parameters.Add(Kaseya.Commons.DataAccess.ADO.ADOGateway.Inline(parameter));
-                return Fill(command);
-            }
         }
 
         public static object Scalar(string sql)
