@@ -30,19 +30,18 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                 {
                     DataTable actions = getNotificationActions(currentNotification["ID"].ToString());
                     DataTable triggers = getNotificationTriggers(currentNotification["ID"].ToString());
-                    List<DbParameter> parameters = new List<DbParameter>();
                     bool triggerQueryFailed = false;
 
                     if (actions != null && triggers != null )
                     {
-                        string triggerQuery = buildTriggerQuery(triggers, currentNotification["ID"].ToString(), currentNotification["LastTriggered"].ToString(), currentNotification["LastThreatId"].ToString(), currentNotification["LastScanId"].ToString(), maxThreatId, maxScanId, parameters);
+                        string triggerQuery = buildTriggerQuery(triggers, currentNotification["ID"].ToString(), currentNotification["LastTriggered"].ToString(), currentNotification["LastThreatId"].ToString(), currentNotification["LastScanId"].ToString(), maxThreatId, maxScanId);
                         if (triggerQuery != "")
                         {
                             //Trigger Query String
                             DataTable actionableResults=null;
                             try
                             {
-                                actionableResults = ADOGateway.InvokeSimpleQuery(triggerQuery, parameters.ToArray());
+                                actionableResults = ADOGateway.InvokeSimpleQuery(triggerQuery);
                             }
                             catch (Exception ex)
                             {
@@ -335,7 +334,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
             return Content;
         }
 
-        protected static string buildTriggerQuery(DataTable Triggers,string notificationID, string lastTriggered, string lastThreatId, string lastScanId, string maxThreatId, string maxScanId, List<DbParameter> parameters)
+        protected static string buildTriggerQuery(DataTable Triggers,string notificationID, string lastTriggered, string lastThreatId, string lastScanId, string maxThreatId, string maxScanId)
         {
             if (Triggers.Rows.Count == 0)
                 return "";
@@ -383,17 +382,23 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                     case "number":
                         if (currentTrigger["Value"].ToString() == "")
                             currentTrigger["Value"] = "0";
+                        if (sqlNumber(currentTrigger) == null)
+                            return "";
                         Query += currentTrigger["ColumnName"].ToString() + " " + currentTrigger["Operator"].ToString();
-                        Query += " " + addValueParameter(currentTrigger, parameters);
+                        Query += " " + sqlNumber(currentTrigger);
                         break;
                     case "date":
+                        if (sqlNumber(currentTrigger) == null)
+                            return "";
                         Query += currentTrigger["ColumnName"].ToString() + " " + "<";
-                        Query += " DATEADD(DAY,-" + addValueParameter(currentTrigger, parameters) + ",GETUTCDATE())";
+                        Query += " DATEADD(DAY,-" + sqlNumber(currentTrigger) + ",GETUTCDATE())";
                         break;
                     case "virusdb":
+                        if (sqlNumber(currentTrigger) == null)
+                            return "";
                         Query += "CONVERT(datetime,SUBSTRING(virus_signature_db,CHARINDEX('(', virus_signature_db) + 1,8)) ";
                         Query += "<";
-                        Query += " DATEADD(DAY,-" + addValueParameter(currentTrigger, parameters) + ",GETUTCDATE())";
+                        Query += " DATEADD(DAY,-" + sqlNumber(currentTrigger) + ",GETUTCDATE())";
                         break;
                     case "agentonline":
                         Query += currentTrigger["ColumnName"].ToString() + " " ;
@@ -436,12 +441,13 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
             return Query;
         }
 
-        //The trigger's value as a parameter of the trigger query (an empty value counts as 0); returns its name
-        protected static string addValueParameter(DataRow Trigger, List<DbParameter> parameters)
+        //The trigger's value as a number literal of the trigger query (an empty value counts as 0); null when it is no number
+        protected static string sqlNumber(DataRow Trigger)
         {
-            string name = "@Value" + parameters.Count;
-            parameters.Add(Kaseya.Commons.DataAccess.ADO.ADOGateway.CreateParameter(name, DbType.Decimal, ParameterDirection.Input, Trigger["Value"].ToString() == "" ? "0" : Trigger["Value"].ToString()));
-            return name;
+            decimal value;
+            if (!decimal.TryParse(Trigger["Value"].ToString() == "" ? "0" : Trigger["Value"].ToString(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out value))
+                return null;
+            return "(" + value.ToString(System.Globalization.CultureInfo.InvariantCulture) + ")";
         }
 
         protected static DataTable getNotificationTriggers(string notificationID)
