@@ -251,6 +251,37 @@ namespace Security.Tests
             Assert.Equal("True", Meta("pending_policy", Alpha));
         }
 
+        [Fact]
+        public void EndpointDataAndPolicyNamesAreShownAsText()
+        {
+            const string Marked = "<b>x</b> & y", Encoded = "&lt;b&gt;x&lt;/b&gt; &amp; y";
+            string policy = Sql("INSERT INTO solveren.PolicyData (ERAServerID, policy_id, name) VALUES (" + v7 + ", 'h9-marked', '" + Marked + "') RETURNING ID");
+            ADOGateway.Execute("UPDATE solveren.ClientData SET computer_name = '" + Marked + "', domain = '" + Marked + "', protection_status_text = '" + Marked + "' WHERE id = '" + Meta("ClientID", Alpha) + "'");
+            ADOGateway.Execute("UPDATE solveren.ClientData SET protection_status_text = 'a|" + Marked + "' WHERE id = '" + Meta("ClientID", Beta) + "'");
+            AssignToAlpha(policy);
+            try
+            {
+                var site = new Site();
+                string page = site.Get("Endpoint.aspx");
+                Assert.Contains("<td>" + Encoded + "</td>", page);
+                Assert.Contains("title=\"a\r\n" + Encoded + "\">Multiple issues...", page);
+                Assert.DoesNotContain(Marked, page);
+
+                page = Select(site, Row(Alpha));
+                Assert.Contains("genComputerName\">" + Encoded + "<", page);
+                Assert.Contains("genDomain\">" + Encoded + "<", page);
+                Assert.Contains("policyRemove(" + policy + ")\"></button></td><td>" + Encoded + " (Machine)", page);
+                Assert.Contains("<li value='" + policy + "'>" + Encoded + "</li>", page);
+                Assert.DoesNotContain(Marked, page);
+            }
+            finally
+            {
+                ADOGateway.Execute("DELETE FROM solveren.PolicyMachine WHERE AgentGuid = " + Alpha);
+                ADOGateway.Execute("DELETE FROM solveren.PolicyData WHERE ID = " + policy);
+                Site.Refresh();
+            }
+        }
+
         [Theory]
         [InlineData("actionBarScan", "Scan", "Scan Task")]
         [InlineData("actionBarUpdate", "Update", "Update Task")]
@@ -427,6 +458,10 @@ namespace Security.Tests
                     Assert.Contains("name=\"" + shown + "\"", page);
                 Assert.Contains("Antivirus - Balanced (Machine)", page);
                 Assert.DoesNotContain("class=\"removePolicy\"", page);
+                // nor carried out when he calls them directly
+                site.Send("Endpoint.aspx/removePolicy_Click", "{\"policyid\": \"" + policy + "\", \"selectedrows\": \"" + Row(Alpha) + "\"}", Json);
+                Act(site, Row(Alpha), "actionBarPolicySubmit", "", "selectedPolicy", Sql("SELECT max(ID) FROM solveren.PolicyData WHERE ERAServerID = " + v7));
+                Assert.Equal(policy, Sql("SELECT string_agg(policy_id::text, ',') FROM solveren.PolicyMachine WHERE AgentGuid = " + Alpha));
 
                 // the master administrator keeps them all; a v5 client is never offered activation
                 var master = new Site();

@@ -212,7 +212,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
         [System.Web.Services.WebMethod]
         public static void removePolicy_Click(string policyid, string selectedrows)
         {
-            if(!String.IsNullOrEmpty(policyid) && !String.IsNullOrEmpty(selectedrows) && selectedrows.Contains('|'))
+            if(!String.IsNullOrEmpty(policyid) && !String.IsNullOrEmpty(selectedrows) && selectedrows.Contains('|') && Common.Plugin.checkFuncAccess(1380104, 138, ADO.ADOGateway.getAppSession().AppSessionId))
             {
                 string agentGuid = selectedrows.Split(',')[0].Split('|')[2];
 
@@ -304,7 +304,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
                 foreach (DataRow row in policies.Rows)
                 {
                     assignPolicyMenuItems.Text += ("<li value='" + row["ID"].ToString() + "'>");
-                    assignPolicyMenuItems.Text += (row["Name"].ToString() + "</li>");
+                    assignPolicyMenuItems.Text += (HttpUtility.HtmlEncode(row["Name"].ToString()) + "</li>");
                 }
             }
             else
@@ -415,12 +415,12 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
                                 if(data.ToString().Contains('|'))
                                 {
                                     row.CssClass = "gridRowError";
-                                    protection.Text = "<span title=\"" + data.ToString().Replace("|", "\r\n") + "\">Multiple issues...</span>";
+                                    protection.Text = "<span title=\"" + HttpUtility.HtmlEncode(data.ToString()).Replace("|", "\r\n") + "\">Multiple issues...</span>";
                                 }
                                 else
                                 {
                                     row.CssClass = "gridRowWarning";
-                                    protection.Text = data.ToString();
+                                    protection.Text = HttpUtility.HtmlEncode(data.ToString());
                                 }
                             }
                             placeholder.FindControl(columnName).Controls.Add(protection);
@@ -428,22 +428,23 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
                         case "ip":
                             Literal IPv4 = new Literal();
                             if (data.ToString().Contains("|"))
-                                IPv4.Text = data.ToString().Remove(data.ToString().IndexOf("|"));
+                                IPv4.Text = HttpUtility.HtmlEncode(data.ToString().Remove(data.ToString().IndexOf("|")));
                             else
-                                IPv4.Text = data.ToString();
+                                IPv4.Text = HttpUtility.HtmlEncode(data.ToString());
                             placeholder.FindControl(columnName).Controls.Add(IPv4);
                             break;
                         case "mac_address":
                             Literal macAddr = new Literal();
                             if (data.ToString().Contains("|"))
-                                macAddr.Text = data.ToString().Remove(data.ToString().IndexOf("|"));
+                                macAddr.Text = HttpUtility.HtmlEncode(data.ToString().Remove(data.ToString().IndexOf("|")));
                             else
-                                macAddr.Text = data.ToString();
+                                macAddr.Text = HttpUtility.HtmlEncode(data.ToString());
                             placeholder.FindControl(columnName).Controls.Add(macAddr);
                             break;
                         default:
                             Literal defaultText = new Literal();
-                            defaultText.Text = data.ToString();
+                            // the status icon is markup of the plug-in's own (KaseyaConnect.getIcon)
+                            defaultText.Text = columnName == "statusIcon" ? data.ToString() : HttpUtility.HtmlEncode(data.ToString());
                             placeholder.FindControl(columnName).Controls.Add(defaultText);
                             break;
                     }
@@ -529,7 +530,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
                 if (funcClientMatching)
                 {
                     symclientquery = "SELECT displayName + ' (' + computerName + ', ' + domainWorkgroup + ', ' + connectionGatewayIp + ')' FROM dbo.vAgents_AgentStatus WHERE agentGuidStr = '" + sqlEscape(AgentGuid) + "'";
-                    clientMatchingCurrentAgent.Text = ADO.ADOGateway.ExecuteScalarString(symclientquery);
+                    clientMatchingCurrentAgent.Text = HttpUtility.HtmlEncode(ADO.ADOGateway.ExecuteScalarString(symclientquery));
 
                     symclientquery = "SELECT b.Name, a.ERAServerId,a.id,a.client_name,a.computer_name,a.domain,a.ip FROM solveren.ClientData a JOIN solveren.ERAServer b ON a.ERAServerID = b.ID WHERE a.[ID] != '' AND b.PartitionId = '" + appSession.PartitionStr + "' ORDER BY client_name";
 
@@ -677,7 +678,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
         {
             string[] checkboxes = selectedRows.Value.Split(',');
 
-            if (checkboxes.Length > 0 && checkboxes[0].Contains('|'))
+            if (funcAssignPolicy && checkboxes.Length > 0 && checkboxes[0].Contains('|'))
             {
                 string AgentGuid = checkboxes[0].Split('|')[2];
 

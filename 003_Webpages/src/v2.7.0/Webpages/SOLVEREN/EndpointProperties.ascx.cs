@@ -76,18 +76,18 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
                 {
                     noClient = false;
 
-                    genMachineId.Text = dt.Rows[0]["MachineId"].ToString();
-                    genClientName.Text = dt.Rows[0]["client_name"].ToString();
-                    genComputerName.Text = dt.Rows[0]["computer_name"].ToString();
-                    genDomain.Text = dt.Rows[0]["domain"].ToString();
-                    genIP.Text = dt.Rows[0]["ip"].ToString().Replace("|", ", ");
-                    genMacAddress.Text = dt.Rows[0]["mac_address"].ToString().Replace("|", ", ");
-                    genOS.Text = dt.Rows[0]["os_name"].ToString();
-                    genProductName.Text = dt.Rows[0]["product_name"].ToString();
-                    genProductVersion.Text = dt.Rows[0]["product_version"].ToString();
-                    genVirusSignatureDB.Text = dt.Rows[0]["virus_signature_db"].ToString();
+                    genMachineId.Text = HttpUtility.HtmlEncode(dt.Rows[0]["MachineId"].ToString());
+                    genClientName.Text = HttpUtility.HtmlEncode(dt.Rows[0]["client_name"].ToString());
+                    genComputerName.Text = HttpUtility.HtmlEncode(dt.Rows[0]["computer_name"].ToString());
+                    genDomain.Text = HttpUtility.HtmlEncode(dt.Rows[0]["domain"].ToString());
+                    genIP.Text = HttpUtility.HtmlEncode(dt.Rows[0]["ip"].ToString()).Replace("|", ", ");
+                    genMacAddress.Text = HttpUtility.HtmlEncode(dt.Rows[0]["mac_address"].ToString()).Replace("|", ", ");
+                    genOS.Text = HttpUtility.HtmlEncode(dt.Rows[0]["os_name"].ToString());
+                    genProductName.Text = HttpUtility.HtmlEncode(dt.Rows[0]["product_name"].ToString());
+                    genProductVersion.Text = HttpUtility.HtmlEncode(dt.Rows[0]["product_version"].ToString());
+                    genVirusSignatureDB.Text = HttpUtility.HtmlEncode(dt.Rows[0]["virus_signature_db"].ToString());
 
-                    genProtectionStatusText.Text = dt.Rows[0]["protection_status_text"].ToString().Replace("|", "<br />");
+                    genProtectionStatusText.Text = HttpUtility.HtmlEncode(dt.Rows[0]["protection_status_text"].ToString()).Replace("|", "<br />");
                     if (genProtectionStatusText.Text != "")
                     {
                         if (genProtectionStatusText.Text.Contains("<br />"))
@@ -100,7 +100,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
                     genLastFilesScanned.Text = dt.Rows[0]["last_files_scanned"].ToString();
                     genLastFilesInfected.Text = dt.Rows[0]["last_files_infected"].ToString();
                     genLastFilesCleaned.Text = dt.Rows[0]["last_Files_cleaned"].ToString();
-                    genPrimaryServer.Text = dt.Rows[0]["primary_server"].ToString();
+                    genPrimaryServer.Text = HttpUtility.HtmlEncode(dt.Rows[0]["primary_server"].ToString());
                     genLastConnected.Text = dt.Rows[0]["last_connected_local"].ToString();
 
                     // Policies Data
@@ -222,13 +222,13 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
                     e.Row.Cells[0].Text = 
                         "<button style=\"border: none\" class=\"removePolicy\" type=\"button\" onclick=\"policyRemove(" 
                         + DataBinder.Eval(e.Row.DataItem, "policyID") + ")\"></button></td><td>" 
-                        + DataBinder.Eval(e.Row.DataItem, "policyAssignment");
+                        + HttpUtility.HtmlEncode(DataBinder.Eval(e.Row.DataItem, "policyAssignment").ToString());
                 }
                 else
                 {
                     e.Row.Cells[0].Text = 
                         "</td><td>"
-                        + DataBinder.Eval(e.Row.DataItem, "policyAssignment").ToString();
+                        + HttpUtility.HtmlEncode(DataBinder.Eval(e.Row.DataItem, "policyAssignment").ToString());
                 }
             }
         }
