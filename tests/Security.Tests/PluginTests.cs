@@ -161,9 +161,34 @@ namespace Security.Tests
         [InlineData(1380402, 11111, true)]   // master administrator: deployment
         [InlineData(1380402, 22222, false)]  // operators are denied deployment
         [InlineData(1380102, 22222, true)]   // ... but not the endpoints
-        public void CheckFuncAccessFollowsTheGroupsDenials(int funcId, int sessionId, bool expected)
+        [InlineData(null, 11111, true)]      // the tab itself
+        public void CheckFuncAccessFollowsTheGroupsDenials(int? funcId, int sessionId, bool expected)
         {
             Assert.Equal(expected, Plugin.checkFuncAccess(funcId, PluginTab.Deployment, sessionId));
+        }
+
+        [Fact]
+        public void TaskClassesCloseTheirConnectionAndUseNoOtherServersConnection()
+        {
+            const string Beta = "0a1f3c52-7b1e-4d2a-9c11-001122334402", License = "4f7a9b10-3c2d-4e5f-8a9b-0c1d2e3f4a01";
+            string v7 = AddServer(" v7", era.V7, 7), v6 = AddServer(" v6", era.V6, 6);
+            // a client its server no longer knows: the server refuses the task, the connection is closed all the same
+            var gone = new List<Classes.eraClient> { new Classes.eraClient("00000000-0000-0000-0000-0000000000aa", v7) };
+            Update.createUpdateTask(gone);
+            Assert.False(G2_Server.isConnectionAlive());
+            Scan.createScanTask(gone);
+            Assert.False(G2_Server.isConnectionAlive());
+            Activate.createActivationTask(gone, License);
+            Assert.False(G2_Server.isConnectionAlive());
+
+            // while a connection to the v7 server is open, the v6 server's client gets no task on it and the connection stays
+            Assert.Equal(G2_Server.Connection.Success, G2_Server.Connect("127.0.0.1", (ushort)era.V7, "Administrator", "Secret-1"));
+            Func<int> betaTasks = () => G2_Server.getSupportingData(SupportingData.TaskTriggerTargets).AsEnumerable().Count(r => r["target_id"].ToString() == Beta);
+            int before = betaTasks();
+            Update.createUpdateTask(new List<Classes.eraClient> { new Classes.eraClient(Beta, v6) });
+            Assert.True(G2_Server.isConnectionAlive());
+            Assert.Equal(before, betaTasks());
+            G2_Server.Disconnect();
         }
 
         // runs in an application domain whose configuration file holds the given SOLVERENDebugMode (Mono reads app settings once)

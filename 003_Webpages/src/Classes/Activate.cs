@@ -56,12 +56,18 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                                     false
                                 );
                             }
-                        };
+                        }
+                        else
+                        {
+                            Plugin.writeLog("ERA Connection already alive, suppressing activation task.", true);
+                            continue;
+                        }
                         G2_Server.Activation.createActivationTask(kuids, "Activation Task", "Created by Kaseya Plug-in", licenseUuid);
                         G2_Server.Disconnect();
                     }
                     catch (Exception ex)
                     {
+                        G2_Server.Disconnect();
                         Plugin.writeLog("Exception: " + ex.Message + " " + ex.StackTrace, true);
                     }
                 }

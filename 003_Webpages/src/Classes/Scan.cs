@@ -35,6 +35,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                     switch (server["Version"].ToString())
                     {
                         case "5":
+                            G1_Server era5Server = null;
                             try
                             {
                                 uint[] kuids = clientList.Where(i => i.eraserverid == server["id"].ToString()).Select(j => uint.Parse(j.clientid)).ToArray();
@@ -56,8 +57,6 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                                 G1_Server.mobileScanParameters mobileScanParam = new G1_Server.mobileScanParameters();
                                 mobileScanParam.addTarget(G1_Server.mobileScanParameters.Era_Target_Mobile.ERA_TARGET_MOBILE__ALL);
                                 
-                                G1_Server era5Server;
-
                                 if (server["Username"].ToString().Contains('\\'))
                                 {
                                     era5Server = new G1_Server(server["Address"].ToString(), UInt16.Parse(server["Port"].ToString()),
@@ -72,6 +71,8 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                                 era5Server.Disconnect();
                               }
                              catch (Exception ex) { 
+                                if (era5Server != null)
+                                    era5Server.Disconnect();
                                 Plugin.writeLog("Exception: " + ex.Message + " " + ex.StackTrace, true);
                               }
                             break;
@@ -103,7 +104,12 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                                             false
                                         );
                                     }
-                                };
+                                }
+                                else
+                                {
+                                    Plugin.writeLog("ERA Connection already alive, suppressing scan task.", true);
+                                    break;
+                                }
 
                                 G2_Server.Scan.createScanTask(kuids, taskName, taskDescription, new List<string>(), true);
                             
@@ -111,6 +117,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                             }
                             catch (Exception ex)
                             {
+                                G2_Server.Disconnect();
                                 Plugin.writeLog("Exception: " + ex.Message + " " + ex.StackTrace, true);
                             }
                             break;

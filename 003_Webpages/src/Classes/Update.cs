@@ -34,11 +34,10 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                     switch (server["Version"].ToString())
                     {
                         case "5":
+                            G1_Server era5Server = null;
                             try
                             {
                                 uint[] kuids = clientList.Where(i => i.eraserverid == server["id"].ToString()).Select(j => uint.Parse(j.clientid)).ToArray();
-
-                                G1_Server era5Server;
 
                                 if (server["Username"].ToString().Contains('\\'))
                                 {
@@ -55,6 +54,8 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                             }
                             catch (Exception ex)
                             {
+                                if (era5Server != null)
+                                    era5Server.Disconnect();
                                 Plugin.writeLog("Exception: " + ex.Message + " " + ex.StackTrace, true);
                             }
                             break;
@@ -86,7 +87,12 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                                             false
                                         );
                                     }
-                                };
+                                }
+                                else
+                                {
+                                    Plugin.writeLog("ERA Connection already alive, suppressing update task.", true);
+                                    break;
+                                }
 
                                 G2_Server.Update.createUpdateTask(kuids, "Update Task", "Created by the Kaseya Plug-in");
 
@@ -94,6 +100,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                             }
                              catch (Exception ex)
                              {
+                                G2_Server.Disconnect();
                                 Plugin.writeLog("Exception: " + ex.Message + " " + ex.StackTrace, true);
                              }
                             break;

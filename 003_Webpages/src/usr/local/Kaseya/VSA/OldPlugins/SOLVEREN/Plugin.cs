@@ -104,6 +104,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                         }
                         catch (Exception ex)
                         {
+                            G2_Server.Disconnect();
                             Plugin.writeLog(ex.Message.ToString(), true);
                             return "An error occurred while connecting. (" + ex.Message.ToString() + ")";
                         } 
@@ -153,6 +154,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                         }
                         catch (Exception ex)
                         {
+                            G2_Server.Disconnect();
                             Plugin.writeLog(ex.Message.ToString(), true);
                             return "An error occurred while connecting. (" + ex.Message.ToString() + ")";
                         }
@@ -894,7 +896,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
         public static bool checkFuncAccess(int? funcId, int tabId, int sessionId){
 
             string funcAccess = funcId.HasValue ? " AND id = " + funcId : string.Empty;
-            string funcParens = funcId.HasValue ? " OR id = " + funcId + ")": string.Empty;
+            string funcParens = funcId.HasValue ? " OR id = " + funcId + ")": ")";
 
             string query = "SELECT * FROM funcList WHERE adminType=1 AND tabNum = " + tabId + funcAccess + " AND (SELECT COUNT(id) FROM funcAccess WHERE (id = " + tabId + funcParens + " AND adminGroupId = (SELECT adminGroupId FROM appSession WHERE appSessionId = " + sessionId + ")) < 1";
 
