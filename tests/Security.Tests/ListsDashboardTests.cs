@@ -347,27 +347,5 @@ namespace Security.Tests
                 ADOGateway.Execute("DELETE FROM solveren.DashboardPart WHERE DashboardID = " + board + "; DELETE FROM solveren.Dashboard WHERE ID = " + board);
             }
         }
-
-        // the debug log turns to its next page only while its administrator still has the right (1380305)
-        [Fact]
-        public void DebugLog_PagesOnlyWithItsRight()
-        {
-            ADOGateway.Execute("INSERT INTO solveren.PluginLog (Date, Message) SELECT timezone('utc', now()) + interval '1 day' + g * interval '1 second', "
-                + "'h11-log ' || g FROM generate_series(0, 59) g");
-            try
-            {
-                var site = new Site();
-                Assert.Contains("<td>h11-log 59</td>", site.Get("DebugLog.aspx"));
-                ADOGateway.Execute("INSERT INTO dbo.funcaccess (id, admingroupid) VALUES (1380305, 2)");
-                string page = site.PostBack("pluginLog", null, "Page$2");
-                Assert.StartsWith("Access Deined", page);
-                Assert.DoesNotContain("<td>h11-log 0</td>", page);   // page 2
-            }
-            finally
-            {
-                ADOGateway.Execute("DELETE FROM dbo.funcaccess WHERE id = 1380305 AND admingroupid = 2");
-                ADOGateway.Execute("DELETE FROM solveren.PluginLog WHERE Message LIKE 'h11-log %'");
-            }
-        }
     }
 }

@@ -47,9 +47,16 @@ namespace Security.Tests
                 Assert.Contains("<td>site-test 09</td>", second);
                 Assert.Contains("<td>site-test 00</td>", second);
                 Assert.DoesNotContain("<td>site-test 10</td>", second);
+
+                // without the right (1380305) the grid turns to no other page
+                ADOGateway.Execute("INSERT INTO dbo.funcaccess (id, admingroupid) VALUES (1380305, 2)");
+                string denied = site.PostBack("pluginLog", null, "Page$1");
+                Assert.StartsWith("Access Deined", denied);
+                Assert.DoesNotContain("<td>site-test 59</td>", denied);
             }
             finally
             {
+                ADOGateway.Execute("DELETE FROM dbo.funcaccess WHERE id = 1380305 AND admingroupid = 2");
                 ADOGateway.Execute("DELETE FROM solveren.PluginLog WHERE Message LIKE 'site-test %'");
             }
         }
