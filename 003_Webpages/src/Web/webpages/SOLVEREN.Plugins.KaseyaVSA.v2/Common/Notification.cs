@@ -365,6 +365,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                 Query += " (SELECT agentGuid FROM " + currentTrigger["TableName"].ToString() + " WHERE ";
 
                 currentTable = currentTrigger["DataType"].ToString();
+                string numberValue = sqlNumber(currentTrigger);
                 switch (currentTable)
                 {
                     case "text":
@@ -382,23 +383,23 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                     case "number":
                         if (currentTrigger["Value"].ToString() == "")
                             currentTrigger["Value"] = "0";
-                        if (sqlNumber(currentTrigger) == null)
+                        if (numberValue == null)
                             return "";
                         Query += currentTrigger["ColumnName"].ToString() + " " + currentTrigger["Operator"].ToString();
-                        Query += " " + sqlNumber(currentTrigger);
+                        Query += " " + numberValue;
                         break;
                     case "date":
-                        if (sqlNumber(currentTrigger) == null)
+                        if (numberValue == null)
                             return "";
                         Query += currentTrigger["ColumnName"].ToString() + " " + "<";
-                        Query += " DATEADD(DAY,-" + sqlNumber(currentTrigger) + ",GETUTCDATE())";
+                        Query += " DATEADD(DAY,-" + numberValue + ",GETUTCDATE())";
                         break;
                     case "virusdb":
-                        if (sqlNumber(currentTrigger) == null)
+                        if (numberValue == null)
                             return "";
                         Query += "CONVERT(datetime,SUBSTRING(virus_signature_db,CHARINDEX('(', virus_signature_db) + 1,8)) ";
                         Query += "<";
-                        Query += " DATEADD(DAY,-" + sqlNumber(currentTrigger) + ",GETUTCDATE())";
+                        Query += " DATEADD(DAY,-" + numberValue + ",GETUTCDATE())";
                         break;
                     case "agentonline":
                         Query += currentTrigger["ColumnName"].ToString() + " " ;
