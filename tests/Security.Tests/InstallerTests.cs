@@ -109,7 +109,7 @@ namespace Security.Tests
         {
             readonly Engine engine = new Engine();
             IBootstrapperApplication application;
-            MainViewModel view;
+            MainViewModel viewModel;
 
             public void Load(Display display, LaunchAction action)
             {
@@ -120,18 +120,18 @@ namespace Security.Tests
                 application = new BootstrapperApplicationFactory().Create(engine, ref cmd);
 
                 // BootstrapperUI.Run up to the window.
-                view = new MainViewModel((BootstrapperApplication)application);
-                view.Bootstrapper.Engine.Detect();
+                viewModel = new MainViewModel((BootstrapperApplication)application);
+                viewModel.Bootstrapper.Engine.Detect();
             }
 
             public string ApplicationType => application.GetType().FullName;
             public string[] Calls => engine.Calls.ToArray();
             public string StringVariable(string name) => engine.Strings[name];
-            public bool CanInstall => view.InstallCommand.CanExecute(null);
-            public bool CanUninstall => view.UninstallCommand.CanExecute(null);
-            public bool IsThinking => view.IsThinking;
-            public bool IsFinished => view.IsFinished;
-            public bool SilentUninstall => view.SilentUninstall;
+            public bool CanInstall => viewModel.InstallCommand.CanExecute(null);
+            public bool CanUninstall => viewModel.UninstallCommand.CanExecute(null);
+            public bool IsThinking => viewModel.IsThinking;
+            public bool IsFinished => viewModel.IsFinished;
+            public bool SilentUninstall => viewModel.SilentUninstall;
 
             public void DetectPackageComplete(string packageId, PackageState state)
             {
@@ -147,18 +147,18 @@ namespace Security.Tests
             // MainView.Button_Click, "install_next" and "uninstall_next".
             public void ClickInstall(string path)
             {
-                view.InstallPath = path;
-                if (view.InstallCommand.CanExecute(null))
+                viewModel.InstallPath = path;
+                if (viewModel.InstallCommand.CanExecute(null))
                 {
-                    view.InstallCommand.Execute(null);
+                    viewModel.InstallCommand.Execute(null);
                 }
             }
 
             public void ClickUninstall()
             {
-                if (view.UninstallCommand.CanExecute(null))
+                if (viewModel.UninstallCommand.CanExecute(null))
                 {
-                    view.UninstallCommand.Execute(null);
+                    viewModel.UninstallCommand.Execute(null);
                 }
             }
         }

@@ -28,7 +28,7 @@ namespace ERA_for_Kaseya_v2___Installer_Bootstrapper_UI
          */
         private void loadEULA()
         {
-            MemoryStream stream = new MemoryStream(Encoding.Default.GetBytes(ERA_for_Kaseya_v2___Installer_Bootstrapper_UI.Properties.Resources.esetlicense));
+            MemoryStream stream = new MemoryStream(Encoding.Default.GetBytes(Properties.Resources.esetlicense));
             eula_box.Selection.Load(stream, DataFormats.Rtf);
         }
 
@@ -37,15 +37,15 @@ namespace ERA_for_Kaseya_v2___Installer_Bootstrapper_UI
          */
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            MainViewModel view = (MainViewModel)this.DataContext;
+            MainViewModel viewModel = (MainViewModel)this.DataContext;
             switch ((sender as Button).Name)
             {
                 case "eula_decline":
                     if (MessageBox.Show("Are you sure you want to quit the installer?", "SOLVEREN Remote Administrator Plug-in for Kaseya", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                     {
-                        if (view.ExitCommand.CanExecute(null))
+                        if (viewModel.ExitCommand.CanExecute(null))
                         {
-                            view.ExitCommand.Execute(null);
+                            viewModel.ExitCommand.Execute(null);
                         }
                     }
                     break;
@@ -88,11 +88,11 @@ namespace ERA_for_Kaseya_v2___Installer_Bootstrapper_UI
                     break;
 
                 case "install_next":
-                    view.InstallPath = install_location.Text;
+                    viewModel.InstallPath = install_location.Text;
 
-                    if (view.InstallCommand.CanExecute(null))
+                    if (viewModel.InstallCommand.CanExecute(null))
                     {
-                        view.InstallCommand.Execute(null);
+                        viewModel.InstallCommand.Execute(null);
                     }
 
                     install_location.Visibility = Visibility.Hidden;
@@ -106,9 +106,9 @@ namespace ERA_for_Kaseya_v2___Installer_Bootstrapper_UI
                     {
                         System.Diagnostics.Process.Start("http://127.0.0.1/localAuth/installSchema.asp?localApply=true");
                     }
-                    if (view.ExitCommand.CanExecute(null))
+                    if (viewModel.ExitCommand.CanExecute(null))
                     {
-                        view.ExitCommand.Execute(null);
+                        viewModel.ExitCommand.Execute(null);
                     }
                     break;
 
@@ -119,9 +119,9 @@ namespace ERA_for_Kaseya_v2___Installer_Bootstrapper_UI
                     complete_label.Text = "Uninstall complete, please click 'Finish'.";
 
 
-                    if (view.UninstallCommand.CanExecute(null))
+                    if (viewModel.UninstallCommand.CanExecute(null))
                     {
-                        view.UninstallCommand.Execute(null);
+                        viewModel.UninstallCommand.Execute(null);
                     }
                     break;
             }
@@ -190,9 +190,9 @@ namespace ERA_for_Kaseya_v2___Installer_Bootstrapper_UI
          */
         private void complete_panel_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            MainViewModel view = (MainViewModel)this.DataContext;
+            MainViewModel viewModel = (MainViewModel)this.DataContext;
 
-            if ((Visibility)complete_panel.Visibility == Visibility.Visible && view.IsFinished)
+            if (complete_panel.Visibility == Visibility.Visible && viewModel.IsFinished)
             {
                 install_nav.Foreground = (SolidColorBrush)new BrushConverter().ConvertFrom("#CCCCCC");
                 uninstall_nav.Foreground = (SolidColorBrush)new BrushConverter().ConvertFrom("#CCCCCC");
@@ -208,28 +208,28 @@ namespace ERA_for_Kaseya_v2___Installer_Bootstrapper_UI
                     complete_reapplyschema.Visibility = Visibility.Collapsed;
                 }
 
-                if (view.SilentUninstall && view.ExitCommand.CanExecute(null))
+                if (viewModel.SilentUninstall && viewModel.ExitCommand.CanExecute(null))
                 {
-                    view.ExitCommand.Execute(null);
+                    viewModel.ExitCommand.Execute(null);
                 }
             }
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            MainViewModel view = (MainViewModel)this.DataContext;
+            MainViewModel viewModel = (MainViewModel)this.DataContext;
 
-            if (view.SilentUninstall && view.UninstallCommand.CanExecute(null))
+            if (viewModel.SilentUninstall && viewModel.UninstallCommand.CanExecute(null))
             {
-                view.UninstallCommand.Execute(null);
+                viewModel.UninstallCommand.Execute(null);
             }
         }
 
         private void uninstall_panel_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            MainViewModel view = (MainViewModel)this.DataContext;
+            MainViewModel viewModel = (MainViewModel)this.DataContext;
 
-            if ((Visibility)uninstall_panel.Visibility == Visibility.Visible && view.UninstallEnabled)
+            if (uninstall_panel.Visibility == Visibility.Visible && viewModel.UninstallEnabled)
             {
                 INSTALLPATH = "uninstall"; //hackity hack
                 eula_nav.Visibility = Visibility.Collapsed;
