@@ -620,9 +620,9 @@ namespace EraApiWrapper
                 using (ERARequest request = new ERARequest("Era.Common.NetworkMessage.ConsoleApi.DynamicGroups.RpcGetDynamicGroupRequest"))
                 {
                     request.AddProperty("groupUuid", new JObject(new JProperty("uuid", groupUuid)));
-                    ERAResponse return_obj = request.Process();
+                    ERAResponse response = request.Process();
 
-                    return String.IsNullOrEmpty(return_obj.FindPropertyValue("versionGuard", false).ToString()) ? 0 : (int) return_obj.FindPropertyValue("versionGuard", false);
+                    return String.IsNullOrEmpty(response.FindPropertyValue("versionGuard", false).ToString()) ? 0 : (int) response.FindPropertyValue("versionGuard", false);
                 }
             }
 
@@ -676,7 +676,7 @@ namespace EraApiWrapper
                     clientTaskConfiguration.Add(new JProperty("taskProductActivation", solveren_license));
 
                     eraRequest.AddProperty("staticObjectData", new JObject(new JProperty("name", taskName), new JProperty("description", taskDescription)));
-                    eraRequest.AddProperty("clientTaskConfiguration", new JObject(clientTaskConfiguration));
+                    eraRequest.AddProperty("clientTaskConfiguration", clientTaskConfiguration);
 
                     ERAResponse rpc = eraRequest.Process();
 
@@ -725,8 +725,7 @@ namespace EraApiWrapper
                 ERAResponse responseObj = eraRequest.Process();
                 if (responseObj.ToString().Contains("response"))
                 {
-                    string value = responseObj.FindPropertyValue("response").ToString();
-                    return value;
+                    return responseObj.FindPropertyValue("response").ToString();
                 }
                 return responseObj.ToString();
             }

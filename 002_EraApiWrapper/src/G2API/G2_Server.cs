@@ -26,13 +26,13 @@ namespace EraApiWrapper
             }
         }
 
-        private static void TimerTask(object TimerObj)
+        private static void TimerTask(object state)
         {
-            KeepAliveTimer ref_obj = (KeepAliveTimer)TimerObj;
+            KeepAliveTimer timer = (KeepAliveTimer)state;
             
-            if (ref_obj.TimerCanceled)
+            if (timer.TimerCanceled)
             {
-                ref_obj.TimerReference.Dispose();
+                timer.TimerReference.Dispose();
             }
             else
             {

@@ -32,7 +32,7 @@ namespace EraApiWrapper
         private int reportId;
         private int resIdSymbolId;
         private bool distinct;
-        private bool resId = false;
+        private bool hasResIdSymbol = false;
         private List<ReportColumn> columns = new List<ReportColumn>();
 
         public JArray Filters { get; private set; } = new JArray();
@@ -46,7 +46,7 @@ namespace EraApiWrapper
         {
             this.resIdSymbolId = resIdSymbolId;
             this.distinct = distinct;
-            resId = true;
+            hasResIdSymbol = true;
         }
 
         public void Add(ReportColumn column)
@@ -127,7 +127,7 @@ namespace EraApiWrapper
         {
             JObject report = new JObject();
             report.Add(new JProperty("datasetId", reportId));
-            if (resId)
+            if (hasResIdSymbol)
             {
                 report.Add(new JProperty("resIdSymbolId", resIdSymbolId));
                 report.Add(new JProperty("distinct", distinct));

@@ -130,9 +130,7 @@ namespace EraApiWrapper
 
             if (errorCode == G1_Native.Errors.ErrorCodes.ERAERROR_SUCCESS)
             {
-                IntPtr tableReaderStruct = handle;
-
-                queryTableReader = (G1_Native.Query.eraTableReader)Marshal.PtrToStructure(tableReaderStruct, typeof(G1_Native.Query.eraTableReader));
+                queryTableReader = (G1_Native.Query.eraTableReader)Marshal.PtrToStructure(handle, typeof(G1_Native.Query.eraTableReader));
 
                 for (int i = 0; i < queryTableReader.columns_count; i++)
                 {
@@ -242,7 +240,7 @@ namespace EraApiWrapper
             string tablename
         )
         {
-            IntPtr pp = new IntPtr();
+            IntPtr columnsInfoPtr = new IntPtr();
             G1_Native.Query.eraTableReader columnInfos = default(G1_Native.Query.eraTableReader);
 
             DataTable columnsInfoTable = new DataTable();
@@ -251,11 +249,11 @@ namespace EraApiWrapper
             columnsInfoTable.Columns.Add("type");
             columnsInfoTable.Columns.Add("values");
 
-            uint errorCode = G1_Native.Query.era_GetColumnsInfo(tablename, ref pp);
+            uint errorCode = G1_Native.Query.era_GetColumnsInfo(tablename, ref columnsInfoPtr);
 
             if (errorCode == G1_Native.Errors.ErrorCodes.ERAERROR_SUCCESS)
             {
-                columnInfos = (G1_Native.Query.eraTableReader)Marshal.PtrToStructure(pp, typeof(G1_Native.Query.eraTableReader));
+                columnInfos = (G1_Native.Query.eraTableReader)Marshal.PtrToStructure(columnsInfoPtr, typeof(G1_Native.Query.eraTableReader));
 
                 for (int i = 0; i < columnInfos.columns_count; i++)
                 {
@@ -472,15 +470,15 @@ namespace EraApiWrapper
             uint bufSize = 256; // function will overwrite with actual buffer size
             StringBuilder errorMessage = new StringBuilder((int)bufSize);
 
-            uint errorCode2 = G1_Native.Errors.era_GetErrorMessage(errorCode, errorMessage, ref bufSize);
+            uint lookupErrorCode = G1_Native.Errors.era_GetErrorMessage(errorCode, errorMessage, ref bufSize);
 
-            if (errorCode2 == G1_Native.Errors.ErrorCodes.ERAERROR_SUCCESS)
+            if (lookupErrorCode == G1_Native.Errors.ErrorCodes.ERAERROR_SUCCESS)
             {
                 return errorMessage.ToString();
             }
             else
             {
-                throw new Exception("Error: Unable to get error message for code " + errorCode + " (" + errorCode2 + ")");
+                throw new Exception("Error: Unable to get error message for code " + errorCode + " (" + lookupErrorCode + ")");
             }
         }
         #region Data Query
@@ -772,7 +770,7 @@ namespace EraApiWrapper
                         // Era policies pulled will contain version information like the following "N_Era_Agent_Built-in_Policy (1.1.0000)". 
                         // We must strip the version information when finding a matching policy by name.
                         int i = fullpolicyname.LastIndexOf('(');
-                        string basepolicyname = fullpolicyname.Substring(0, i).Trim().Trim();
+                        string basepolicyname = fullpolicyname.Substring(0, i).Trim();
 
                         // Check to see if policy name is correct.
                         if (basepolicyname == policyName.Trim())
@@ -790,8 +788,8 @@ namespace EraApiWrapper
         // Gets the currently loaded policies with their policy versions
         public System.Data.DataTable queryPolicies(bool treeView = false)
         {
-            IntPtr policyTableReaderRawPointer = IntPtr.Zero;
-            IntPtr tableReaderPointer = IntPtr.Zero;
+            IntPtr policyQuery = IntPtr.Zero;
+            IntPtr policyTableReaderPointer = IntPtr.Zero;
             G1_Native.Query.eraTableReader queryTableReader = default(G1_Native.Query.eraTableReader);
             G1_Native.Query.eraTableRow queryTableRow = default(G1_Native.Query.eraTableRow);
             IntPtr rowPtr = IntPtr.Zero;
@@ -801,19 +799,19 @@ namespace EraApiWrapper
             string columnname = "";
             string fieldvalue = "";
 
-            policyTableReaderRawPointer = G1_Native.Policy.era_PolicyQuery_new();
+            policyQuery = G1_Native.Policy.era_PolicyQuery_new();
 
             G1_Native.Policy.Era_PolicyDisplayType sortOption = treeView ? G1_Native.Policy.Era_PolicyDisplayType.ERA_POLICY_DISPLAY_TYPE__TREE : G1_Native.Policy.Era_PolicyDisplayType.ERA_POLICY_DISPLAY_TYPE__TABLE;
 
-            G1_Native.Policy.era_PolicyQuery_SetDisplayType(policyTableReaderRawPointer, sortOption);
+            G1_Native.Policy.era_PolicyQuery_SetDisplayType(policyQuery, sortOption);
 
-            uint errorCode = G1_Native.Policy.era_OpenPolicyQuery(policyTableReaderRawPointer, ref tableReaderPointer);   //policyTableReaderPointer contains the pointer 
+            uint errorCode = G1_Native.Policy.era_OpenPolicyQuery(policyQuery, ref policyTableReaderPointer);   //policyTableReaderPointer contains the pointer 
 
             // Process our results
             if (errorCode == G1_Native.Errors.ErrorCodes.ERAERROR_SUCCESS)
             {
-                G1_Native.Policy.eraPolicyTableReader policyTableReaderRawSafe = (G1_Native.Policy.eraPolicyTableReader)Marshal.PtrToStructure(tableReaderPointer, typeof(G1_Native.Policy.eraPolicyTableReader));
-                queryTableReader = (G1_Native.Query.eraTableReader)Marshal.PtrToStructure(policyTableReaderRawSafe.tableReader, typeof(G1_Native.Query.eraTableReader));
+                G1_Native.Policy.eraPolicyTableReader policyTableReader = (G1_Native.Policy.eraPolicyTableReader)Marshal.PtrToStructure(policyTableReaderPointer, typeof(G1_Native.Policy.eraPolicyTableReader));
+                queryTableReader = (G1_Native.Query.eraTableReader)Marshal.PtrToStructure(policyTableReader.tableReader, typeof(G1_Native.Query.eraTableReader));
 
                 for (int i = 0; i < queryTableReader.columns_count; i++)
                 {
@@ -823,15 +821,15 @@ namespace EraApiWrapper
 
                 try
                 {
-                    rowPtr = ReadPolicyRowPtr(tableReaderPointer);
+                    rowPtr = ReadPolicyRowPtr(policyTableReaderPointer);
                     queryTableRow = (G1_Native.Query.eraTableRow)Marshal.PtrToStructure(rowPtr, typeof(G1_Native.Query.eraTableRow));
                 }
                 catch (System.NullReferenceException)
                 {
                     // No rows found for query
-                    G1_Native.Policy.era_PolicyTableReader_delete(tableReaderPointer);
-                    G1_Native.Policy.era_ClosePolicyQuery(tableReaderPointer);
-                    G1_Native.Policy.era_PolicyQuery_delete(policyTableReaderRawPointer);
+                    G1_Native.Policy.era_PolicyTableReader_delete(policyTableReaderPointer);
+                    G1_Native.Policy.era_ClosePolicyQuery(policyTableReaderPointer);
+                    G1_Native.Policy.era_PolicyQuery_delete(policyQuery);
 
                     return null;
                 }
@@ -851,15 +849,15 @@ namespace EraApiWrapper
 
                     try
                     {
-                        rowPtr = ReadPolicyRowPtr(tableReaderPointer);
+                        rowPtr = ReadPolicyRowPtr(policyTableReaderPointer);
                         queryTableRow = (G1_Native.Query.eraTableRow)Marshal.PtrToStructure(rowPtr, typeof(G1_Native.Query.eraTableRow));
                     }
                     catch (System.NullReferenceException) { break; }
                 }
 
-                G1_Native.Policy.era_PolicyTableReader_delete(tableReaderPointer);
-                G1_Native.Policy.era_ClosePolicyQuery(tableReaderPointer);
-                G1_Native.Policy.era_PolicyQuery_delete(policyTableReaderRawPointer);
+                G1_Native.Policy.era_PolicyTableReader_delete(policyTableReaderPointer);
+                G1_Native.Policy.era_ClosePolicyQuery(policyTableReaderPointer);
+                G1_Native.Policy.era_PolicyQuery_delete(policyQuery);
 
                 return resultsTable;
             }
@@ -882,9 +880,9 @@ namespace EraApiWrapper
             IntPtr parentPolicy = G1_Native.Policy.era_PolicyReplacement_new();
             IntPtr clientPolicy = G1_Native.Policy.era_PolicyReplacement_new();
             IntPtr defaultPolicy = G1_Native.Policy.era_PolicyReplacement_new();
-            IntPtr eulaPolicy = G1_Native.Policy.era_PolicyReplacement_new();
+            IntPtr lowerServersPolicy = G1_Native.Policy.era_PolicyReplacement_new();
 
-            G1_Native.Policy.era_PolicyReplacement_SelectNotAvailable(eulaPolicy);
+            G1_Native.Policy.era_PolicyReplacement_SelectNotAvailable(lowerServersPolicy);
 
             // Check for user provided policy replacements
             if (parentpolicyid == 0)
@@ -914,7 +912,7 @@ namespace EraApiWrapper
                 G1_Native.Policy.era_PolicyReplacement_SelectPolicy(defaultPolicy, defaultpolicyid);
             }
 
-            uint errorCode = G1_Native.Policy.era_Policy_delete(policyid, parentPolicy, clientPolicy, clientPolicy, defaultPolicy, eulaPolicy, false);
+            uint errorCode = G1_Native.Policy.era_Policy_delete(policyid, parentPolicy, clientPolicy, clientPolicy, defaultPolicy, lowerServersPolicy, false);
 
             if (errorCode != G1_Native.Errors.ErrorCodes.ERAERROR_SUCCESS)
             {
@@ -925,11 +923,11 @@ namespace EraApiWrapper
         // Attempts to remove a policy and automatically performs a replacement policy
         public void deletePolicy(uint policyid)
         {
-            IntPtr parentPolicy = G1_Native.Policy.era_PolicyReplacement_new();
+            IntPtr replacementPolicy = G1_Native.Policy.era_PolicyReplacement_new();
 
-            G1_Native.Policy.era_PolicyReplacement_SelectDefaultClientsPolicy(parentPolicy);
+            G1_Native.Policy.era_PolicyReplacement_SelectDefaultClientsPolicy(replacementPolicy);
 
-            uint errorCode = G1_Native.Policy.era_Policy_delete(policyid, parentPolicy, parentPolicy, parentPolicy, parentPolicy, parentPolicy, true);
+            uint errorCode = G1_Native.Policy.era_Policy_delete(policyid, replacementPolicy, replacementPolicy, replacementPolicy, replacementPolicy, replacementPolicy, true);
 
             if (errorCode != G1_Native.Errors.ErrorCodes.ERAERROR_SUCCESS)
             {
@@ -1025,9 +1023,9 @@ namespace EraApiWrapper
         // Return a single `eraTableRow` from the result set
         private G1_Native.Query.eraTableRow ReadPolicyRow(IntPtr tableReader)
         {
-            IntPtr groupRow = IntPtr.Zero;
-            uint errorCode = G1_Native.Policy.era_ReadPolicyRow(tableReader, ref groupRow);
-            G1_Native.Query.eraTableRow queryRow = (G1_Native.Query.eraTableRow)Marshal.PtrToStructure(groupRow, typeof(G1_Native.Query.eraTableRow));
+            IntPtr policyRow = IntPtr.Zero;
+            uint errorCode = G1_Native.Policy.era_ReadPolicyRow(tableReader, ref policyRow);
+            G1_Native.Query.eraTableRow queryRow = (G1_Native.Query.eraTableRow)Marshal.PtrToStructure(policyRow, typeof(G1_Native.Query.eraTableRow));
 
             if (errorCode == G1_Native.Errors.ErrorCodes.ERAERROR_SUCCESS)
             {
@@ -1042,12 +1040,12 @@ namespace EraApiWrapper
         // Return the raw pointer and we need to clean it up after using it. Null is expected after we reach end of results
         private IntPtr ReadPolicyRowPtr(IntPtr tableReader)
         {
-            IntPtr groupRow = IntPtr.Zero;
-            uint errorCode = G1_Native.Policy.era_ReadPolicyRow(tableReader, ref groupRow);
+            IntPtr policyRow = IntPtr.Zero;
+            uint errorCode = G1_Native.Policy.era_ReadPolicyRow(tableReader, ref policyRow);
 
             if (errorCode == G1_Native.Errors.ErrorCodes.ERAERROR_SUCCESS)
             {
-                return groupRow;
+                return policyRow;
             }
             else
             {

@@ -184,12 +184,12 @@ namespace EraApiWrapper
                             sysloggerTable.Columns.Add(column);
 
                         var clientsTable = queryDatabaseTable("client", "", null);
-                        var sysloggertable = getSupportingData(SupportingData.SysloggerCerts);
+                        var sysloggerCertsTable = getSupportingData(SupportingData.SysloggerCerts);
                         var agentCertificatesTable = getSupportingData(SupportingData.AgentCertificates);
 
                         foreach (var item in
                                 (from clients in clientsTable.AsEnumerable()
-                                 join sysCerts in sysloggertable.AsEnumerable() on (string)clients["id"] equals (string)sysCerts["client_id"] into joined1
+                                 join sysCerts in sysloggerCertsTable.AsEnumerable() on (string)clients["id"] equals (string)sysCerts["client_id"] into joined1
                                  from sysCerts in joined1.DefaultIfEmpty()
                                  select new { clients, sysCerts }
                                 ))
@@ -223,9 +223,7 @@ namespace EraApiWrapper
                             sysloggerTable.Rows.Add(row);
                         }
 
-                        resultTable.Reset();
-                        resultTable = sysloggerTable;
-                        return resultTable;
+                        return sysloggerTable;
                     }
                 default:
                     throw new Exception("Exception: tablename not valid!");
@@ -283,66 +281,66 @@ namespace EraApiWrapper
                      select new { clients, macaddress, domain, hostname, virusdefs, scans, protection, policy, appliedpolicy }
                     ))
                 {
-                    DataRow check = resultTable.NewRow();
+                    DataRow resultRow = resultTable.NewRow();
 
                     if (item.clients != null)
                     {
-                        check["id"] = item.clients.Field<string>("client_id");
-                        check["client_name"] = item.clients.Field<string>("client_name");
-                        check["product_name"] = item.clients.Field<string>("product_name");
-                        check["product_version"] = item.clients.Field<string>("product_version");
-                        check["os_name"] = item.clients.Field<string>("os_name");
-                        check["os_platform"] = item.clients.Field<string>("os_platform");
-                        check["hw_platform"] = item.clients.Field<string>("hw_platform");
-                        check["last_connected"] = item.clients.Field<string>("last_connected");
+                        resultRow["id"] = item.clients.Field<string>("client_id");
+                        resultRow["client_name"] = item.clients.Field<string>("client_name");
+                        resultRow["product_name"] = item.clients.Field<string>("product_name");
+                        resultRow["product_version"] = item.clients.Field<string>("product_version");
+                        resultRow["os_name"] = item.clients.Field<string>("os_name");
+                        resultRow["os_platform"] = item.clients.Field<string>("os_platform");
+                        resultRow["hw_platform"] = item.clients.Field<string>("hw_platform");
+                        resultRow["last_connected"] = item.clients.Field<string>("last_connected");
                     }
 
                     if (item.domain != null)
                     {
-                        check["domain"] = item.domain.Field<string>("domain");
+                        resultRow["domain"] = item.domain.Field<string>("domain");
                     }
 
                     if (item.hostname != null)
                     {
-                        check["computer_name"] = item.hostname.Field<string>("computer_name");
+                        resultRow["computer_name"] = item.hostname.Field<string>("computer_name");
                     }
 
                     if (item.protection != null)
                     {
-                        check["protection_status_text"] = item.protection.Field<string>("protection_status_text");
+                        resultRow["protection_status_text"] = item.protection.Field<string>("protection_status_text");
                     }
 
                     if (item.virusdefs != null)
                     {
-                        check["virus_signature_db"] = item.virusdefs.Field<string>("version");
+                        resultRow["virus_signature_db"] = item.virusdefs.Field<string>("version");
                     }
 
                     if (item.appliedpolicy != null)
                     {
-                        check["actual_policy_name"] = item.appliedpolicy.Field<string>("actual_policy_name");
+                        resultRow["actual_policy_name"] = item.appliedpolicy.Field<string>("actual_policy_name");
                     }
 
                     if (item.macaddress != null)
                     {
-                        check["mac_address"] = item.macaddress.Field<string>("mac_address").Replace("-", "").ToLower();
-                        check["ip"] = item.macaddress.Field<string>("ip");
+                        resultRow["mac_address"] = item.macaddress.Field<string>("mac_address").Replace("-", "").ToLower();
+                        resultRow["ip"] = item.macaddress.Field<string>("ip");
                     }
 
                     if (item.scans != null)
                     {
-                        check["last_files_scanned"] = item.scans.Field<string>("last_files_scanned");
-                        check["last_files_infected"] = item.scans.Field<string>("last_files_infected");
-                        check["last_files_cleaned"] = item.scans.Field<string>("last_files_cleaned");
-                        check["last_scan_date"] = item.scans.Field<string>("last_scan_date");
+                        resultRow["last_files_scanned"] = item.scans.Field<string>("last_files_scanned");
+                        resultRow["last_files_infected"] = item.scans.Field<string>("last_files_infected");
+                        resultRow["last_files_cleaned"] = item.scans.Field<string>("last_files_cleaned");
+                        resultRow["last_scan_date"] = item.scans.Field<string>("last_scan_date");
                     }
 
                     if (item.policy != null)
                     {
-                        check["requested_policy_name"] = item.policy.Field<string>("requested_policy_name");
-                        check["requested_policy_id"] = item.policy.Field<string>("requested_policy_id");
+                        resultRow["requested_policy_name"] = item.policy.Field<string>("requested_policy_name");
+                        resultRow["requested_policy_id"] = item.policy.Field<string>("requested_policy_id");
                     }
 
-                    resultTable.Rows.Add(check);
+                    resultTable.Rows.Add(resultRow);
                 }
                 return resultTable;
             }
