@@ -22,11 +22,11 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
 
             try
             {
-                TimeSpan a = DateTime.UtcNow - Convert.ToDateTime(datetime);
-                String days = a.Days.ToString();
-                String hours = a.Hours.ToString();
-                String minutes = a.Minutes.ToString();
-                String seconds = a.Seconds.ToString();
+                TimeSpan elapsed = DateTime.UtcNow - Convert.ToDateTime(datetime);
+                String days = elapsed.Days.ToString();
+                String hours = elapsed.Hours.ToString();
+                String minutes = elapsed.Minutes.ToString();
+                String seconds = elapsed.Seconds.ToString();
                 if (days != "0")
                 {
                     if (days == "1")

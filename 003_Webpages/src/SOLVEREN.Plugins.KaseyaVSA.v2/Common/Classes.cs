@@ -145,7 +145,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                     this.Username = server.Rows[0]["Username"].ToString();
                     this.Password = Crypto.decryptString(server.Rows[0]["Password"].ToString(), "XXXXXXXX");
                     this.Version = server.Rows[0]["Version"].ToString();
-                    if (Username.Contains<Char>('\\'))
+                    if (Username.Contains('\\'))
                     {
                         this.isDomainUser = true;
                     }
@@ -265,22 +265,20 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
 
             public DataTable getPackages()
             {
-                string servers = "";
+                string query = "";
 
                 if (appSession.IsMasterAdmin)
                 {
-                    servers = "SELECT a.ID, a.Name, a.ERAServerID, a.Product, b.Name as 'primary_server' FROM solveren.DeploymentPackages a JOIN solveren.ERAServer b ON a.ERAServerID = b.ID ORDER BY a.ERAServerID, a.Name";
+                    query = "SELECT a.ID, a.Name, a.ERAServerID, a.Product, b.Name as 'primary_server' FROM solveren.DeploymentPackages a JOIN solveren.ERAServer b ON a.ERAServerID = b.ID ORDER BY a.ERAServerID, a.Name";
                 }
                 else
                 {
-                    servers = String.Format("SELECT a.ID, a.Name, a.ERAServerID, a.Product, b.Name as 'primary_server' FROM solveren.DeploymentPackages a JOIN solveren.ERAServer b ON a.ERAServerID = b.ID WHERE a.AdminID = {0} OR a.AdminID IS NULL OR a.ID IN (SELECT DeploymentID FROM solveren.DeploymentPermissions WHERE (Type = 1 AND RoleUserID = {1}) OR (Type = 0 AND RoleUserID = {0})) ORDER BY a.ERAServerID, a.Name", appSession.AdminId, appSession.AdminGroupId);
+                    query = String.Format("SELECT a.ID, a.Name, a.ERAServerID, a.Product, b.Name as 'primary_server' FROM solveren.DeploymentPackages a JOIN solveren.ERAServer b ON a.ERAServerID = b.ID WHERE a.AdminID = {0} OR a.AdminID IS NULL OR a.ID IN (SELECT DeploymentID FROM solveren.DeploymentPermissions WHERE (Type = 1 AND RoleUserID = {1}) OR (Type = 0 AND RoleUserID = {0})) ORDER BY a.ERAServerID, a.Name", appSession.AdminId, appSession.AdminGroupId);
                 }
 
-                Plugin.writeLog("Get Packages: " + servers);
+                Plugin.writeLog("Get Packages: " + query);
 
-                DataTable result = Kaseya.DataAccess.ADO.ADOGateway.InvokeSimpleQuery(servers);
-                
-                return result;
+                return Kaseya.DataAccess.ADO.ADOGateway.InvokeSimpleQuery(query);
             }
 
             public Classes.DeploymentPermission getPackagePermission(string DeploymentId)

@@ -53,14 +53,14 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
             RijndaelManaged rijndaelManaged = new RijndaelManaged() { Mode = CipherMode.CBC };
             ICryptoTransform decryptor = rijndaelManaged.CreateDecryptor(byteKey, byteIV);
             MemoryStream memoryStream = new MemoryStream(byteCipherText);
-            CryptoStream cryptoSteam = new CryptoStream(memoryStream, decryptor, CryptoStreamMode.Read);
+            CryptoStream cryptoStream = new CryptoStream(memoryStream, decryptor, CryptoStreamMode.Read);
             byte[] byteText = new byte[byteCipherText.Length];
-            int money = cryptoSteam.Read(byteText, 0, byteText.Length);
+            int bytesRead = cryptoStream.Read(byteText, 0, byteText.Length);
             
             memoryStream.Close();
-            cryptoSteam.Close();
+            cryptoStream.Close();
             
-            return Encoding.UTF8.GetString(byteText, 0, money);
+            return Encoding.UTF8.GetString(byteText, 0, bytesRead);
         }
     }
 }

@@ -90,7 +90,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
 
             if (package != null && package.Rows.Count == 1)
             {
-                string dir = HttpRuntime.AppDomainAppPath + "\\ManagedFiles\\VSASharedFiles\\SOLVEREN\\Deployment\\Packages\\" + packageId.ToString() + "\\config.ini";
+                string configFilePath = HttpRuntime.AppDomainAppPath + "\\ManagedFiles\\VSASharedFiles\\SOLVEREN\\Deployment\\Packages\\" + packageId.ToString() + "\\config.ini";
 
                 // get variables
                 string v_version = package.Rows[0]["Version"].ToString();
@@ -115,10 +115,10 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                 contents += "\r\neavpass=" + v_eavpass;
                 contents += "\r\nlanguage=" + v_language;
 
-                File.WriteAllText(dir, contents);
+                File.WriteAllText(configFilePath, contents);
 
                 // check that file was created
-                if (File.Exists(dir))
+                if (File.Exists(configFilePath))
                 {
                     return true;
                 }

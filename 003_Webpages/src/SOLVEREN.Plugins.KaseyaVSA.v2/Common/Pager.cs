@@ -27,11 +27,11 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
         public static string getPageSize()
         {
             Kaseya.Model.Session.AppSession appSession = Kaseya.DataAccess.ADO.ADOGateway.getAppSession();
-            string user = "SELECT Value FROM solveren.PluginOptionsDisplay WHERE [Option] = 'PageSize' AND AdminID = " + appSession.AdminId;
+            string query = "SELECT Value FROM solveren.PluginOptionsDisplay WHERE [Option] = 'PageSize' AND AdminID = " + appSession.AdminId;
            
             try
             {
-                return Kaseya.DataAccess.ADO.ADOGateway.ExecuteScalarString(user);
+                return Kaseya.DataAccess.ADO.ADOGateway.ExecuteScalarString(query);
             }
             catch
             {
@@ -43,11 +43,11 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
         {
             Kaseya.Model.Session.AppSession appSession = Kaseya.DataAccess.ADO.ADOGateway.getAppSession();
 
-            string user = "DELETE FROM solveren.PluginOptionsDisplay WHERE [Option] = 'PageSize' AND AdminID = " + appSession.AdminId;
-            Kaseya.DataAccess.ADO.ADOGateway.Execute(user);
+            string query = "DELETE FROM solveren.PluginOptionsDisplay WHERE [Option] = 'PageSize' AND AdminID = " + appSession.AdminId;
+            Kaseya.DataAccess.ADO.ADOGateway.Execute(query);
 
-            user = "INSERT INTO solveren.PluginOptionsDisplay ([Option],AdminID,Value) VALUES ('PageSize'," + appSession.AdminId + ",'" + (pagesize ?? "").Replace("'", "''") + "')";
-            Kaseya.DataAccess.ADO.ADOGateway.Execute(user);
+            query = "INSERT INTO solveren.PluginOptionsDisplay ([Option],AdminID,Value) VALUES ('PageSize'," + appSession.AdminId + ",'" + (pagesize ?? "").Replace("'", "''") + "')";
+            Kaseya.DataAccess.ADO.ADOGateway.Execute(query);
         }
     }
 }

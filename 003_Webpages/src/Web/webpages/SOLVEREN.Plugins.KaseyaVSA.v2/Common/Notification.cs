@@ -282,7 +282,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                         if (!agentOnCooldown(currentAgent["agentGuid"].ToString(), currentAction["ID"].ToString(), Cooldown, currentAction["Type"].ToString()))
                         {
                             Plugin.writeLog("Running script " + scriptID + " on " + currentAgent["agentGuid"].ToString(), false);
-                            DbParameter[] parameterArray = new DbParameter[] {Kaseya.Commons.DataAccess.ADO.ADOGateway.CreateParameter("@scriptID",DbType.Int32,ParameterDirection.Input,Convert.ToInt32(scriptID)),
+                            DbParameter[] parameterArray = new DbParameter[] {Kaseya.Commons.DataAccess.ADO.ADOGateway.CreateParameter("@scriptID",DbType.Int32,ParameterDirection.Input,scriptID),
                                         Kaseya.Commons.DataAccess.ADO.ADOGateway.CreateParameter("@agentGuid",DbType.Decimal,ParameterDirection.Input, Convert.ToDecimal(currentAgent["agentGuid"].ToString())),
                                         Kaseya.Commons.DataAccess.ADO.ADOGateway.CreateParameter("@adminName",DbType.String,ParameterDirection.Input,"SOLVEREN"),
                                         Kaseya.Commons.DataAccess.ADO.ADOGateway.CreateParameter("@scriptAssignmentId",DbType.Int32,ParameterDirection.InputOutput,0)
@@ -307,9 +307,9 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
 
         protected static bool agentOnCooldown(string agentGuid, string notificationActionSetID, string Cooldown, string Type)
         {
-             DataTable retval = ADOGateway.InvokeSimpleQuery(
+             DataTable recentLogEntries = ADOGateway.InvokeSimpleQuery(
              "SELECT ID FROM solveren.NotificationLog WHERE AgentGuid = '" + agentGuid + "' AND NotificationActionSetID = " + notificationActionSetID + " AND [Date] > DATEADD(SECOND,-" + Cooldown + ",GETUTCDATE()) AND Type = '" + Type + "'");
-             if (retval != null && retval.Rows.Count > 0)
+             if (recentLogEntries != null && recentLogEntries.Rows.Count > 0)
              {
                  return true;
              }
@@ -321,13 +321,13 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
         }
 
 
-        protected static string messageFormatSpecial(DataRow resultSet, string Content)
+        protected static string messageFormatSpecial(DataRow resultRow, string Content)
         {
             if (Content.Contains('[') && Content.Contains(']'))
             {
-                foreach (DataColumn col in resultSet.Table.Columns)
+                foreach (DataColumn col in resultRow.Table.Columns)
                 {
-                   Content =  Content.Replace("[" + col + "]", resultSet[col].ToString());
+                   Content =  Content.Replace("[" + col + "]", resultRow[col].ToString());
                 }
             }
 

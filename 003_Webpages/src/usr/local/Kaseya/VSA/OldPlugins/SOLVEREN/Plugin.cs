@@ -55,13 +55,13 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                         }
                         catch (Exception ex)
                         {
-                            Plugin.writeLog(ex.Message.ToString(), true);
-                            return "An error occurred while connecting. (" + ex.Message.ToString() + ")";
+                            Plugin.writeLog(ex.Message, true);
+                            return "An error occurred while connecting. (" + ex.Message + ")";
                         } 
                     case "6":
                         try
                         {
-                            G2_Server.Connection result = 0;
+                            G2_Server.Connection result = G2_Server.Connection.FailedToConnect;
 
                             if (username.Contains('\\'))
                             {
@@ -105,13 +105,13 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                         catch (Exception ex)
                         {
                             G2_Server.Disconnect();
-                            Plugin.writeLog(ex.Message.ToString(), true);
-                            return "An error occurred while connecting. (" + ex.Message.ToString() + ")";
+                            Plugin.writeLog(ex.Message, true);
+                            return "An error occurred while connecting. (" + ex.Message + ")";
                         } 
                     case "7":
                         try
                         {
-                            G2_Server.Connection result = 0;
+                            G2_Server.Connection result = G2_Server.Connection.FailedToConnect;
 
                             if (username.Contains('\\'))
                             {
@@ -155,8 +155,8 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
                         catch (Exception ex)
                         {
                             G2_Server.Disconnect();
-                            Plugin.writeLog(ex.Message.ToString(), true);
-                            return "An error occurred while connecting. (" + ex.Message.ToString() + ")";
+                            Plugin.writeLog(ex.Message, true);
+                            return "An error occurred while connecting. (" + ex.Message + ")";
                         }
                     default:
                         return "Invalid version detected.";
@@ -776,7 +776,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
         }
 
         public static void writeLog(string message,bool forceLog = false) {
-            if ((WebConfigurationManager.AppSettings["SOLVERENDebugMode"] != null && WebConfigurationManager.AppSettings["SOLVERENDebugMode"].ToString() == "1") || forceLog) {
+            if ((WebConfigurationManager.AppSettings["SOLVERENDebugMode"] != null && WebConfigurationManager.AppSettings["SOLVERENDebugMode"] == "1") || forceLog) {
                 //This is only for debug purposes, should NOT log this in a production environment
                     try {
                         System.Diagnostics.Trace.WriteLine("[ERA for Kasyea] " + message);
@@ -797,7 +797,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
 
         public static void sendStats() {
             //check that stats are enabled
-            if (WebConfigurationManager.AppSettings["SOLVERENEnableFeedback"] != null && WebConfigurationManager.AppSettings["SOLVERENEnableFeedback"].ToString() == "1") {
+            if (WebConfigurationManager.AppSettings["SOLVERENEnableFeedback"] != null && WebConfigurationManager.AppSettings["SOLVERENEnableFeedback"] == "1") {
                 try {
 
                     EStats myEStats = new EStats(-1, -1, -1);
@@ -900,9 +900,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Common
 
             string query = "SELECT * FROM funcList WHERE adminType=1 AND tabNum = " + tabId + funcAccess + " AND (SELECT COUNT(id) FROM funcAccess WHERE (id = " + tabId + funcParens + " AND adminGroupId = (SELECT adminGroupId FROM appSession WHERE appSessionId = " + sessionId + ")) < 1";
 
-            bool access = ADOGateway.InvokeSimpleQuery(query).Rows.Count > 0;
-
-            return access;
+            return ADOGateway.InvokeSimpleQuery(query).Rows.Count > 0;
 
         }
         
