@@ -97,7 +97,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
                 actionBarRefresh.Visible = false;
             }
 
-            bool isPartial = false;
+            bool refreshDataTables = false;
             if (Session["currentView"] != null)
             {
                 if (Session["currentView"].ToString() != "Endpoints")
@@ -136,11 +136,11 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
                 if (Session["endpointLastRefresh"] == null || Session["endpointLastRefresh"].ToString() != LastRefresh)
                 {
                     Session.Add("endpointLastRefresh", LastRefresh);
-                    isPartial = true;
+                    refreshDataTables = true;
                 }
             }
 
-            if (Session["endpointData"] == null || isPartial == true)
+            if (Session["endpointData"] == null || refreshDataTables)
             {
                 // Create list of columns to sort by
                 string sortColumnList = "";
@@ -513,7 +513,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
             actionBarDeployment.Enabled = false;
             actionBarDeployment.Visible = false;
 
-            string symclientquery;
+            string clientMatchingQuery;
             string[] checkedBoxes = selectedRows.Value.Split(',');
 
             if (checkedBoxes.Length > 0 && checkedBoxes[0].Contains('|'))
@@ -529,22 +529,22 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
 
                 if (funcClientMatching)
                 {
-                    symclientquery = "SELECT displayName + ' (' + computerName + ', ' + domainWorkgroup + ', ' + connectionGatewayIp + ')' FROM dbo.vAgents_AgentStatus WHERE agentGuidStr = '" + sqlEscape(AgentGuid) + "'";
-                    clientMatchingCurrentAgent.Text = HttpUtility.HtmlEncode(ADO.ADOGateway.ExecuteScalarString(symclientquery));
+                    clientMatchingQuery = "SELECT displayName + ' (' + computerName + ', ' + domainWorkgroup + ', ' + connectionGatewayIp + ')' FROM dbo.vAgents_AgentStatus WHERE agentGuidStr = '" + sqlEscape(AgentGuid) + "'";
+                    clientMatchingCurrentAgent.Text = HttpUtility.HtmlEncode(ADO.ADOGateway.ExecuteScalarString(clientMatchingQuery));
 
-                    symclientquery = "SELECT b.Name, a.ERAServerId,a.id,a.client_name,a.computer_name,a.domain,a.ip FROM solveren.ClientData a JOIN solveren.ERAServer b ON a.ERAServerID = b.ID WHERE a.[ID] != '' AND b.PartitionId = '" + appSession.PartitionStr + "' ORDER BY client_name";
+                    clientMatchingQuery = "SELECT b.Name, a.ERAServerId,a.id,a.client_name,a.computer_name,a.domain,a.ip FROM solveren.ClientData a JOIN solveren.ERAServer b ON a.ERAServerID = b.ID WHERE a.[ID] != '' AND b.PartitionId = '" + appSession.PartitionStr + "' ORDER BY client_name";
 
-                    DataTable manualClientMatchingVSAData = ADO.ADOGateway.InvokeSimpleQuery(symclientquery);
+                    DataTable manualClientMatchingVSAData = ADO.ADOGateway.InvokeSimpleQuery(clientMatchingQuery);
                     if (manualClientMatchingVSAData.Rows.Count > 0)
                     {
                         clientMatchingDdl.Items.Clear();
                         clientMatchingDdl.Items.Add(new ListItem("", ""));
 
-                        foreach (DataRow idataset in manualClientMatchingVSAData.Rows)
+                        foreach (DataRow clientRow in manualClientMatchingVSAData.Rows)
                         {
-                            clientMatchingDdl.Items.Add(new ListItem(idataset["client_name"].ToString() + " (" + idataset["Name"].ToString() + ": " + idataset["computer_name"].ToString() + ", " + idataset["domain"].ToString() + ", " + idataset["ip"].ToString() + ")", idataset["ERAServerId"].ToString() + "|" + idataset["id"].ToString() + "|" + idataset["client_name"].ToString()));
+                            clientMatchingDdl.Items.Add(new ListItem(clientRow["client_name"].ToString() + " (" + clientRow["Name"].ToString() + ": " + clientRow["computer_name"].ToString() + ", " + clientRow["domain"].ToString() + ", " + clientRow["ip"].ToString() + ")", clientRow["ERAServerId"].ToString() + "|" + clientRow["id"].ToString() + "|" + clientRow["client_name"].ToString()));
 
-                            if (idataset["id"].ToString() == checkedBoxes[0].Split('|')[0])
+                            if (clientRow["id"].ToString() == checkedBoxes[0].Split('|')[0])
                             {
                                 clientMatchingDdl.SelectedIndex = clientMatchingDdl.Items.Count - 1;
                             }

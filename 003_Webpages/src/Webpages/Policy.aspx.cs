@@ -519,7 +519,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
         {
             foreach (CustomTreeNode childNode in tvSelection.ChildNodes)
             {
-                if (childNode.Text.ToString() == matchText)
+                if (childNode.Text == matchText)
                 {
                     return childNode;
                 }
@@ -957,8 +957,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
                 // Znovu hodi na screen(Updatne property paul), aby boli vidiet asignementy.
                 //
                 PolicyProperties pp = this.LoadControl("PolicyProperties.ascx") as PolicyProperties;
-                string policyId = selectedNodePolicyId.Value;
-                pp.policyId = policyId;
+                pp.policyId = selectedNodePolicyId.Value;
 
                 plDataProperties.Controls.Clear();
                 plDataProperties.Controls.Add(pp);
@@ -999,17 +998,17 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
             // Unassign groups that were passed
             //
             DataTable agentGroupsDt = KaseyaFiltering.getKaseyaMachineGroups(false);
-            string toUnassignQuery = "";
+            string groupGuidList = "";
 
             foreach (DataRow dr in agentGroupsDt.Rows)
             {
-                toUnassignQuery += dr["groupGuid"].ToString() + ",";
+                groupGuidList += dr["groupGuid"].ToString() + ",";
             }
 
-            if (toUnassignQuery != "")
+            if (groupGuidList != "")
             {
                 ADOGateway.Execute("UPDATE solveren.ClientMetaData SET pending_policy = 1 WHERE agentGuid IN (SELECT agentGuid FROM dbo.machNameTab WHERE machGroupGuid IN (SELECT Groupname FROM solveren.policymachinegroup where policy_id = " + SqlNumber(selectedNodePolicyId.Value) + "))");
-                ADOGateway.Execute("DELETE FROM solveren.PolicyMachineGroup WHERE GroupName IN (" + toUnassignQuery.TrimEnd(',') + ") AND policy_id = " + SqlNumber(selectedNodePolicyId.Value));
+                ADOGateway.Execute("DELETE FROM solveren.PolicyMachineGroup WHERE GroupName IN (" + groupGuidList.TrimEnd(',') + ") AND policy_id = " + SqlNumber(selectedNodePolicyId.Value));
             }
             
             //
@@ -1026,8 +1025,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
             Session.Remove("filterbyAssigned");
 
             PolicyProperties pp = this.LoadControl("PolicyProperties.ascx") as PolicyProperties;
-            string policyId = selectedNodePolicyId.Value;
-            pp.policyId = policyId;
+            pp.policyId = selectedNodePolicyId.Value;
 
             plDataProperties.Controls.Clear();
             plDataProperties.Controls.Add(pp);

@@ -14,10 +14,10 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
         protected void Page_Load(object sender, EventArgs e)
         {
             //decode the filename to something usable
-            string d = Request.QueryString["fileName"];
+            string encodedFileName = Request.QueryString["fileName"];
 
-            if(!String.IsNullOrEmpty(d)) {
-                string fileName = Encoding.UTF8.GetString(Convert.FromBase64String(d));
+            if(!String.IsNullOrEmpty(encodedFileName)) {
+                string fileName = Encoding.UTF8.GetString(Convert.FromBase64String(encodedFileName));
 
                 try
                 {

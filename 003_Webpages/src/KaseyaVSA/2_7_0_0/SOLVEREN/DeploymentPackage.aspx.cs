@@ -86,8 +86,8 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
 
             if (!IsPostBack)
             {
-                DeploymentPackagesPermissions c = new DeploymentPackagesPermissions(appSession);
-                DataTable dt = c.getPackages();
+                DeploymentPackagesPermissions packagesPermissions = new DeploymentPackagesPermissions(appSession);
+                DataTable dt = packagesPermissions.getPackages();
                 dataGrid.DataSource = dt;
                 dataGrid.DataBind();
                 dataGrid.HeaderRow.TableSection = TableRowSection.TableHeader;
@@ -222,14 +222,14 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
 
             if (!string.IsNullOrWhiteSpace(selectedRows.Value))
             {
-                DeploymentPermission deployment = new DeploymentPermission(selectedRows.Value, appSession);
+                DeploymentPermission permission = new DeploymentPermission(selectedRows.Value, appSession);
 
                 // give the share button the permission to operate
-                if (deployment.CanShare) { actionBarShare.Enabled = true; actionBarShare.Visible = true; }
+                if (permission.CanShare) { actionBarShare.Enabled = true; actionBarShare.Visible = true; }
                 // check also whether the user have rights to do the edit
-                if (funcEdit && deployment.CanEdit) { actionBarEdit.Enabled = true; actionBarEdit.Visible = true; }
+                if (funcEdit && permission.CanEdit) { actionBarEdit.Enabled = true; actionBarEdit.Visible = true; }
 
-                if (funcDelete && deployment.CanDelete) { actionBarDelete.Enabled = true; actionBarDelete.Visible = true; }
+                if (funcDelete && permission.CanDelete) { actionBarDelete.Enabled = true; actionBarDelete.Visible = true; }
             }
         }
 

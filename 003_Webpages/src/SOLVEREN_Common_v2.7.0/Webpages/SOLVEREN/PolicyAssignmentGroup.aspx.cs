@@ -76,13 +76,13 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
             {
                 if (gvr.RowType == DataControlRowType.DataRow)
                 {
-                    CheckBox agentChecked = (CheckBox)gvr.FindControl("groupIsSelected");
+                    CheckBox groupChecked = (CheckBox)gvr.FindControl("groupIsSelected");
                     bool containsKey = assignedTargets.ContainsKey(gvr.Cells[2].Text);
-                    if (agentChecked.Checked && !containsKey)
+                    if (groupChecked.Checked && !containsKey)
                     {
                         assignedTargets.Add(gvr.Cells[2].Text, new AssignmentTarget(gvr.Cells[2].Text, gvr.Cells[1].Text, AssignmentType.GROUP));
                     }
-                    else if (!agentChecked.Checked & containsKey)
+                    else if (!groupChecked.Checked & containsKey)
                     {
                         assignedTargets.Remove(gvr.Cells[2].Text);
                     }

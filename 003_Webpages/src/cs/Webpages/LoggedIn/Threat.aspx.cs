@@ -349,12 +349,12 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
                     string eraServerID = selectedRowData[0].Split('|')[1];
 
                     Control ctrl = LoadControl("ThreatProperties.ascx");
-                    ThreatProperties sp = ctrl as ThreatProperties;
-                    sp.threatId = threatID;
-                    sp.eraServerId = eraServerID;
+                    ThreatProperties threatProperties = ctrl as ThreatProperties;
+                    threatProperties.threatId = threatID;
+                    threatProperties.eraServerId = eraServerID;
 
                     plDataProperties.Controls.Clear();
-                    plDataProperties.Controls.Add(sp);
+                    plDataProperties.Controls.Add(threatProperties);
 
                     upDataProperties.Update();
                 }

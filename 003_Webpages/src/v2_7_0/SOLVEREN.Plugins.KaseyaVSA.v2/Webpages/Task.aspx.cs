@@ -74,10 +74,10 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
             DataTable refreshDate = ADOGateway.InvokeSimpleQuery("SELECT TOP 1 LastRefresh FROM solveren.ERAServer ORDER BY LastRefresh DESC");
             if (refreshDate != null && refreshDate.Rows.Count > 0)
             {
-                string temp = refreshDate.Rows[0]["LastRefresh"].ToString();
-                if (Session["taskLastRefresh"] == null || Session["taskLastRefresh"].ToString() != temp)
+                string lastRefresh = refreshDate.Rows[0]["LastRefresh"].ToString();
+                if (Session["taskLastRefresh"] == null || Session["taskLastRefresh"].ToString() != lastRefresh)
                 {
-                    Session.Add("taskLastRefresh", temp);
+                    Session.Add("taskLastRefresh", lastRefresh);
                     refreshRequired = true;
                 }
             }
@@ -188,11 +188,11 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
         [WebMethod]
         public static void columnManagerMenu_Click(string columnsetid)
         {
-            long intColumnSetID;
-            if (!String.IsNullOrEmpty(columnsetid) && long.TryParse(columnsetid, out intColumnSetID))
+            long columnSetIDLong;
+            if (!String.IsNullOrEmpty(columnsetid) && long.TryParse(columnsetid, out columnSetIDLong))
             {
                 Kaseya.Model.Session.AppSession appSession = ADOGateway.getAppSession();
-                if (intColumnSetID > 1)
+                if (columnSetIDLong > 1)
                 {
                     ADOGateway.Execute("UPDATE solveren.ColumnSet SET LastSelected = 0 WHERE TypeID = 4 AND (AdminID = " + appSession.AdminId + " OR AdminID = 0)");
                     ADOGateway.Execute("UPDATE solveren.ColumnSet SET LastSelected = 1 WHERE ID = " + columnsetid + " AND AdminID = " + appSession.AdminId);
@@ -254,13 +254,13 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
             machineName.SortExpression = "MachineId";
             gridView.Columns.Add(machineName);
 
-            DataTable viewCbxData = ADOGateway.InvokeSimpleQuery(@"SELECT [ItemName] FROM solveren.ColumnSetItems a
+            DataTable columnsTable = ADOGateway.InvokeSimpleQuery(@"SELECT [ItemName] FROM solveren.ColumnSetItems a
                                                                         JOIN solveren.ColumnSetMap b ON a.ID = b.ItemID
                                                                         WHERE b.SetID IN (SELECT TOP 1 ID FROM solveren.ColumnSet
                                                                         WHERE TypeID = 4 AND (AdminID = 0 OR AdminID = " + appSession.AdminId +
                                                                         ") ORDER BY [LastSelected] DESC, AdminID ASC) ORDER BY b.[Index]");
 
-            foreach (DataRow dr in viewCbxData.Rows)
+            foreach (DataRow dr in columnsTable.Rows)
             {
                 TemplateField tf = new TemplateField();
                 tf.ItemTemplate = new GridViewTemplate(ListItemType.Item, dr["ItemName"].ToString());
@@ -299,7 +299,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
             }
             private void OnDataBinding(object sender, System.EventArgs e)
             {
-                TextInfo tf = new CultureInfo("en-US", false).TextInfo;
+                TextInfo textInfo = new CultureInfo("en-US", false).TextInfo;
                 PlaceHolder ph = (PlaceHolder)sender;
 
                 GridViewRow row = (GridViewRow)ph.NamingContainer;
@@ -310,7 +310,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
                     {
                         case "type":
                             Literal otherLiteral = new Literal();
-                            otherLiteral.Text = HttpUtility.HtmlEncode(tf.ToTitleCase(boundValue.ToString().Replace("_", " ")));
+                            otherLiteral.Text = HttpUtility.HtmlEncode(textInfo.ToTitleCase(boundValue.ToString().Replace("_", " ")));
                             ph.FindControl(columnName).Controls.Add(otherLiteral);
                             break;
                         default:

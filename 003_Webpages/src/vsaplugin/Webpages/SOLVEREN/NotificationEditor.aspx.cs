@@ -447,7 +447,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
             catch (Exception ex) when (!(ex is System.Threading.ThreadAbortException))
             {
                 Common.Plugin.writeLog("Exception while saving notification: " + ex.Message + " " + ex.StackTrace, true);
-                ScriptManager.RegisterStartupScript((Page)this, typeof(Page), "saveFailed", "alert('The notification could not be saved completely. Please check it and save it again.');", true);
+                ScriptManager.RegisterStartupScript(this, typeof(Page), "saveFailed", "alert('The notification could not be saved completely. Please check it and save it again.');", true);
             }
             
         }
@@ -505,8 +505,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
 
         protected void notificationTriggerCategoryDdl_SelectedIndexChanged(object sender, EventArgs e)
         {
-            string category = notificationTriggerCategoryDdl.SelectedValue;
-            populateTriggerFields(category);
+            populateTriggerFields(notificationTriggerCategoryDdl.SelectedValue);
         }
 
 
@@ -645,28 +644,28 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
                             notificationActionEmailSubject.Text = action.formatsubject;
                             notificationActionEmailBody.Text = action.formatbody;
                             notificationActionsDialogEmail.Update();
-                            ScriptManager.RegisterStartupScript((Page)this, typeof(Page), "triggerEdit", "notificationEditAction('email');", true);
+                            ScriptManager.RegisterStartupScript(this, typeof(Page), "triggerEdit", "notificationEditAction('email');", true);
                             break;
                         case ActionType.ALARM:
                             notificationActionAlarmSubject.Text = action.formatsubject;
                             notificationActionAlarmMessage.Text = action.formatbody;
                             notificationActionsDialogAlarm.Update();
-                            ScriptManager.RegisterStartupScript((Page)this, typeof(Page), "triggerEdit", "notificationEditAction('alarm');", true);
+                            ScriptManager.RegisterStartupScript(this, typeof(Page), "triggerEdit", "notificationEditAction('alarm');", true);
                             break;
                         case ActionType.RUNSCRIPT:
                             notificationActionProcedureDdl.SelectedIndex = notificationActionProcedureDdl.Items.IndexOf(notificationActionProcedureDdl.Items.FindByValue(action.parameters));
                             notificationActionsDialogProcedure.Update();
-                            ScriptManager.RegisterStartupScript((Page)this, typeof(Page), "triggerEdit", "notificationEditAction('procedure');", true);
+                            ScriptManager.RegisterStartupScript(this, typeof(Page), "triggerEdit", "notificationEditAction('procedure');", true);
                             break;
                         case ActionType.SCAN:
                             notificationActionSOLVERENTaskTypeDdl.SelectedValue = "scan";
                             notificationActionsDialogSOLVEREN.Update();
-                            ScriptManager.RegisterStartupScript((Page)this, typeof(Page), "triggerEdit", "notificationEditAction('solveren');", true);
+                            ScriptManager.RegisterStartupScript(this, typeof(Page), "triggerEdit", "notificationEditAction('solveren');", true);
                             break;
                         case ActionType.UPDATE:
                             notificationActionSOLVERENTaskTypeDdl.SelectedValue = "update";
                             notificationActionsDialogSOLVEREN.Update();
-                            ScriptManager.RegisterStartupScript((Page)this, typeof(Page), "triggerEdit", "notificationEditAction('solveren');", true);
+                            ScriptManager.RegisterStartupScript(this, typeof(Page), "triggerEdit", "notificationEditAction('solveren');", true);
                             break;
                     }
                 }
@@ -685,7 +684,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
             Session.Add("AssignedTargets", tempTargetDic);
 
             // Open the popup
-            ScriptManager.RegisterStartupScript((Page)this, typeof(Page), "UpdateAssignNotification", "$(\"#notificationAssignmentDialogIframe\").attr('src', 'NotificationAssignment.aspx');", true);
+            ScriptManager.RegisterStartupScript(this, typeof(Page), "UpdateAssignNotification", "$(\"#notificationAssignmentDialogIframe\").attr('src', 'NotificationAssignment.aspx');", true);
         }
 
 

@@ -64,14 +64,14 @@ ORDER BY a.[MachineID]");
             {
                 if (row.RowType == DataControlRowType.DataRow)
                 {
-                    CheckBox chkedChk = (CheckBox)row.FindControl("agentIsSelected");
+                    CheckBox agentChecked = (CheckBox)row.FindControl("agentIsSelected");
                     bool alreadyExists = assignedTargets.ContainsKey(row.Cells[1].Text);
 
-                    if (chkedChk.Checked && !alreadyExists)
+                    if (agentChecked.Checked && !alreadyExists)
                     {
                         assignedTargets.Add(row.Cells[1].Text, new AssignmentTarget(row.Cells[2].Text, row.Cells[1].Text, AssignmentType.AGENT));
                     }
-                    else if (!chkedChk.Checked && alreadyExists)
+                    else if (!agentChecked.Checked && alreadyExists)
                     {
                         assignedTargets.Remove(row.Cells[1].Text);
                     }
@@ -118,8 +118,8 @@ ORDER BY a.[MachineID]");
         protected void selectAllAgents_CheckedChanged(object sender, EventArgs e)
         {
             Dictionary<string, AssignmentTarget> assignedTargets = (Dictionary<string, AssignmentTarget>)Session["AssignedTargets"];
-            bool selectAllChk = ((CheckBox)sender).Checked;
-            Session.Add("selectAllAgents", selectAllChk);
+            bool selectAll = ((CheckBox)sender).Checked;
+            Session.Add("selectAllAgents", selectAll);
 
             foreach (GridViewRow row in this.assignmentSelectorGV.Rows)
             {
@@ -127,11 +127,11 @@ ORDER BY a.[MachineID]");
                 {
                     if (row.Visible)
                     {
-                        CheckBox chkedChk = (CheckBox)row.FindControl("agentIsSelected");
+                        CheckBox agentChecked = (CheckBox)row.FindControl("agentIsSelected");
 
-                        if (selectAllChk)
+                        if (selectAll)
                         {
-                            chkedChk.Checked = true;
+                            agentChecked.Checked = true;
 
                             if (!assignedTargets.ContainsKey(row.Cells[1].Text))
                             {
@@ -140,7 +140,7 @@ ORDER BY a.[MachineID]");
                         }
                         else
                         {
-                            chkedChk.Checked = false;
+                            agentChecked.Checked = false;
 
                             if (assignedTargets.ContainsKey(row.Cells[1].Text))
                             {

@@ -240,7 +240,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN {
 				modalDashboardPartPosition.Value = data.Rows[0]["Position"].ToString();
 				modalDashboardPartName.Text = data.Rows[0]["Name"].ToString();
 				modalDashboardPartType.SelectedIndex = modalDashboardPartType.Items.IndexOf(modalDashboardPartType.Items.FindByValue(data.Rows[0]["Type"].ToString()));
-				string[] split = data.Rows[0]["Data"].ToString().Split(Convert.ToChar("|"));
+				string[] split = data.Rows[0]["Data"].ToString().Split('|');
 				if (split.Length >= 6) {
 					loadDashboardPartXItems();
 					modalDashboardPartX.SelectedIndex = modalDashboardPartX.Items.IndexOf(modalDashboardPartX.Items.FindByValue(split[0]));

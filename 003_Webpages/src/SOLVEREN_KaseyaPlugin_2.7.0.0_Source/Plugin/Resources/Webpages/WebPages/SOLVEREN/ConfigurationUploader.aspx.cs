@@ -32,7 +32,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages.SOLVEREN
                 }
                 catch (Exception ex)
                 {
-                    uploaderException.Text = ex.Message.ToString();
+                    uploaderException.Text = ex.Message;
                     uploaderFileName.Text = "";
                 }
 

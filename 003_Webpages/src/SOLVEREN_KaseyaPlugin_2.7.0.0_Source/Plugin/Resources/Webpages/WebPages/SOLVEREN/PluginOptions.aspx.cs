@@ -16,14 +16,14 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
         {
             if (!IsPostBack)
             {
-                String currentVersion = (String)ADOGateway.ExecuteScalarString("SELECT top 1 version FROM dbo.partnerapp WHERE ref = 'SOLVEREN' order by version desc");
+                String currentVersion = ADOGateway.ExecuteScalarString("SELECT top 1 version FROM dbo.partnerapp WHERE ref = 'SOLVEREN' order by version desc");
 
                 //populate action bar at top of page
                 actionBarVersion.Text = currentVersion;
 
                 //check for service registration
-                DataTable result = ADOGateway.InvokeSimpleQuery("select * from dbo.scriptapproval where ScriptId = 1380000001");
-                if (result != null && result.Rows.Count > 0)
+                DataTable serviceScript = ADOGateway.InvokeSimpleQuery("select * from dbo.scriptapproval where ScriptId = 1380000001");
+                if (serviceScript != null && serviceScript.Rows.Count > 0)
                 {
                     optionService.Text = "SOLVEREN Plug-in service is registered.";
                 }
@@ -34,8 +34,8 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
                 }
 
                 // check for script registration
-                DataTable result2 = ADOGateway.InvokeSimpleQuery("select * from dbo.scriptapproval where ScriptId = 1380000002 OR ScriptId = 1380000003");
-                if (result2 != null && result2.Rows.Count == 2)
+                DataTable deploymentScripts = ADOGateway.InvokeSimpleQuery("select * from dbo.scriptapproval where ScriptId = 1380000002 OR ScriptId = 1380000003");
+                if (deploymentScripts != null && deploymentScripts.Rows.Count == 2)
                 {
                     optionDeploymentScripts.Text = "SOLVEREN deployment scripts are registered. If deployment isn't working, please press the \"Repair Scripts\" button. Note: Once the button is clicked it may take several minutes before the Kaseya VSA server repairs the service.";
                     optionRepairDeploymentScripts.Visible = true;
@@ -47,12 +47,12 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
                 }
                 
                 //check for the latest published version.
-                String latestVersion = getCurrentVersion();
-                Version ver1;
-                if (latestVersion != "" && Version.TryParse(latestVersion, out ver1))
+                String latestVersion = getLatestVersion();
+                Version latest;
+                if (latestVersion != "" && Version.TryParse(latestVersion, out latest))
                 {
-                    Version ver2 = new Version(currentVersion);
-                    if (ver1 > ver2)
+                    Version current = new Version(currentVersion);
+                    if (latest > current)
                     {
                         actionBarCurrentVersion.Text = "Latest public version (" + latestVersion + ") is available!";
                     }
@@ -61,7 +61,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
                 //populate debug mode setting
                 if (System.Web.Configuration.WebConfigurationManager.AppSettings["SOLVERENDebugMode"] != null)
                 {
-                    optionDebugMode.SelectedIndex = optionDebugMode.Items.IndexOf(optionDebugMode.Items.FindByValue(System.Web.Configuration.WebConfigurationManager.AppSettings["SOLVERENDebugMode"].ToString()));
+                    optionDebugMode.SelectedIndex = optionDebugMode.Items.IndexOf(optionDebugMode.Items.FindByValue(System.Web.Configuration.WebConfigurationManager.AppSettings["SOLVERENDebugMode"]));
                 }
                 else
                 { 
@@ -72,7 +72,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
                 //populate cleanup setting
                 if (System.Web.Configuration.WebConfigurationManager.AppSettings["SOLVERENCleanupData"] != null)
                 {
-                    optionCleanup.SelectedIndex = optionCleanup.Items.IndexOf(optionCleanup.Items.FindByValue(System.Web.Configuration.WebConfigurationManager.AppSettings["SOLVERENCleanupData"].ToString()));
+                    optionCleanup.SelectedIndex = optionCleanup.Items.IndexOf(optionCleanup.Items.FindByValue(System.Web.Configuration.WebConfigurationManager.AppSettings["SOLVERENCleanupData"]));
                 }
                 else
                 { 
@@ -147,7 +147,7 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
 
         }
 
-        String getCurrentVersion()
+        String getLatestVersion()
         {
             String fullversion = "";
 
@@ -156,14 +156,13 @@ namespace SOLVEREN.Plugins.KaseyaVSA.v2.Webpages
             {
                 using (WebClient client = new WebClient())
                 {
-                    var stream = new System.IO.MemoryStream(client.DownloadData(ver_url));
-                    fullversion = System.Text.Encoding.ASCII.GetString(stream.ToArray());
+                    fullversion = System.Text.Encoding.ASCII.GetString(client.DownloadData(ver_url));
                     if (fullversion.Contains(':'))
                     {
                         String[] splitversion = fullversion.Split(':');
                         if (splitversion.Length == 2)
                         {
-                            fullversion = splitversion[1].ToString();
+                            fullversion = splitversion[1];
                         }
                         else
                         {
